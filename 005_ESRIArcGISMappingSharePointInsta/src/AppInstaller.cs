@@ -9,7 +9,6 @@ using System.Management.Automation.Runspaces;
 using System.Collections.Generic;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using ESRI.ArcGIS.Mapping.SharePoint.Installer.Properties;
 using System.Collections;
 using System.DirectoryServices.AccountManagement;
 

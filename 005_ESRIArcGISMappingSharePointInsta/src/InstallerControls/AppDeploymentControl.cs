@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using ESRI.ArcGIS.Mapping.SharePoint.Installer.Properties;
 using System.Management.Automation;
 using System.Net;
 

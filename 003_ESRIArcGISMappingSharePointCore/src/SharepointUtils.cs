@@ -137,14 +137,4 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Core
         }
         
     }
-
-    public enum SharepointVersion
-    {
-        NOT_INSTALLED = 0,
-        /// <summary>
-        /// Each value equals its release year, and NOT_INSTALLED is the enum default.
-        /// </summary>
-        SP2010 = 2010,
-        SP2013 = 2013
-    }
 }
