@@ -379,7 +379,7 @@ namespace ESRI.ArcGIS.Client
             // is laid along the rotated axes from start. At rotation 0, start (0,0) and end (4,3)
             // give corners (4,0) and (0,3).
             double angle = Map.Rotation * Math.PI / 180.0;
-            MapPoint endRotated = Transform.Rotate(end, start, -angle);
+            MapPoint endRotated = Utils.Transform.Rotate(end, start, -angle);
             double lx = endRotated.X - start.X;
             double ly = endRotated.Y - start.Y;
             double lx1 = start.X + lx * Math.Cos(angle);

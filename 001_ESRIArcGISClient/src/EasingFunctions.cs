@@ -1,4 +1,5 @@
 using System;
+using System.Windows.Media.Animation;
 
 namespace ESRI.ArcGIS.Client
 {

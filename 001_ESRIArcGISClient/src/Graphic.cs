@@ -22,7 +22,7 @@ namespace ESRI.ArcGIS.Client
     public class Graphic : DependencyObject, INotifyPropertyChanged
     {
         private FrameworkElement mapTip; // Associated MapTip
-        private Geometry geometry;
+        private global::ESRI.ArcGIS.Client.Geometry.Geometry geometry;
         private int zIndex;
         private Symbol symbol;
         internal bool IsGeometryDirty;
@@ -53,7 +53,7 @@ namespace ESRI.ArcGIS.Client
         /// <summary>
         /// Gets or sets the geometry to be used to draw the graphic.
         /// </summary>
-        public Geometry Geometry
+        public global::ESRI.ArcGIS.Client.Geometry.Geometry Geometry
         {
             get
             {
@@ -91,8 +91,8 @@ namespace ESRI.ArcGIS.Client
 
         internal class GeometryInstanceChangeEventArgs : EventArgs
         {
-            public Geometry OldGeometry { get; set; }
-            public Geometry NewGeometry { get; set; }
+            public global::ESRI.ArcGIS.Client.Geometry.Geometry OldGeometry { get; set; }
+            public global::ESRI.ArcGIS.Client.Geometry.Geometry NewGeometry { get; set; }
         }
 
         internal event EventHandler<GeometryInstanceChangeEventArgs> GeometryInstanceChanged;

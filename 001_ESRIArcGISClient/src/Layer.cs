@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Diagnostics.CodeAnalysis;
 
 using ESRI.ArcGIS.Client.Geometry;
-using ESRI.ArcGIS.Client.Geometry.Internal;
 using System.Windows.Media.Effects;
 
 namespace ESRI.ArcGIS.Client

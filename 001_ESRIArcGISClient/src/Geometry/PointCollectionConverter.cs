@@ -4,7 +4,6 @@ using System.ComponentModel.Design.Serialization;
 using System.Globalization;
 using System.Text;
 using ESRI.ArcGIS.Client.Utils;
-using ESRI.ArcGIS.Client.Extensibility;
 
 namespace ESRI.ArcGIS.Client.Geometry
 {

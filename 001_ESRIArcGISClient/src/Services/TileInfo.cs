@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.Serialization;
-using ESRI.ArcGIS.Client.Extensibility;
 using ESRI.ArcGIS.Client.Geometry;
 using ESRI.ArcGIS.Client.Utils;
 

@@ -2,7 +2,6 @@ using System.Runtime.Serialization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using ESRI.ArcGIS.Client.Extensibility;
 
 namespace ESRI.ArcGIS.Client.Symbols
 {

@@ -10,6 +10,11 @@ using System.Windows.Threading;
 
 namespace ESRI.ArcGIS.Client.Symbols
 {
+    using Geometry = ESRI.ArcGIS.Client.Geometry.Geometry;
+    using Polyline = ESRI.ArcGIS.Client.Geometry.Polyline;
+    using Polygon = ESRI.ArcGIS.Client.Geometry.Polygon;
+    using PointCollection = ESRI.ArcGIS.Client.Geometry.PointCollection;
+
     /// <summary>
     /// Control that draws one graphic's geometry in layer screen space. It keeps the graphic
     /// through a weak reference, so the element never keeps a removed graphic alive.
@@ -36,9 +41,9 @@ namespace ESRI.ArcGIS.Client.Symbols
             {
                 var child = gElement.GetPathChild();
                 if (child is Path && e.NewValue != null)
-                    (child as Path).Data = e.NewValue as Geometry;
+                    (child as Path).Data = e.NewValue as System.Windows.Media.Geometry;
                 else if (child != null &&  e.NewValue != null)
-                    child.Clip = e.NewValue as Geometry;
+                    child.Clip = e.NewValue as System.Windows.Media.Geometry;
             }
         }
 

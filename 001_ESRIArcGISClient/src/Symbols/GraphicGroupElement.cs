@@ -8,6 +8,8 @@ using System;
 
 namespace ESRI.ArcGIS.Client.Symbols
 {
+    using Geometry = ESRI.ArcGIS.Client.Geometry.Geometry;
+
     /// <summary>
     /// Element that draws a group of point geometries. Each point becomes its own child
     /// GraphicElement on a shared canvas, and the children ignore mouse events.

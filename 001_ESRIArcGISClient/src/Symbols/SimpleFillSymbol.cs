@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Text;
 using System.Windows.Media;
-using ESRI.ArcGIS.Client.Serialization;
 using ESRI.ArcGIS.Client.Tasks.Utils.JSON;
 
 namespace ESRI.ArcGIS.Client.Symbols

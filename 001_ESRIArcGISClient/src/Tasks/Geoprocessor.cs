@@ -15,7 +15,6 @@ using ESRI.ArcGIS.Client.Tasks.Utils.JSON;
 using ESRI.ArcGIS.Client.Tasks.Utils;
 using ESRI.ArcGIS.Client.Services;
 using ESRI.ArcGIS.Client.Geometry;
-using ESRI.ArcGIS.Client.Extensibility;
 using ESRI.ArcGIS.Client.Properties;
 using System.Runtime.Serialization.Json;
 using System.ServiceModel.Web;

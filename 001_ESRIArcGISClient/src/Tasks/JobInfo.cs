@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Runtime.Serialization.Json;
 
 using ESRI.ArcGIS.Client.Geometry;
-using ESRI.ArcGIS.Client.Resources;
 using ESRI.ArcGIS.Client.Tasks.Utils.JSON;
 using ESRI.ArcGIS.Client.Utils;
 

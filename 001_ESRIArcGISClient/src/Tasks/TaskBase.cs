@@ -226,7 +226,7 @@ namespace ESRI.ArcGIS.Client.Tasks
         /// Always sends as POST. The credentials argument is used here, not the Credentials
         /// property.
         /// </summary>
-        internal void UploadRequest(string url, Dictionary<string, object> parameters, IList<string> fileNames, CancellationToken cancellationToken, int partSize, Action<string, Exception> onCompleted, Action<long, long> onProgress, ICredentials credentials = null)
+        internal void UploadRequest(string url, Dictionary<string, object> parameters, IList<string> fileNames, System.Threading.CancellationToken cancellationToken, int partSize, Action<string, Exception> onCompleted, Action<long, long> onProgress, ICredentials credentials = null)
         {
             if (parameters == null)
                 parameters = new Dictionary<string, object>();

@@ -13,7 +13,6 @@ using System.Runtime.Serialization.Json;
 using System.Threading;
 
 using ESRI.ArcGIS.Client.Geometry;
-using ESRI.ArcGIS.Client.Resources;
 using ESRI.ArcGIS.Client.Utils;
 
 namespace ESRI.ArcGIS.Client.Tasks
@@ -24,7 +23,7 @@ namespace ESRI.ArcGIS.Client.Tasks
         /// Reading the token creates a source on demand, so after CancelAsync clears it the next
         /// upload starts with a fresh, uncancelled token.
         /// </summary>
-        private CancellationToken CancellationToken { get { return CancellationTokenSource.Token; } }
+        private System.Threading.CancellationToken CancellationToken { get { return CancellationTokenSource.Token; } }
         private CancellationTokenSource CancellationTokenSource
         {
             get

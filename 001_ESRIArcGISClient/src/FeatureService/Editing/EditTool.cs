@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using ESRI.ArcGIS.Client;
 using ESRI.ArcGIS.Client.Geometry;
-using ESRI.ArcGIS.Client.Editor;
 using ESRI.ArcGIS.Client.FeatureService;
 using ESRI.ArcGIS.Client.FeatureService.Symbols;
 

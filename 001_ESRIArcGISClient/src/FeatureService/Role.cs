@@ -1,0 +1,11 @@
+namespace ESRI.ArcGIS.Client.FeatureService
+{
+    /// <summary>
+    /// The side of a relationship a layer is on; read from esriRelRole followed by the name.
+    /// </summary>
+    public enum Role
+    {
+        Origin,
+        Destination
+    }
+}
