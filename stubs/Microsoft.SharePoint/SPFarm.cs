@@ -1,28 +1,119 @@
-// Stand-in for Microsoft.SharePoint.dll (SharePoint Server object model): the in-memory farm and its web applications.
+// Stand-in for Microsoft.SharePoint.dll (SharePoint Server object model): the in-memory farm, its configuration
+// objects (services, service applications and their instances, proxies, web applications, timer jobs) and logging.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
 
 namespace Microsoft.SharePoint.Administration
 {
     public enum SPUrlZone { Default, Intranet, Internet, Custom, Extranet }
 
-    /// <summary>The local farm, held in memory for the life of the process.</summary>
-    public class SPFarm
+    public enum SPObjectStatus { Online, Disabled, Offline }
+
+    /// <summary>An object of the farm's configuration: Update stores it, and the collections of its parent find it.</summary>
+    public class SPPersistedObject
+    {
+        private static readonly List<SPPersistedObject> store = new List<SPPersistedObject>();
+
+        protected SPPersistedObject()
+        {
+            Id = Guid.NewGuid();
+            Properties = new Hashtable();
+        }
+
+        protected SPPersistedObject(string name, SPPersistedObject parent) : this()
+        {
+            Name = name;
+            Parent = parent;
+        }
+
+        public Guid Id { get; private set; }
+
+        public string Name { get; set; }
+
+        public SPPersistedObject Parent { get; private set; }
+
+        public Hashtable Properties { get; private set; }
+
+        public SPObjectStatus Status { get; set; }
+
+        public virtual void Update()
+        {
+            lock (store)
+                if (!store.Contains(this))
+                    store.Add(this);
+        }
+
+        internal static List<T> Stored<T>(Func<T, bool> match)
+        {
+            lock (store)
+                return store.OfType<T>().Where(match).ToList();
+        }
+    }
+
+    /// <summary>The stored objects of one type under one parent.</summary>
+    public class SPPersistedObjectCollection<T> : IEnumerable<T> where T : SPPersistedObject
+    {
+        private readonly SPPersistedObject parent;
+
+        public SPPersistedObjectCollection(SPPersistedObject parent)
+        {
+            this.parent = parent;
+        }
+
+        private List<T> Items
+        {
+            get { return SPPersistedObject.Stored<T>(o => o.Parent == parent); }
+        }
+
+        public int Count { get { return Items.Count; } }
+
+        public U GetValue<U>() where U : T
+        {
+            return Items.OfType<U>().FirstOrDefault();
+        }
+
+        public U GetValue<U>(string name) where U : T
+        {
+            return Items.OfType<U>().FirstOrDefault(o => (o.Name ?? "") == (name ?? ""));
+        }
+
+        public U GetValue<U>(Guid id) where U : T
+        {
+            return Items.OfType<U>().FirstOrDefault(o => o.Id == id);
+        }
+
+        public IEnumerator<T> GetEnumerator() { return Items.GetEnumerator(); }
+
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+    }
+
+    /// <summary>The local farm, held in memory for the life of the process; its Properties and Services persist there.</summary>
+    public class SPFarm : SPPersistedObject
     {
         private static SPFarm local;
 
         public static SPFarm Local
         {
-            get { return local ?? (local = new SPFarm()); }
+            get
+            {
+                if (local == null)
+                {
+                    local = new SPFarm();
+                    SPWebService.Create(local);
+                }
+                return local;
+            }
         }
 
-        private SPFarm()
+        private SPFarm() : base("", null)
         {
-            Services = new List<SPService> { SPWebService.ContentService };
+            Services = new SPPersistedObjectCollection<SPService>(this);
         }
 
-        public List<SPService> Services { get; private set; }
+        public SPPersistedObjectCollection<SPService> Services { get; private set; }
 
         internal IEnumerable<SPSite> AllSites()
         {
@@ -32,9 +123,54 @@ namespace Microsoft.SharePoint.Administration
         }
     }
 
-    public class SPService
+    public class SPService : SPPersistedObject
     {
-        public string Name { get; set; }
+        protected SPService(string name, SPFarm farm) : base(name, farm)
+        {
+            Applications = new SPPersistedObjectCollection<SPServiceApplication>(this);
+        }
+
+        public SPPersistedObjectCollection<SPServiceApplication> Applications { get; private set; }
+    }
+
+    public class SPServiceApplication : SPPersistedObject
+    {
+        protected SPServiceApplication(string name, SPService service) : base(name, service)
+        {
+        }
+
+        public SPService Service { get { return (SPService)Parent; } }
+
+        /// <summary>The class id of the application's type, as its [Guid] attribute gives it.</summary>
+        public virtual Guid ApplicationClassId { get { return GetType().GUID; } }
+
+        /// <summary>The stored instances of the application's service.</summary>
+        public IEnumerable<SPServiceInstance> ServiceInstances
+        {
+            get { return Stored<SPServiceInstance>(i => i.Service == Service); }
+        }
+    }
+
+    public class SPServer : SPPersistedObject
+    {
+    }
+
+    public class SPServiceInstance : SPPersistedObject
+    {
+        protected SPServiceInstance(string name, SPServer server, SPService service) : base(name, server)
+        {
+            Service = service;
+        }
+
+        public SPService Service { get; private set; }
+    }
+
+    /// <summary>A stored proxy is found by SPServiceContext.GetDefaultProxy.</summary>
+    public class SPServiceApplicationProxy : SPPersistedObject
+    {
+        protected SPServiceApplicationProxy(string name) : base(name, SPFarm.Local)
+        {
+        }
     }
 
     /// <summary>The content service starts with one web application whose URL is the setting
@@ -43,18 +179,26 @@ namespace Microsoft.SharePoint.Administration
     {
         private static SPWebService contentService;
 
+        /// <summary>The farm's content service; the farm creates it with itself.</summary>
         public static SPWebService ContentService
         {
             get
             {
-                if (contentService == null)
-                {
-                    contentService = new SPWebService { Name = "" };
-                    string url = Environment.GetEnvironmentVariable("SP_WEB_APPLICATION_URL");
-                    contentService.WebApplications.Add(new SPWebApplication(new Uri(string.IsNullOrEmpty(url) ? "http://localhost/" : url)));
-                }
+                SPFarm farm = SPFarm.Local;
                 return contentService;
             }
+        }
+
+        private SPWebService(SPFarm farm) : base("", farm)
+        {
+        }
+
+        internal static void Create(SPFarm farm)
+        {
+            contentService = new SPWebService(farm);
+            string url = Environment.GetEnvironmentVariable("SP_WEB_APPLICATION_URL");
+            contentService.WebApplications.Add(new SPWebApplication(contentService, new Uri(string.IsNullOrEmpty(url) ? "http://localhost/" : url)));
+            contentService.Update();
         }
 
         public SPWebApplicationCollection WebApplications { get; } = new SPWebApplicationCollection();
@@ -73,19 +217,16 @@ namespace Microsoft.SharePoint.Administration
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
-    public class SPWebApplication
+    public class SPWebApplication : SPPersistedObject
     {
         private readonly Uri url;
 
-        internal SPWebApplication(Uri url)
+        internal SPWebApplication(SPWebService service, Uri url) : base("", service)
         {
             this.url = url;
-            Id = Guid.NewGuid();
             Sites = new SPSiteCollection(this);
-            Features = new SPFeatureCollection();
+            Features = new SPFeatureCollection(this);
         }
-
-        public Guid Id { get; private set; }
 
         public SPSiteCollection Sites { get; private set; }
 
@@ -95,6 +236,71 @@ namespace Microsoft.SharePoint.Administration
         public Uri GetResponseUri(SPUrlZone zone)
         {
             return url;
+        }
+    }
+
+    public enum SPJobLockType { None, ContentDatabase, Job }
+
+    public abstract class SPSchedule
+    {
+    }
+
+    public class SPHourlySchedule : SPSchedule
+    {
+        public int BeginMinute { get; set; }
+
+        public int EndMinute { get; set; }
+    }
+
+    /// <summary>A timer job: Update stores it under its web application; RunNow runs it at once.</summary>
+    public class SPJobDefinition : SPPersistedObject
+    {
+        public SPJobDefinition()
+        {
+        }
+
+        public SPJobDefinition(string name, SPWebApplication webApplication, SPServer server, SPJobLockType lockType) : base(name, webApplication)
+        {
+        }
+
+        public SPWebApplication WebApplication { get { return Parent as SPWebApplication; } }
+
+        public SPSchedule Schedule { get; set; }
+
+        /// <summary>The job's work; a job class overrides it.</summary>
+        public virtual void Execute(Guid targetInstanceId)
+        {
+        }
+
+        public void RunNow()
+        {
+            Execute(Guid.Empty);
+        }
+    }
+
+    public enum TraceSeverity { None, Verbose, Medium, High, Unexpected }
+
+    public enum EventSeverity { None, Information, Warning, Error }
+
+    public class SPDiagnosticsCategory
+    {
+        public SPDiagnosticsCategory(string name, TraceSeverity traceSeverity, EventSeverity eventSeverity)
+        {
+            Name = name;
+        }
+
+        public string Name { get; private set; }
+    }
+
+    /// <summary>The trace log: entries go to System.Diagnostics.Trace under their category's name.</summary>
+    public class SPDiagnosticsService
+    {
+        public static SPDiagnosticsService Local { get; } = new SPDiagnosticsService();
+
+        public void WriteTrace(uint id, SPDiagnosticsCategory category, TraceSeverity severity, string output, params object[] data)
+        {
+            string details = data == null ? "" : string.Join(" ", data);
+            Trace.WriteLine(string.Format("{0} {1}: {2} {3}", id, severity, output, details).TrimEnd(), category.Name);
         }
     }
 }

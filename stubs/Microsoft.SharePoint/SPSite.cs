@@ -1,25 +1,28 @@
-// Stand-in for Microsoft.SharePoint.dll (SharePoint Server object model): site collections.
+// Stand-in for Microsoft.SharePoint.dll (SharePoint Server object model): site collections, user tokens and service contexts.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using Microsoft.SharePoint.Administration;
 
 namespace Microsoft.SharePoint
 {
     /// <summary>A handle on a site collection of the in-memory farm: every handle opened on the
     /// same site shares its webs, features and content.</summary>
-    public class SPSite : IDisposable
+    public partial class SPSite : IDisposable
     {
         private SPSite shared;
+        private readonly string requestUrl;
 
         internal SPSite(SPWebApplication webApplication, string url, string title, uint lcid, string template)
         {
             shared = this;
             ID = Guid.NewGuid();
-            Url = Trim(url);
+            Url = requestUrl = Trim(url);
             WebApplication = webApplication;
+            Features = new SPFeatureCollection(this);
             RootWeb = new SPWeb(this, null, Url, title, lcid, template);
         }
 
@@ -33,6 +36,11 @@ namespace Microsoft.SharePoint
         {
         }
 
+        /// <summary>Opens the site collection for the user of the token; the stand-in keeps one view of the content for every user.</summary>
+        public SPSite(string requestUrl, SPUserToken userToken) : this(requestUrl)
+        {
+        }
+
         private SPSite(SPSite found, string what)
         {
             if (found == null)
@@ -40,8 +48,10 @@ namespace Microsoft.SharePoint
             shared = found.shared;
             ID = shared.ID;
             Url = shared.Url;
+            requestUrl = what.StartsWith(Url, StringComparison.OrdinalIgnoreCase) ? Trim(what) : Url;
             WebApplication = shared.WebApplication;
             RootWeb = shared.RootWeb;
+            Features = shared.Features;
         }
 
         public Guid ID { get; private set; }
@@ -51,6 +61,34 @@ namespace Microsoft.SharePoint
         public SPWeb RootWeb { get; private set; }
 
         public SPWebApplication WebApplication { get; private set; }
+
+        /// <summary>The site-scoped features activated on the site collection.</summary>
+        public SPFeatureCollection Features { get; private set; }
+
+        /// <summary>The site collection has the SharePoint 2013 (15) user interface.</summary>
+        public int CompatibilityLevel { get { return 15; } }
+
+        /// <summary>The root web and every web below it.</summary>
+        public SPWebCollection AllWebs
+        {
+            get { return new SPWebCollection(RootWeb.WithDescendants()); }
+        }
+
+        /// <summary>The deepest web of the site collection that holds the URL the site was opened with.</summary>
+        public SPWeb OpenWeb()
+        {
+            return RootWeb.WithDescendants().Where(w => requestUrl.Equals(w.Url, StringComparison.OrdinalIgnoreCase)
+                    || requestUrl.StartsWith(w.Url + "/", StringComparison.OrdinalIgnoreCase))
+                .OrderByDescending(w => w.Url.Length).First();
+        }
+
+        public SPWeb OpenWeb(Guid gWebId)
+        {
+            SPWeb web = RootWeb.WithDescendants().FirstOrDefault(w => w.ID == gWebId);
+            if (web == null)
+                throw new FileNotFoundException(string.Format("There is no web with the id {0}.", gWebId));
+            return web;
+        }
 
         public static bool Exists(Uri url)
         {
@@ -66,7 +104,7 @@ namespace Microsoft.SharePoint
             return url.TrimEnd('/');
         }
 
-        private static SPSite Find(string requestUrl)
+        internal static SPSite Find(string requestUrl)
         {
             string url = Trim(requestUrl);
             return SPFarm.Local.AllSites()
@@ -110,10 +148,41 @@ namespace Microsoft.SharePoint
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
-    public class SPException : Exception
+    public class SPException : ExternalException
     {
         public SPException(string message) : base(message)
         {
+        }
+    }
+
+    /// <summary>Names the user a site collection is opened for.</summary>
+    public class SPUserToken
+    {
+        internal SPUserToken(string loginName)
+        {
+            LoginName = loginName;
+        }
+
+        internal string LoginName { get; private set; }
+    }
+
+    /// <summary>The service context of a site collection: the stand-in farm has one group of services, whose stored
+    /// service application proxies every context hands out.</summary>
+    public class SPServiceContext
+    {
+        private SPServiceContext()
+        {
+        }
+
+        public static SPServiceContext GetContext(SPSite site)
+        {
+            return new SPServiceContext();
+        }
+
+        /// <summary>The first stored proxy of this type, or null.</summary>
+        public SPServiceApplicationProxy GetDefaultProxy(Type serviceApplicationProxyType)
+        {
+            return SPPersistedObject.Stored<SPServiceApplicationProxy>(serviceApplicationProxyType.IsInstanceOfType).FirstOrDefault();
         }
     }
 }

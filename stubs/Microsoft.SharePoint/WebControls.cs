@@ -1,0 +1,238 @@
+// Stand-in for Microsoft.SharePoint.dll (SharePoint Server object model): the page and form controls (plain ASP.NET
+// controls over SPContext), the web part manager of a page, and the namespaces the callers import.
+using System;
+using System.ComponentModel;
+using System.Linq;
+using System.Reflection;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.WebControls.WebParts;
+using System.Xml;
+using System.Xml.Linq;
+
+namespace Microsoft.SharePoint.WebControls
+{
+    public enum SPControlMode { Invalid, Display, Edit, New }
+
+    /// <summary>A page under _layouts; its web is that of the request's context. The stand-in has no permission
+    /// model, so every user passes as the site administrator a page may require.</summary>
+    public class LayoutsPageBase : Page
+    {
+        protected virtual bool RequireSiteAdministrator { get { return false; } }
+
+        public SPWeb Web { get { return SPContext.Current.Web; } }
+    }
+
+    /// <summary>A control of an item form: its list and item are those set on it, else those of the request's context.</summary>
+    public class FormComponent : Control
+    {
+        private SPList list;
+        private object item;
+
+        public SPList List
+        {
+            get { return list ?? (SPContext.Current != null ? SPContext.Current.List : null); }
+            set { list = value; }
+        }
+
+        public object Item
+        {
+            get { return item ?? (SPContext.Current != null ? SPContext.Current.ListItem : null); }
+            set { item = value; }
+        }
+
+        public SPWeb Web
+        {
+            get { return List != null ? List.ParentWeb : SPContext.Current.Web; }
+        }
+
+        public virtual SPControlMode ControlMode { get; set; }
+    }
+
+    public class TemplateContainer : Control, INamingContainer
+    {
+    }
+
+    /// <summary>The control of one field of an item form: its Template is instantiated in its TemplateContainer.</summary>
+    public class BaseFieldControl : FormComponent
+    {
+        private string displayTemplateName;
+
+        public string FieldName { get; set; }
+
+        /// <summary>The list's field of this FieldName, or null.</summary>
+        public SPField Field
+        {
+            get { return List != null && FieldName != null && List.Fields.ContainsField(FieldName) ? List.Fields.GetField(FieldName) : null; }
+        }
+
+        public ITemplate Template { get; set; }
+
+        public TemplateContainer TemplateContainer { get; private set; }
+
+        /// <summary>The name of the control's rendering template: its class name.</summary>
+        protected virtual string DefaultTemplateName { get { return GetType().Name; } }
+
+        public virtual string DisplayTemplateName
+        {
+            get { return displayTemplateName ?? DefaultTemplateName; }
+            set { displayTemplateName = value; }
+        }
+
+        public virtual object Value { get; set; }
+
+        protected override void CreateChildControls()
+        {
+            Controls.Clear();
+            TemplateContainer = new TemplateContainer();
+            if (Template != null)
+                Template.InstantiateIn(TemplateContainer);
+            Controls.Add(TemplateContainer);
+        }
+    }
+
+    /// <summary>The form control of a text field: a text box.</summary>
+    public class TextField : BaseFieldControl
+    {
+        protected override void CreateChildControls()
+        {
+            base.CreateChildControls();
+            TemplateContainer.Controls.Add(new TextBox { ID = GetType().Name, TextMode = this is NoteField ? TextBoxMode.MultiLine : TextBoxMode.SingleLine });
+        }
+    }
+
+    /// <summary>The form control of a Note field: a text box of several lines.</summary>
+    public class NoteField : TextField
+    {
+    }
+
+    /// <summary>Renders its field's FieldRenderingControl, with its own list, item and mode.</summary>
+    public class FormField : BaseFieldControl
+    {
+        protected override void CreateChildControls()
+        {
+            Controls.Clear();
+            if (Field == null)
+                return;
+            BaseFieldControl control = Field.FieldRenderingControl;
+            control.List = List;
+            control.Item = Item;
+            control.ControlMode = ControlMode;
+            Controls.Add(control);
+        }
+    }
+
+    /// <summary>Renders a FormField, each in a row of its own, for every field of the list that is neither hidden nor read-only.</summary>
+    public class ListFieldIterator : FormComponent
+    {
+        protected override void CreateChildControls()
+        {
+            Controls.Clear();
+            if (List == null)
+                return;
+            foreach (SPField field in List.Fields.Where(f => !f.Hidden && !f.ReadOnlyField))
+            {
+                var row = new Control();
+                row.Controls.Add(new FormField { FieldName = field.InternalName, List = List, Item = Item, ControlMode = ControlMode });
+                Controls.Add(row);
+            }
+        }
+    }
+
+    /// <summary>The editor of a field type's own settings on the field's settings page.</summary>
+    public interface IFieldEditor
+    {
+        bool DisplayAsNewSection { get; }
+
+        void InitializeWithField(SPField field);
+
+        void OnSaveChange(SPField field, bool isNewField);
+    }
+}
+
+namespace Microsoft.SharePoint.WebPartPages
+{
+    /// <summary>The web parts of a page file.</summary>
+    public class SPLimitedWebPartManager : IDisposable
+    {
+        private readonly SPFile page;
+
+        internal SPLimitedWebPartManager(SPFile page)
+        {
+            this.page = page;
+        }
+
+        /// <summary>Makes the web part a .webpart document describes: an object of its type, with its properties set
+        /// from their text. When the type cannot be loaded, the document's import error message comes back instead.</summary>
+        public WebPart ImportWebPart(XmlReader reader, out string errorMessage)
+        {
+            XElement document = XElement.Load(reader);
+            Func<string, XElement> element = name => document.DescendantsAndSelf().FirstOrDefault(e => e.Name.LocalName == name);
+            Type type = Type.GetType((string)element("type").Attribute("name"));
+            if (type == null)
+            {
+                errorMessage = element("importErrorMessage") != null ? element("importErrorMessage").Value : "Cannot import this Web Part.";
+                return null;
+            }
+            var webPart = (WebPart)Activator.CreateInstance(type);
+            foreach (XElement property in document.Descendants().Where(e => e.Name.LocalName == "property"))
+            {
+                PropertyInfo info = type.GetProperty((string)property.Attribute("name"));
+                if (info != null && info.CanWrite)
+                    info.SetValue(webPart, TypeDescriptor.GetConverter(info.PropertyType).ConvertFromInvariantString(property.Value));
+            }
+            errorMessage = null;
+            return webPart;
+        }
+
+        /// <summary>Places the web part on the page.</summary>
+        public void AddWebPart(WebPart webPart, string zoneId, int zoneIndex)
+        {
+            page.WebParts.Add(webPart);
+        }
+
+        /// <summary>The page holds its web parts' changes at once; SaveChanges has nothing left to save.</summary>
+        public void SaveChanges(WebPart webPart)
+        {
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    /// <summary>A web part that renders the script or markup of its Content as it is.</summary>
+    public class ScriptEditorWebPart : WebPart
+    {
+        public string Content { get; set; }
+
+        protected override void RenderContents(HtmlTextWriter writer)
+        {
+            writer.Write(Content);
+        }
+    }
+}
+
+namespace Microsoft.SharePoint.Client.Services
+{
+    /// <summary>Marks a WCF service to which the host adds a metadata exchange endpoint over basic HTTP binding.</summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class BasicHttpBindingServiceMetadataExchangeEndpointAttribute : Attribute
+    {
+    }
+}
+
+// Namespaces of the real assembly that the callers import without using any of their types.
+namespace Microsoft.SharePoint.Security
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace Microsoft.SharePoint.ApplicationRuntime
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
