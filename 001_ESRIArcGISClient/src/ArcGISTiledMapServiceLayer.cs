@@ -568,7 +568,11 @@ namespace ESRI.ArcGIS.Client
         /// <param name="visible"></param>
         public void SetLayerVisibility(int layerID, bool visible)
         {
-            
+            // The cached tiles keep drawing every sub-layer; only the visibility state that
+            // GetLayerVisibility reports changes.
+            InitLayerTree();
+            if (_layerTree != null && _layerTree.SetLayerVisibility(layerID, visible) && VisibilityChanged != null)
+                VisibilityChanged(this, EventArgs.Empty);
         }
 
         private void InitLayerTree()

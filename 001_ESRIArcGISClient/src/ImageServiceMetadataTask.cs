@@ -57,7 +57,7 @@ namespace ESRI.ArcGIS.Client
             var data = js.DeserializeObject(json) as IDictionary<string, object>;
             if (data != null && data.ContainsKey("colormap"))
             {
-                var colormap = data["colormap"] as List<object>;
+                var colormap = data["colormap"] as IList<object>;
                 if (colormap != null)
                 {
                     foreach (var entry in colormap)
@@ -67,15 +67,15 @@ namespace ESRI.ArcGIS.Client
 
                         // Each entry is [value, r, g, b]. Only the low byte of each channel is
                         // kept, so 300 becomes 44. A repeated value makes Add throw.
-                        var val = (int)((List<object>)entry)[0];
+                        var val = (int)((IList<object>)entry)[0];
                         var color = new Color() 
                         {
                             // alpha is always 255 
                             A = Byte.MaxValue,
                             // r, g, b maps to elements [1, 2, 3] respectively
-                            R = BitConverter.GetBytes((int)((List<object>)entry)[1])[0],
-                            G = BitConverter.GetBytes((int)((List<object>)entry)[2])[0],
-                            B = BitConverter.GetBytes((int)((List<object>)entry)[3])[0]
+                            R = BitConverter.GetBytes((int)((IList<object>)entry)[1])[0],
+                            G = BitConverter.GetBytes((int)((IList<object>)entry)[2])[0],
+                            B = BitConverter.GetBytes((int)((IList<object>)entry)[3])[0]
                         };
 
                         colorMap.Add(val, color);
@@ -117,7 +117,7 @@ namespace ESRI.ArcGIS.Client
             var data = js.DeserializeObject(json) as IDictionary<string, object>;
             if (data != null && data.ContainsKey("histograms"))
             {
-                var hists = data["histograms"] as List<object>;
+                var hists = data["histograms"] as IList<object>;
                 if (hists != null)
                 {
                     foreach (IDictionary<string, object> h in hists)
@@ -132,7 +132,7 @@ namespace ESRI.ArcGIS.Client
                         histogram.Min = h.ContainsKey("min") ? Convert.ToDouble(h["min"]) : Double.NaN;
                         histogram.Max = h.ContainsKey("max") ? Convert.ToDouble(h["max"]) : Double.NaN;
 
-                        var counts = h.ContainsKey("counts") ? (List<object>)h["counts"] : null;
+                        var counts = h.ContainsKey("counts") ? (IList<object>)h["counts"] : null;
                         // Counts are cast directly to int; counts is null when the key is absent.
                         histogram.Counts = counts != null ? new List<int>(counts.Cast<int>()) : null;
                         histograms.Add(histogram);

@@ -400,7 +400,7 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Core
             {
                 if (mapping.Key != SPConstants.None && !string.IsNullOrEmpty(mapping.Value))
                 {
-                    string value = GetFieldValueForListItem(sPListItem, mapping.Value);
+                    string value = SharepointUtils.GetFieldValueForListItem(sPListItem, mapping.Value);
 
                     if (!string.IsNullOrEmpty(value))
                     {
@@ -419,48 +419,6 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Core
         }
 
         /// <summary>
-        /// Returns null when the item or field is missing, the read throws, or the value is null.
-        /// Read errors are swallowed.
-        /// </summary>
-        private string GetFieldValueForListItem(SPListItem spListItem, string fieldName)
-        {
-            if (spListItem == null)
-                return null;
-
-            if (!spListItem.Fields.ContainsField(fieldName))
-                return null; 
-
-            Object objectColumnValue = null;
-            try
-            {
-                var spField = spListItem.Fields.GetField(fieldName);
-                if (spField == null)
-                    return null;
-
-                // Multi-line text is read through GetFieldValueAsText to get its text form.
-                if (spField.Type == SPFieldType.Note)
-                {
-                    objectColumnValue = spField.GetFieldValueAsText(spListItem[fieldName]);
-                }
-                else
-                {
-                    // The value is read by internal name, so a mapping that uses the display name
-                    // still resolves.
-                    objectColumnValue = spListItem[spField.InternalName];
-                }
-            }
-            catch
-            {
-            }
-
-            if (objectColumnValue == null)
-            {
-                return null;
-            }
-
-            return objectColumnValue.ToString();
-        }
-        /// <summary>
         /// For each standard address part, uses the mapped column. When the part is unmapped or set
         /// to "-None-", it uses the column named after the part instead. A mapped column that turns
         /// out empty gets no fallback, and values are joined with commas without trimming.
@@ -478,11 +436,11 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Core
                 string fieldValue = null;
                 if (addressMapping != null && addressMapping.TryGetValue(field, out mappedField) && mappedField != SPConstants.None)
                 {
-                    fieldValue = GetFieldValueForListItem(item, mappedField);
+                    fieldValue = SharepointUtils.GetFieldValueForListItem(item, mappedField);
                 }
                 if (string.IsNullOrEmpty(mappedField) || mappedField == SPConstants.None)
                 {
-                    fieldValue = GetFieldValueForListItem(item, field);
+                    fieldValue = SharepointUtils.GetFieldValueForListItem(item, field);
                 }
                 if (!string.IsNullOrEmpty(fieldValue))
                 {

@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Web;
 using Microsoft.Win32;
+using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
+using ESRI.ArcGIS.Mapping.Core;
 
 namespace ESRI.ArcGIS.Mapping.SharePoint.Core
 {
@@ -135,6 +139,268 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Core
 
             return sharePointFoundationInstalled;
         }
-        
+
+        /// <summary>
+        /// The version folder of the layouts URLs: "15/" on SharePoint 2013 and later (2016 keeps
+        /// the 15 folder), empty on SharePoint 2010, whose layouts sit directly under /_layouts/.
+        /// </summary>
+        public static string GetHivePrefix()
+        {
+            return SPFarm.Local.BuildVersion.Major >= 15 ? "15/" : string.Empty;
+        }
+
+        /// <summary>
+        /// The product year of the farm's build (2010, 2013 or 2016), 0 when it is none of them.
+        /// </summary>
+        public static int GetInstalledSharePointVersion()
+        {
+            SharepointVersion version;
+            switch (SPFarm.Local.BuildVersion.Major)
+            {
+                case 14: version = SharepointVersion.SP2010; break;
+                case 15: version = SharepointVersion.SP2013; break;
+                case 16: version = SharepointVersion.SP2016; break;
+                default: version = SharepointVersion.NOT_INSTALLED; break;
+            }
+            return (int)version;
+        }
+
+        /// <summary>
+        /// The portal URL of the site collection: the ArcGISConnection setting of its configuration
+        /// list, the public portal when that setting is empty, and null when the list or the setting
+        /// does not exist.
+        /// </summary>
+        public static string GetArcGISConnectionString(SPSite site)
+        {
+            SPList list = site.RootWeb.Lists.TryGetList(ListConstants.ConfigurationSettingList);
+            SPListItem item = GetConfigurationSetting(list, "ArcGISConnection");
+            if (item == null)
+                return null;
+            return (item[ListConstants.ConfigurationSettingList_Value] ?? ListConstants.ArcGISConnection) as string;
+        }
+
+        /// <summary>
+        /// Whether the credentials key comes from the Secure Store: the UseSSS setting, else the
+        /// farm property m4sp_usesss, else true (the defaults the settings list is seeded with).
+        /// </summary>
+        public static bool IsUseSSS(SPList configurationSettingList)
+        {
+            return GetBooleanSetting(configurationSettingList, "UseSSS", "m4sp_usesss");
+        }
+
+        /// <summary>
+        /// Whether the site takes part in the user experience log: the JoinEUEI setting, else the
+        /// farm property m4sp_joineuei, else true.
+        /// </summary>
+        public static bool IfparticipateEUEI(SPList configurationSettingList)
+        {
+            return GetBooleanSetting(configurationSettingList, "JoinEUEI", "m4sp_joineuei");
+        }
+
+        private static SPListItem GetConfigurationSetting(SPList configurationSettingList, string title)
+        {
+            if (configurationSettingList == null)
+                return null;
+            return configurationSettingList.Items.Cast<SPListItem>().FirstOrDefault(item => Equals(item[ListConstants.Title], title));
+        }
+
+        private static bool GetBooleanSetting(SPList configurationSettingList, string title, string farmProperty)
+        {
+            SPListItem item = GetConfigurationSetting(configurationSettingList, title);
+            bool value;
+            if (item != null && bool.TryParse(Convert.ToString(item[ListConstants.ConfigurationSettingList_Value]), out value))
+                return value;
+            if (SPFarm.Local.Properties.Contains(farmProperty) && bool.TryParse(Convert.ToString(SPFarm.Local.Properties[farmProperty]), out value))
+                return value;
+            return true;
+        }
+
+        /// <summary>
+        /// The URL of the hosted page of the mapping components in the layouts folder, with the
+        /// parameters in its query string.
+        /// </summary>
+        public static string GetFullHostedPageUrl(Dictionary<string, string> parameters)
+        {
+            string query = string.Join("&", parameters.Select(p => HttpUtility.UrlEncode(p.Key) + "=" + HttpUtility.UrlEncode(p.Value ?? string.Empty)));
+            return ListConstants.EsriMapsWebRootPath + "/pages/HostedPage.html?" + query;
+        }
+
+        public static bool isGUID(string value)
+        {
+            Guid guid;
+            return Guid.TryParse(value, out guid);
+        }
+
+        /// <summary>
+        /// The first field of the list whose type is typeName, or null.
+        /// </summary>
+        public static SPField GetFirstFieldOfTypeName(this SPList list, string typeName)
+        {
+            if (list == null)
+                return null;
+            return list.Fields.Cast<SPField>().FirstOrDefault(field => field.TypeAsString == typeName);
+        }
+
+        public static int GetNumOfFieldOfTypeName(SPList list, string typeName)
+        {
+            return list.Fields.Cast<SPField>().Count(field => field.TypeAsString == typeName);
+        }
+
+        /// <summary>
+        /// The column that place-name lookups write their geometry JSON to, or null.
+        /// </summary>
+        public static SPField GetShapeColumn(SPList list)
+        {
+            return list.Fields.ContainsField(SPConstants.ShapeColumn) ? list.Fields.GetField(SPConstants.ShapeColumn) : null;
+        }
+
+        /// <summary>
+        /// Returns null when the item or field is missing, the read throws, or the value is null.
+        /// Read errors are swallowed.
+        /// </summary>
+        public static string GetFieldValueForListItem(SPListItem spListItem, string fieldName)
+        {
+            if (spListItem == null)
+                return null;
+
+            if (!spListItem.Fields.ContainsField(fieldName))
+                return null; 
+
+            Object objectColumnValue = null;
+            try
+            {
+                var spField = spListItem.Fields.GetField(fieldName);
+                if (spField == null)
+                    return null;
+
+                // Multi-line text is read through GetFieldValueAsText to get its text form.
+                if (spField.Type == SPFieldType.Note)
+                {
+                    objectColumnValue = spField.GetFieldValueAsText(spListItem[fieldName]);
+                }
+                else
+                {
+                    // The value is read by internal name, so a mapping that uses the display name
+                    // still resolves.
+                    objectColumnValue = spListItem[spField.InternalName];
+                }
+            }
+            catch
+            {
+            }
+
+            if (objectColumnValue == null)
+            {
+                return null;
+            }
+
+            return objectColumnValue.ToString();
+        }
+
+        /// <summary>
+        /// The item's visible field values for the hosted location control, as text: as the display
+        /// form shows them in display mode, none for a new item.
+        /// </summary>
+        public static SharePointListItem GetRecordForListItem(SPListItem listItem, bool isNew, bool isDisplay)
+        {
+            if (listItem == null)
+                return null;
+
+            var record = new SharePointListItem { Id = isNew ? 0 : listItem.ID, ListId = listItem.ParentList.ID.ToString("B"), Values = new Dictionary<string, string>() };
+            if (!isNew)
+            {
+                foreach (SPField field in listItem.Fields)
+                {
+                    if (!field.Hidden)
+                        record.Values[field.InternalName] = isDisplay ? field.GetFieldValueAsText(listItem[field.Id]) : GetFieldValueForListItem(listItem, field.InternalName);
+                }
+            }
+            return record;
+        }
+
+        /// <summary>
+        /// Adds the multi-line Shape column that place-name lookups write to, when the list lacks it.
+        /// </summary>
+        public static void CreateShapeColumnIfNotExists(SPList list)
+        {
+            if (!list.Fields.ContainsField(SPConstants.ShapeColumn))
+                AddShapeField(list, SPFieldType.Note, SPConstants.ShapeColumn);
+        }
+
+        /// <summary>
+        /// Adds the number columns the configuration maps the coordinates to (ShapeX and ShapeY when
+        /// it maps none) and points the mapping at the columns' internal names.
+        /// </summary>
+        public static void CreateShapeColumnsForList(SPList list, ref LocationFieldConfiguration configuration)
+        {
+            string xColumn, yColumn;
+            bool xIsText, yIsText;
+            EnsureShapeColumns(list, configuration, true, out xColumn, out yColumn, out xIsText, out yIsText);
+        }
+
+        /// <summary>
+        /// Finds the X and Y columns the configuration maps (ShapeX and ShapeY when it maps none),
+        /// adding missing ones as number columns when it creates fields automatically. True when both
+        /// exist; the out values give their internal names and whether they hold text.
+        /// </summary>
+        public static bool EnsureShapeColumnsForListExist(SPList list, LocationFieldConfiguration configuration, out string xColumn, out string yColumn, out bool shapeXIsText, out bool shapeYIsText)
+        {
+            return EnsureShapeColumns(list, configuration, configuration.CreateFieldsAutomatically, out xColumn, out yColumn, out shapeXIsText, out shapeYIsText);
+        }
+
+        private static bool EnsureShapeColumns(SPList list, LocationFieldConfiguration configuration, bool create, out string xColumn, out string yColumn, out bool shapeXIsText, out bool shapeYIsText)
+        {
+            if (configuration.CoordinateFieldsMapping == null)
+                configuration.CoordinateFieldsMapping = new CoordinateFieldsMapping();
+            CoordinateFieldsMapping mapping = configuration.CoordinateFieldsMapping;
+            SPField xField = EnsureCoordinateField(list, mapping.XCoordinateFieldName, SPConstants.ShapeX, create);
+            SPField yField = EnsureCoordinateField(list, mapping.YCoordinateFieldName, SPConstants.ShapeY, create);
+            xColumn = xField != null ? xField.InternalName : null;
+            yColumn = yField != null ? yField.InternalName : null;
+            shapeXIsText = xField != null && xField.Type != SPFieldType.Number;
+            shapeYIsText = yField != null && yField.Type != SPFieldType.Number;
+            if (xField == null || yField == null)
+                return false;
+            mapping.XCoordinateFieldName = xColumn;
+            mapping.YCoordinateFieldName = yColumn;
+            return true;
+        }
+
+        private static SPField EnsureCoordinateField(SPList list, string mappedName, string defaultName, bool create)
+        {
+            string name = string.IsNullOrEmpty(mappedName) || mappedName == SPConstants.None ? defaultName : mappedName;
+            if (!list.Fields.ContainsField(name))
+            {
+                if (!create)
+                    return null;
+                AddShapeField(list, SPFieldType.Number, name);
+            }
+            return list.Fields.GetField(name);
+        }
+
+        private static void AddShapeField(SPList list, SPFieldType type, string name)
+        {
+            SPField field = list.Fields.CreateNewField(type.ToString(), name);
+            field.ShowInDisplayForm = false;
+            field.ShowInViewForms = true;
+            list.Fields.Add(field);
+            list.Update();
+        }
+
+        /// <summary>
+        /// Creates every folder of a web-relative path that does not exist yet; both slashes
+        /// separate folders.
+        /// </summary>
+        public static void EnsureFoldersExist(SPWeb web, string folderPath)
+        {
+            SPFolder folder = web.RootFolder;
+            string path = string.Empty;
+            foreach (string name in folderPath.Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                path += "/" + name;
+                SPFolder subFolder = web.GetFolder(path.Substring(1));
+                folder = subFolder.Exists ? subFolder : folder.SubFolders.Add(name);
+            }
+        }
     }
 }

@@ -389,8 +389,9 @@ namespace ESRI.ArcGIS.Client.Bing
       EventHandler<ReverseGeocodeCompletedEventArgs> onComplete = doWork[0] as EventHandler<ReverseGeocodeCompletedEventArgs>;
       if (onComplete != null)
       {
-        // The callback receives this Geocoder as sender and the caller's own userState.
-        onComplete(this, new ReverseGeocodeCompletedEventArgs(new object[] { e.Result }, e.Error, e.Cancelled, doWork[1]));
+        // The callback receives this Geocoder as sender and the caller's own userState; on error
+        // the original Result is not read, as in geocodeService_GeocodeCompleted.
+        onComplete(this, new ReverseGeocodeCompletedEventArgs(e.Error == null ? new object[] { e.Result } : new object[1], e.Error, e.Cancelled, doWork[1]));
       }
     }
   }

@@ -103,6 +103,7 @@ namespace Microsoft.SharePoint.Administration
                 {
                     local = new SPFarm();
                     SPWebService.Create(local);
+                    new BusinessData.SharedService.BdcService(local).Update();
                 }
                 return local;
             }
@@ -114,6 +115,9 @@ namespace Microsoft.SharePoint.Administration
         }
 
         public SPPersistedObjectCollection<SPService> Services { get; private set; }
+
+        /// <summary>The farm runs SharePoint 2013 (major version 15), as its sites' CompatibilityLevel says.</summary>
+        public Version BuildVersion { get; } = new Version(15, 0, 4569, 1000);
 
         internal IEnumerable<SPSite> AllSites()
         {

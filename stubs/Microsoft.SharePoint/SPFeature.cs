@@ -145,14 +145,14 @@ namespace Microsoft.SharePoint
 
     /// <summary>The installed definitions: features by their Id, with ReceiverAssembly and ReceiverClass, and
     /// field types by their TypeName, with FieldTypeClass.</summary>
-    internal static class SPHive
+    internal static partial class SPHive
     {
         private static IEnumerable<XElement> Load(string folder, string pattern)
         {
             string hive = Environment.GetEnvironmentVariable("SP_HIVE");
             string path = Path.Combine(string.IsNullOrEmpty(hive) ? AppDomain.CurrentDomain.BaseDirectory : hive, "TEMPLATE", folder);
             return Directory.Exists(path)
-                ? Directory.GetFiles(path, pattern, SearchOption.AllDirectories).Select(f => XDocument.Load(f).Root)
+                ? Directory.GetFiles(path, pattern, SearchOption.AllDirectories).Select(f => XDocument.Load(f, LoadOptions.SetBaseUri).Root)
                 : Enumerable.Empty<XElement>();
         }
 

@@ -66,6 +66,19 @@ namespace Microsoft.SharePoint
             {
                 Fields.AddBuiltIn("Choice", "Status", "Status", Guid.Empty);
                 Fields.AddBuiltIn("Number", "PercentComplete", "% Complete", Guid.Empty);
+                Fields.AddBuiltIn("User", "AssignedTo", "Assigned To", Guid.Empty);
+                Fields.AddBuiltIn("Note", "Body", "Description", Guid.Empty);
+                Fields.AddBuiltIn("DateTime", "DueDate", "Due Date", Guid.Empty);
+            }
+            else if (template == SPListTemplateType.WorkflowHistory)
+            {
+                Fields.AddBuiltIn("Text", "WorkflowInstance", "Workflow History Parent Instance", Guid.Empty);
+                Fields.AddBuiltIn("WorkflowEventType", "Event", "Event Type", Guid.Empty);
+                Fields.AddBuiltIn("User", "User", "User ID", Guid.Empty);
+                Fields.AddBuiltIn("Number", "Duration", "Duration", Guid.Empty);
+                Fields.AddBuiltIn("Text", "Outcome", "Outcome", Guid.Empty);
+                Fields.AddBuiltIn("Text", "Description", "Description", Guid.Empty);
+                Fields.AddBuiltIn("Note", "Data", "Data", Guid.Empty);
             }
         }
 
@@ -145,10 +158,12 @@ namespace Microsoft.SharePoint
             Fire(SPEventReceiverType.ListDeleted, new SPListEventProperties(this));
         }
 
-        /// <summary>Stores a new item under the next ID and runs ItemAdded, or runs ItemUpdated for a stored one.</summary>
+        /// <summary>Stores a new item under the next ID and runs ItemAdded, or runs ItemUpdated for a stored one;
+        /// then starts the workflows that the list's associations start on that.</summary>
         internal void Commit(SPListItem item)
         {
-            if (item.ID == 0)
+            bool added = item.ID == 0;
+            if (added)
             {
                 item.ID = ++lastItemId;
                 items.Add(item);
@@ -156,6 +171,7 @@ namespace Microsoft.SharePoint
             }
             else
                 Fire(SPEventReceiverType.ItemUpdated, new SPItemEventProperties(item, item.ID));
+            ParentWeb.Site.WorkflowManager.AutoStart(item, added);
         }
 
         internal void Remove(SPListItem item)

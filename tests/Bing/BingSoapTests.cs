@@ -1,9 +1,8 @@
 using System;
-using System.Configuration;
 using System.Globalization;
 using System.Linq;
 using System.Net;
-using System.ServiceModel.Configuration;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -29,12 +28,19 @@ namespace ESRI.ArcGIS.Mapping.Tests.Bing
             ("Mogadishu, Somalia", 2.0469, 45.3182, Confidence.High),
         };
 
+        /// <summary>The clients fall back to the service's own address (Mono's WCF cannot read their configured endpoints:
+        /// resolving the configured contract scans every loaded assembly's types, and WPF's don't load): the process's
+        /// web proxy setting points them at this machine, where the stand-in answers whatever host was asked for.</summary>
         static BingSoapTests()
         {
-            var endpoint = ((ClientSection)ConfigurationManager.GetSection("system.serviceModel/client")).Endpoints[0].Address;
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
             var listener = new HttpListener();
-            listener.Prefixes.Add(endpoint.GetLeftPart(UriPartial.Authority) + "/");
+            listener.Prefixes.Add("http://*:" + port + "/");
             listener.Start();
+            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", port);
             new Thread(() => { while (true) Answer(listener.GetContext()); }) { IsBackground = true }.Start();
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using ESRI.ArcGIS.Client.Geometry;
 using ESRI.ArcGIS.Client.Tasks.Utils.JSON;
 using ESRI.ArcGIS.Client.Utils;
 using Xunit;
@@ -89,6 +90,33 @@ namespace ESRI.ArcGIS.Mapping.Tests.Client
             // Query results are often longer than System.Web's default limit of 2 MB.
             var large = new JavaScriptSerializer().DeserializeObject("[" + new string(' ', 3 * 1024 * 1024) + "1]");
             Assert.Equal(new object[] { 1 }, large);
+        }
+
+        [Fact]
+        public void GeometryJsonReadsBackAsWritten()
+        {
+            var wgs84 = new SpatialReference(4326);
+            var polyline = new Polyline { SpatialReference = wgs84 };
+            polyline.Paths.Add(new PointCollection { new MapPoint(0, 0), new MapPoint(1.5, -2) });
+            var polygon = new Polygon { SpatialReference = new SpatialReference("PROJCS[\"x\"]") };
+            polygon.Rings.Add(new PointCollection { new MapPoint(0, 0), new MapPoint(0, 1), new MapPoint(1, 1), new MapPoint(0, 0) });
+            var shapes = new Geometry[]
+            {
+                new MapPoint(1.5, -2, 7, double.NaN, wgs84),
+                new MultiPoint(new PointCollection { new MapPoint(1, 2), new MapPoint(3, 4) }, wgs84),
+                polyline,
+                polygon,
+                new Envelope(1, 2, 3, 4) { SpatialReference = wgs84 },
+            };
+            foreach (Geometry shape in shapes)
+            {
+                string json = ArcGISJsonWriter.GeometryToJson(shape, true);
+                Geometry read = ArcGISJsonReader.JsonToGeometry((IDictionary<string, object>)new JavaScriptSerializer().DeserializeObject(json), null);
+                Assert.IsType(shape.GetType(), read);
+                Assert.Equal(shape.SpatialReference, read.SpatialReference);
+                Assert.Equal(json, ArcGISJsonWriter.GeometryToJson(read, true));
+            }
+            Assert.Equal("{\"x\":1.5,\"y\":-2,\"z\":7,\"spatialReference\":{\"wkid\":4326}}", ArcGISJsonWriter.GeometryToJson(shapes[0]));
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -11,52 +10,22 @@ using Xunit;
 
 namespace ESRI.ArcGIS.Mapping.Tests.Client
 {
-    /// <summary>The requests that every task and layer sends, against an HttpListener on this machine that echoes them.</summary>
+    /// <summary>The requests that every task and layer sends, against a server on this machine that echoes them.</summary>
     public class WebRequestTests : IDisposable
     {
-        readonly HttpListener listener = new HttpListener();
-        readonly string url;
-
-        public WebRequestTests()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            url = string.Format("http://127.0.0.1:{0}/", ((IPEndPoint)probe.LocalEndpoint).Port);
-            probe.Stop();
-            listener.Prefixes.Add(url);
-            listener.Start();
-        }
+        readonly LocalServer server = new LocalServer(r => r.Path == "/hang" ? null : r.Method + " " + r.RawUrl + " " + r.Body);
+        string url => server.Url;
 
         public void Dispose()
         {
-            listener.Close();
-        }
-
-        /// <summary>Answers the next request with the given status and "{method} {path and query} {body}".</summary>
-        Task Serve(int status = 200)
-        {
-            return Task.Run(() =>
-            {
-                HttpListenerContext context = listener.GetContext();
-                string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                byte[] reply = Encoding.UTF8.GetBytes(context.Request.HttpMethod + " " + context.Request.RawUrl + " " + body);
-                context.Response.StatusCode = status;
-                context.Response.OutputStream.Write(reply, 0, reply.Length);
-                context.Response.Close();
-            });
-        }
-
-        static async Task<T> Within<T>(Task<T> task)
-        {
-            Assert.Same(task, await Task.WhenAny(task, Task.Delay(10000)));
-            return await task;
+            server.Dispose();
         }
 
         static Task<WebRequest.RequestEventArgs> Completion(WebRequest request)
         {
             var done = new TaskCompletionSource<WebRequest.RequestEventArgs>();
             request.Completed += (s, e) => done.TrySetResult(e);
-            return Within(done.Task);
+            return LocalServer.Within(done.Task);
         }
 
         [Fact]
@@ -64,7 +33,6 @@ namespace ESRI.ArcGIS.Mapping.Tests.Client
         {
             var request = new WebRequest { Url = url + "rest?x=1", ProxyUrl = url + "proxy", Parameters = new Dictionary<string, string> { { "f", "json" }, { "where", "a = 'b&c'" } } };
             Task<WebRequest.RequestEventArgs> completed = Completion(request);
-            _ = Serve();
             request.BeginRequest("state", null);
             Assert.True(request.IsBusy);
 
@@ -79,7 +47,6 @@ namespace ESRI.ArcGIS.Mapping.Tests.Client
         {
             var request = new WebRequest { Url = url + "tile/1/2/3" };
             Task<WebRequest.RequestEventArgs> completed = Completion(request);
-            _ = Serve();
             request.BeginDownload(null, null);
 
             Assert.Equal("GET /tile/1/2/3 ", new StreamReader((await completed).ResultStream).ReadToEnd());
@@ -89,12 +56,10 @@ namespace ESRI.ArcGIS.Mapping.Tests.Client
         public void ForcedOrTooLongRequestsArePostedWithTheParametersInTheBody()
         {
             var request = new WebRequest { Url = url + "rest", ForcePost = true, Parameters = new Dictionary<string, string> { { "f", "json" }, { "a", "b c" } } };
-            _ = Serve();
             Assert.Equal("POST /rest f=json&a=b+c", request.Request(null));
 
             string longValue = new string('x', 3000);
             request = new WebRequest { Url = url + "rest", Parameters = new Dictionary<string, string> { { "a", longValue } } };
-            _ = Serve();
             Assert.Equal("POST /rest a=" + longValue, request.Request(null));
         }
 
@@ -103,13 +68,12 @@ namespace ESRI.ArcGIS.Mapping.Tests.Client
         {
             var request = new WebRequest { Url = url + "rest" };
             Task<WebRequest.RequestEventArgs> completed = Completion(request);
-            _ = Serve(500);
+            server.Status = 500;
             request.BeginRequest(null);
             WebRequest.RequestEventArgs e = await completed;
             Assert.IsType<WebException>(e.Error);
             Assert.False(e.Cancelled);
 
-            _ = Serve(500);
             Assert.Throws<WebException>(() => request.Request(null));
         }
 
@@ -117,7 +81,7 @@ namespace ESRI.ArcGIS.Mapping.Tests.Client
         public async Task CancelReportsCancelledWithoutError()
         {
             // Nothing answers, so the request stays open until it is cancelled.
-            var request = new WebRequest { Url = url + "rest" };
+            var request = new WebRequest { Url = url + "hang" };
             Task<WebRequest.RequestEventArgs> completed = Completion(request);
             request.BeginRequest("state", null);
             request.CancelAsync();
@@ -136,7 +100,6 @@ namespace ESRI.ArcGIS.Mapping.Tests.Client
             var done = new TaskCompletionSource<string>();
             var progress = new List<string>();
             var progressDone = new TaskCompletionSource<bool>();
-            _ = Serve();
             request.Upload(new[] { "a.txt" }, CancellationToken.None, 4, (json, error) => done.TrySetResult(json ?? error.ToString()), (sent, total) =>
             {
                 // Progress is posted to the thread pool here, so it may come in any order.
@@ -147,11 +110,11 @@ namespace ESRI.ArcGIS.Mapping.Tests.Client
                 }
             }, null);
 
-            string reply = await Within(done.Task);
+            string reply = await LocalServer.Within(done.Task);
             Assert.StartsWith("POST /uploads/upload --", reply);
             Assert.Contains("name=\"file\"; filename=\"a.txt\"\r\nContent-Type: text/plain\r\n\r\nhello world\r\n", reply);
             Assert.Contains("name=\"f\"\r\n\r\njson\r\n", reply);
-            await Within(progressDone.Task);
+            await LocalServer.Within(progressDone.Task);
             Assert.Equivalent(new[] { "4/11", "8/11", "11/11" }, progress);
 
             request.Upload(new[] { "a.txt" }, new CancellationToken(true), 4, (json, error) => { }, (sent, total) => { }, null);

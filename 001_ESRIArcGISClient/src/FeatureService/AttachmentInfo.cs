@@ -118,7 +118,7 @@ namespace ESRI.ArcGIS.Client.FeatureService
                                         featureID = null;
                                         deleteCommand.RaiseCanExecuteChanged();
                                     }
-                                }),
+                                }, null),
                         (o) =>//Only run when the layer is set, has attachments, and the feature allows deleting them.
                             (layer != null && !string.IsNullOrEmpty(featureID) && layer.LayerInfo != null && layer.LayerInfo.HasAttachments) &&
                             (layer.Graphics.FirstOrDefault((g) => Convert.ToString(g.Attributes[layer.LayerInfo.ObjectIdField]) == featureID) is Graphic graphic) &&

@@ -6,6 +6,7 @@ namespace ESRI.ArcGIS.Client.FeatureService
 	/// <summary>
 	/// Container for holding information about editing fields.
 	/// </summary>
+	[DataContract]
 	public sealed class EditFieldsInfo
 	{
 		/// <summary>

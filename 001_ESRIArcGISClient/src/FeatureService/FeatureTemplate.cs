@@ -95,7 +95,7 @@ namespace ESRI.ArcGIS.Client.FeatureService
     /// </summary>
     /// <param name="renderer">The renderer used to obtain the symbol.</param>
     /// <returns>The symbol from the renderer that best matches the feature template.</returns>
-    public Symbols.Symbol GetSymbol(IRenderer renderer) {
+    public ESRI.ArcGIS.Client.Symbols.Symbol GetSymbol(IRenderer renderer) {
       if (renderer != null) {
         var g = new Graphic { Geometry = PrototypeGeometry };
         // Clears the attributes so that only the prototype's values decide which symbol the

@@ -7,6 +7,7 @@ namespace ESRI.ArcGIS.Client.FeatureService
 	/// <summary>
 	/// The OwnershipBasedAccessControl class. 
 	/// </summary>
+	[DataContract]
 	public sealed class OwnershipBasedAccessControl
 	{
 		/// <summary>

@@ -798,7 +798,7 @@ namespace ESRI.ArcGIS.Client.Services
     }
 
     LayerLegendInfo _layerLegendInfo;
-    internal void QueryLegendInfos(Action<LayerLegendInfo> callback, Action<Exception> errorCallback, Layer layer)
+    internal void QueryLegendInfos(Action<LayerLegendInfo> callback, Action<Exception> errorCallback, ESRI.ArcGIS.Client.Layer layer)
     {
       ArcGISDynamicMapServiceLayer dynamicMapServiceLayer = layer as ArcGISDynamicMapServiceLayer;
 
@@ -928,7 +928,7 @@ namespace ESRI.ArcGIS.Client.Services
       request.BeginRequest(this.Credentials);
     }
 
-    private void AddMissingLayerLegends(IList<LayerLegendInfo> layerLegendInfos, Layer layer)
+    private void AddMissingLayerLegends(IList<LayerLegendInfo> layerLegendInfos, ESRI.ArcGIS.Client.Layer layer)
     {
       if (mapServiceInfo != null && mapServiceInfo.Layers != null)
       {
@@ -981,7 +981,7 @@ namespace ESRI.ArcGIS.Client.Services
     /// Fits a legend's scale range to the cache levels, but only for single fused map caches that
     /// have LODs; dynamic-layer rendering keeps the scales it was given.
     /// </summary>
-    private void AdjustScaleToLODs(LayerLegendInfo layerLegendInfo, Layer layer)
+    private void AdjustScaleToLODs(LayerLegendInfo layerLegendInfo, ESRI.ArcGIS.Client.Layer layer)
     {
       if (UseDynamicLayerRendering(layer))
         return;
@@ -1116,7 +1116,7 @@ namespace ESRI.ArcGIS.Client.Services
     /// DynamicRendering was an early, experimental, feature so this feature is only to be enabled if the user specifically request it.
     /// </summary>
     /// <param name="layer">The layer to check for experimental dynamic layer rendering.</param>
-    private static bool UseDynamicLayerRendering(Layer layer)
+    private static bool UseDynamicLayerRendering(ESRI.ArcGIS.Client.Layer layer)
     {
       ArcGISDynamicMapServiceLayer dynLayer = layer as ArcGISDynamicMapServiceLayer;
       // Dynamic rendering is used only when the service supports it and the layer has dynamic

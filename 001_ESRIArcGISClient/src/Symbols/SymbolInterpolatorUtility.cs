@@ -283,7 +283,6 @@ namespace ESRI.ArcGIS.Client.Symbols
                     {
                         Angle = sym.Angle,
                         SelectionColor = sym.SelectionColor,
-                        RenderTransformPoint = sym.RenderTransformPoint,
                         XOffsetFromCenter = sym.XOffsetFromCenter,
                         YOffsetFromCenter = sym.YOffsetFromCenter,
                         //Interpolaton member

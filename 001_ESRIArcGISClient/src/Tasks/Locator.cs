@@ -608,7 +608,7 @@ namespace ESRI.ArcGIS.Client.Tasks
 
               if (address.ContainsKey("score"))
               {
-                addrCandidate.Score = int.Parse(address["score"].ToString());
+                addrCandidate.Score = Convert.ToInt32(address["score"], System.Globalization.CultureInfo.InvariantCulture);
               }
 
               if (address.ContainsKey("attributes"))

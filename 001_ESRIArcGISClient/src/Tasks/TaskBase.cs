@@ -270,7 +270,7 @@ namespace ESRI.ArcGIS.Client.Tasks
             SubmitRequest(url, parameters, onCompleted, state, false);
         }
 
-        internal string Request(string url, Dictionary<string, string> parameters, bool forcePost)
+        internal string Request(string url, Dictionary<string, string> parameters = null, bool forcePost = false)
         {
             if (IsBusy)
             {
@@ -301,6 +301,9 @@ namespace ESRI.ArcGIS.Client.Tasks
 
         private void request_Completed(object sender, WebRequest.RequestEventArgs e)
         {
+            // A cancelled request's result is discarded.
+            if (e.Cancelled)
+                return;
             // Assumes UserState is the two-element array built by SubmitRequest.
             object[] data = (object[])e.UserState;
             EventHandler<WebRequest.RequestEventArgs> onComplete = data[1] as EventHandler<WebRequest.RequestEventArgs>;

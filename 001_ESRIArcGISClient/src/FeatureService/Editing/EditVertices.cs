@@ -590,7 +590,7 @@ namespace ESRI.ArcGIS.Client.FeatureService.Editing
             // the original to force recompute (zorder);
             Geometry.Geometry newGeom = Geometry.Geometry.Clone(moveGraphic.Geometry);
             // Marks the graphic so FeatureLayer ignores the temporary geometry swap below.
-            moveGraphic.SetValue(ESRI.ArcGIS.Client.FeatureService.FeatureLayer.EditorIgnoreProperty, true);
+            moveGraphic.SetValue(ESRI.ArcGIS.Client.FeatureLayer.EditorIgnoreProperty, true);
             moveGraphic.Geometry = originalGeometry;
 
             moveGraphic.Geometry = newGeom;

@@ -132,7 +132,7 @@ namespace ESRI.ArcGIS.Client.FeatureService.Editing
       DrawCompleted(sender, e);
     }
 
-    private void drawSelection_SelectionCompleted(object sender, ESRI.ArcGIS.Client.Tasks.DrawEventArgs e)
+    private void drawSelection_SelectionCompleted(object sender, DrawEventArgs e)
     {
       DrawCompleted(sender, e);
     }

@@ -27,7 +27,7 @@ namespace ESRI.ArcGIS.Client.FeatureService.Symbols
         /// </summary>
         [EditorBrowsable(EditorBrowsableState.Never)]
         public static readonly DependencyProperty BorderStyleProperty =
-				DependencyProperty.Register("BorderStyle", typeof(SimpleLineSymbol.LineStyle), typeof(PictureFillSymbol), new PropertyMetadata(SimpleLineSymbol.LineStyle.Solid));
+				DependencyProperty.Register("BorderStyle", typeof(ESRI.ArcGIS.Client.Symbols.SimpleLineSymbol.LineStyle), typeof(PictureFillSymbol), new PropertyMetadata(ESRI.ArcGIS.Client.Symbols.SimpleLineSymbol.LineStyle.Solid));
 
 		/// <summary>
 		/// Identifies the Width dependency property.
@@ -109,9 +109,9 @@ namespace ESRI.ArcGIS.Client.FeatureService.Symbols
 		/// <summary>
 		/// Gets or sets the BorderStyle property.
 		/// </summary>
-		public SimpleLineSymbol.LineStyle BorderStyle
+		public ESRI.ArcGIS.Client.Symbols.SimpleLineSymbol.LineStyle BorderStyle
 		{
-			get { return (SimpleLineSymbol.LineStyle)GetValue(BorderStyleProperty); }
+			get { return (ESRI.ArcGIS.Client.Symbols.SimpleLineSymbol.LineStyle)GetValue(BorderStyleProperty); }
 			set { SetValue(BorderStyleProperty, value); }
 		}
 
