@@ -289,7 +289,7 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Core
 					// A wrong old passphrase throws, and the stored key is left as it was.
 					if (encryptionManager.ValidatePassPhrase(oldPassPhrase, SPContext.Current.Site))
 					{
-						SetKey(encryptionManager, oldPassPhrase);
+						SetKey(encryptionManager, dictionaryRecord.ContainsKey("passPhrase") ? dictionaryRecord["passPhrase"] as string : oldPassPhrase);
 					}
 					else
 					{
