@@ -87,6 +87,8 @@ namespace ESRI.ArcGIS.Mapping.SharePoint
         /// <param name="processedItemHolder"></param>
         private void ProcessEsriShape(string managedPropertyValue, ProcessedItem processedItemHolder)
         {
+            // A single location is processed as a list holding that one location.
+            ProcessEsriMultiLocation("[" + managedPropertyValue + "]", processedItemHolder);
         }
 
         /// <summary>

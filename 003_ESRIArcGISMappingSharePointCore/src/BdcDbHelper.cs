@@ -3,6 +3,10 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Runtime.Serialization;
+using Microsoft.BusinessData.MetadataModel;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.BusinessData.SharedService;
 
 namespace ESRI.ArcGIS.Mapping.SharePoint.Core
 {
@@ -75,6 +79,22 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Core
             }
             return fields;
         }
+
+        /// <summary>
+        /// The external content types of the farm's BDC catalog in this product's namespace, which
+        /// the Connect wizard offers for reuse; empty when the farm has no BDC service.
+        /// </summary>
+        public static List<BdcEntityMetadata> getExsitingEM4SPECT(SPSite site)
+        {
+            var entities = new List<BdcEntityMetadata>();
+            BdcService bdcService = SPFarm.Local.Services.GetValue<BdcService>(string.Empty);
+            if (bdcService != null)
+            {
+                foreach (IEntity entity in bdcService.GetDatabaseBackedMetadataCatalog(SPServiceContext.GetContext(site)).GetEntities(SPConstants.DefualtEM4SPBdcNameSpace))
+                    entities.Add(new BdcEntityMetadata { EntityNamespace = entity.Namespace, EntityName = entity.Name });
+            }
+            return entities;
+        }
     }
 
     [DataContract]
@@ -95,6 +115,19 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Core
 
         [DataMember]
         public string BdcDbFieldType { get; set; }
+    }
+
+    /// <summary>
+    /// An external content type of the BDC catalog, by its namespace and name.
+    /// </summary>
+    [DataContract]
+    public class BdcEntityMetadata
+    {
+        [DataMember]
+        public string EntityNamespace { get; set; }
+
+        [DataMember]
+        public string EntityName { get; set; }
     }
 
     /// <summary>

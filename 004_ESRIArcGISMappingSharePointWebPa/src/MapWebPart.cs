@@ -8,9 +8,22 @@ using ESRI.ArcGIS.Mapping.Core;
 namespace ESRI.ArcGIS.Mapping.SharePoint.WebParts
 {
     [ToolboxItem(false)]
-    public class MapWebPart : WebPart
+    public class MapWebPart : WebPart, IEsriMapWebPart
     {
-	
+        [Personalizable(PersonalizationScope.Shared), WebBrowsable(false)]
+        public string Configuration { get; set; }
+
+        [Personalizable(PersonalizationScope.User), WebBrowsable(false)]
+        public string Configuration_User { get; set; }
+
+        /// <summary>
+        /// The web part's own editor part edits its configuration.
+        /// </summary>
+        public override EditorPartCollection CreateEditorParts()
+        {
+            return new EditorPartCollection(base.CreateEditorParts(), new EditorPart[] { new EsriMapWebPartEditorPart(ID) });
+        }
+
 		protected override void CreateChildControls()
         {
             // Silverlight functionality is no longer supported

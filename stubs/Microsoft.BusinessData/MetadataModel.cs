@@ -15,10 +15,20 @@ namespace Microsoft.BusinessData.MetadataModel
 
     public interface IEntity
     {
+        string Namespace { get; }
+
+        string Name { get; }
+
         ILobSystem GetLobSystem();
 
         /// <summary>Reads the one external item that the identity names, through the entity's specific finder.</summary>
         IEntityInstance FindSpecific(Identity id, ILobSystemInstance lobSystemInstance);
+
+        /// <summary>The filters of the entity's finder, to be passed to FindFiltered.</summary>
+        IFilterCollection GetDefaultFinderFilters();
+
+        /// <summary>Reads the external items through the entity's finder.</summary>
+        IEntityInstanceEnumerator FindFiltered(IFilterCollection filterList, ILobSystemInstance lobSystemInstance);
     }
 
     /// <summary>The external system an entity comes from.</summary>
@@ -57,6 +67,23 @@ namespace Microsoft.BusinessData.Runtime
     {
         object this[string fieldName] { get; set; }
 
+        /// <summary>The identifier values of the item.</summary>
+        Identity GetIdentity();
+
         void Update();
+    }
+
+    /// <summary>A filter of a finder; the stand-in's finders take none.</summary>
+    public interface IFilter
+    {
+    }
+
+    public interface IFilterCollection : IList<IFilter>
+    {
+    }
+
+    /// <summary>The external items a finder read.</summary>
+    public interface IEntityInstanceEnumerator : IEnumerator<IEntityInstance>
+    {
     }
 }

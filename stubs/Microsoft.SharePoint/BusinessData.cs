@@ -57,6 +57,13 @@ namespace Microsoft.SharePoint.BusinessData.SharedService
                     throw new KeyNotFoundException(string.Format("No entity '{1}' in namespace '{0}' is in the metadata catalog.", entityNamespace, entityName));
             return entity;
         }
+
+        /// <summary>The entities of this namespace, ordered by name.</summary>
+        public IList<IEntity> GetEntities(string entityNamespace)
+        {
+            lock (service.Entities)
+                return service.Entities.Values.Where(e => string.Equals(e.Namespace, entityNamespace, StringComparison.OrdinalIgnoreCase)).OrderBy(e => e.Name).ToList();
+        }
     }
 }
 
@@ -239,6 +246,33 @@ namespace Microsoft.SharePoint.BusinessData.Administration
                 return instance;
             }
 
+            public IFilterCollection GetDefaultFinderFilters()
+            {
+                return new FilterCollection();
+            }
+
+            /// <summary>Runs the finder; each row is an item, identified by its identifier columns.</summary>
+            public IEntityInstanceEnumerator FindFiltered(IFilterCollection filterList, ILobSystemInstance lobSystemInstance)
+            {
+                var found = new List<IEntityInstance>();
+                var system = (LobSystemInstance)lobSystemInstance;
+                using (SqlConnection connection = system.Connect())
+                using (SqlDataReader reader = Method("Finder").Command(connection, identifiers, new object[0], new Dictionary<string, object>()).ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        var row = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                        for (int i = 0; i < reader.FieldCount; i++)
+                            row[reader.GetName(i)] = reader.IsDBNull(i) ? null : reader.GetValue(i);
+                        var instance = new EntityInstance(this, system, identifiers.Select(name => row[name]).ToArray());
+                        foreach (var field in row)
+                            instance.Fields[field.Key] = field.Value;
+                        found.Add(instance);
+                    }
+                }
+                return new EntityInstanceEnumerator(found);
+            }
+
             public EntityMethod Method(string type)
             {
                 EntityMethod method;
@@ -277,9 +311,47 @@ namespace Microsoft.SharePoint.BusinessData.Administration
                 set { Fields[fieldName] = value; }
             }
 
+            public Identity GetIdentity()
+            {
+                return new Identity(Identity);
+            }
+
             public void Update()
             {
                 entity.Update(this);
+            }
+        }
+
+        private class FilterCollection : List<IFilter>, IFilterCollection
+        {
+        }
+
+        private class EntityInstanceEnumerator : IEntityInstanceEnumerator
+        {
+            private readonly IEnumerator<IEntityInstance> items;
+
+            public EntityInstanceEnumerator(List<IEntityInstance> items)
+            {
+                this.items = items.GetEnumerator();
+            }
+
+            public IEntityInstance Current { get { return items.Current; } }
+
+            object System.Collections.IEnumerator.Current { get { return items.Current; } }
+
+            public bool MoveNext()
+            {
+                return items.MoveNext();
+            }
+
+            public void Reset()
+            {
+                items.Reset();
+            }
+
+            public void Dispose()
+            {
+                items.Dispose();
             }
         }
     }

@@ -46,6 +46,12 @@ namespace Microsoft.SharePoint.Administration
                     store.Add(this);
         }
 
+        public virtual void Delete()
+        {
+            lock (store)
+                store.Remove(this);
+        }
+
         internal static List<T> Stored<T>(Func<T, bool> match)
         {
             lock (store)
@@ -230,9 +236,13 @@ namespace Microsoft.SharePoint.Administration
             this.url = url;
             Sites = new SPSiteCollection(this);
             Features = new SPFeatureCollection(this);
+            JobDefinitions = new SPPersistedObjectCollection<SPJobDefinition>(this);
         }
 
         public SPSiteCollection Sites { get; private set; }
+
+        /// <summary>The timer jobs stored under the web application.</summary>
+        public SPPersistedObjectCollection<SPJobDefinition> JobDefinitions { get; private set; }
 
         public SPFeatureCollection Features { get; private set; }
 

@@ -184,6 +184,8 @@ namespace Microsoft.SharePoint
         /// class its definition names in its assembly.</summary>
         private void Fire(SPEventReceiverType type, object properties)
         {
+            if (SPItemEventReceiver.FiringDisabled)
+                return;
             foreach (SPEventReceiverDefinition definition in EventReceivers.Where(d => d.Type == type).OrderBy(d => d.SequenceNumber).ToList())
             {
                 object receiver = Activator.CreateInstance(Type.GetType(definition.Class + ", " + definition.Assembly, true));
@@ -524,12 +526,25 @@ namespace Microsoft.SharePoint
 
         public SPList List { get; private set; }
 
+        public string ListTitle { get { return List.Title; } }
+
         public SPWeb Web { get { return List.ParentWeb; } }
     }
 
     /// <summary>Base of the item receivers a list runs after an item is added, updated or deleted.</summary>
     public class SPItemEventReceiver
     {
+        [ThreadStatic]
+        internal static bool FiringDisabled;
+
+        /// <summary>False while a receiver changes items that no receiver should run on: on this thread, lists
+        /// then run none.</summary>
+        public bool EventFiringEnabled
+        {
+            get { return !FiringDisabled; }
+            set { FiringDisabled = !value; }
+        }
+
         public virtual void ItemAdded(SPItemEventProperties properties)
         {
         }

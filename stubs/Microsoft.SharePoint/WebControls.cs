@@ -1,10 +1,15 @@
 // Stand-in for Microsoft.SharePoint.dll (SharePoint Server object model): the page and form controls (plain ASP.NET
-// controls over SPContext), the web part manager of a page, and the namespaces the callers import.
+// controls over SPContext) with the rendering templates of the hive's TEMPLATE/CONTROLTEMPLATES, the web part manager of a
+// page, and the namespaces the callers import.
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Web.UI;
+using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Xml;
@@ -53,7 +58,9 @@ namespace Microsoft.SharePoint.WebControls
     {
     }
 
-    /// <summary>The control of one field of an item form: its Template is instantiated in its TemplateContainer.</summary>
+    /// <summary>The control of one field of an item form: its Template, by default the hive's rendering template
+    /// of its template name (DisplayTemplateName in display mode, else DefaultTemplateName), is instantiated in its
+    /// TemplateContainer.</summary>
     public class BaseFieldControl : FormComponent
     {
         private string displayTemplateName;
@@ -85,8 +92,9 @@ namespace Microsoft.SharePoint.WebControls
         {
             Controls.Clear();
             TemplateContainer = new TemplateContainer();
-            if (Template != null)
-                Template.InstantiateIn(TemplateContainer);
+            ITemplate template = Template ?? SPHive.RenderingTemplate(ControlMode == SPControlMode.Display ? DisplayTemplateName : DefaultTemplateName);
+            if (template != null)
+                template.InstantiateIn(TemplateContainer);
             Controls.Add(TemplateContainer);
         }
     }
@@ -147,6 +155,90 @@ namespace Microsoft.SharePoint.WebControls
         void InitializeWithField(SPField field);
 
         void OnSaveChange(SPField field, bool isNewField);
+    }
+}
+
+namespace Microsoft.SharePoint
+{
+    internal static partial class SPHive
+    {
+        /// <summary>The RenderingTemplate of this ID in the hive's TEMPLATE/CONTROLTEMPLATES/*.ascx, or null. The
+        /// stand-in reads the control templates that are written as XML: server controls of the asp prefix become the
+        /// Web controls of their name, other elements with runat="server" HTML controls, and the rest literal markup.</summary>
+        internal static ITemplate RenderingTemplate(string id)
+        {
+            string hive = Environment.GetEnvironmentVariable("SP_HIVE");
+            string path = Path.Combine(string.IsNullOrEmpty(hive) ? AppDomain.CurrentDomain.BaseDirectory : hive, "TEMPLATE", "CONTROLTEMPLATES");
+            if (!Directory.Exists(path))
+                return null;
+            foreach (string file in Directory.GetFiles(path, "*.ascx"))
+            {
+                XElement markup;
+                try
+                {
+                    markup = XElement.Parse("<ascx xmlns:asp='asp' xmlns:SharePoint='SharePoint'>"
+                        + Regex.Replace(File.ReadAllText(file), "<%@.*?%>", "", RegexOptions.Singleline) + "</ascx>");
+                }
+                catch (XmlException)
+                {
+                    continue;
+                }
+                XElement template = markup.Elements().Where(e => e.Name.LocalName == "RenderingTemplate" && (string)e.Attribute("ID") == id)
+                    .SelectMany(e => e.Elements().Where(t => t.Name.LocalName == "Template")).FirstOrDefault();
+                if (template != null)
+                    return new MarkupTemplate(template);
+            }
+            return null;
+        }
+
+        private class MarkupTemplate : ITemplate
+        {
+            private readonly XElement template;
+
+            public MarkupTemplate(XElement template)
+            {
+                this.template = template;
+            }
+
+            public void InstantiateIn(Control container)
+            {
+                foreach (XNode node in template.Nodes())
+                    container.Controls.Add(Build(node));
+            }
+
+            private static Control Build(XNode node)
+            {
+                var element = node as XElement;
+                if (element == null || element.Attribute("runat") == null)
+                    return new LiteralControl(node.ToString());
+                Control control;
+                IEnumerable<XAttribute> attributes = element.Attributes().Where(a => a.Name.LocalName != "runat");
+                if (element.Name.NamespaceName == "asp")
+                {
+                    control = (Control)Activator.CreateInstance(typeof(WebControl).Assembly.GetType("System.Web.UI.WebControls." + element.Name.LocalName, true));
+                    foreach (XAttribute attribute in attributes)
+                    {
+                        PropertyDescriptor property = TypeDescriptor.GetProperties(control).Find(attribute.Name.LocalName, true);
+                        property.SetValue(control, property.Converter.ConvertFromInvariantString(attribute.Value));
+                    }
+                }
+                else
+                {
+                    var html = new HtmlGenericControl(element.Name.LocalName);
+                    foreach (XAttribute attribute in attributes)
+                    {
+                        if (attribute.Name.LocalName.Equals("id", StringComparison.OrdinalIgnoreCase))
+                            html.ID = attribute.Value;
+                        else
+                            html.Attributes[attribute.Name.LocalName] = attribute.Value;
+                    }
+                    control = html;
+                }
+                foreach (XNode child in element.Nodes())
+                    control.Controls.Add(Build(child));
+                return control;
+            }
+        }
     }
 }
 

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Web;
 using ESRI.ArcGIS.Mapping.SharePoint.Core;
 using Microsoft.SharePoint;
@@ -10,7 +9,7 @@ using Microsoft.SharePoint.Administration;
 namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
 {
     /// <summary>A new site collection of the in-memory farm, and what its host hands the code: a request in
-    /// it and the activation of the site feature.</summary>
+    /// it, and the site feature activated on it.</summary>
     static class TestSite
     {
         public static SPSite Create()
@@ -42,13 +41,8 @@ namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
             return new EndRequest();
         }
 
-        /// <summary>The properties the host hands a site feature's receiver on activation.</summary>
-        public static SPFeatureReceiverProperties Activation(SPSite site)
-        {
-            const BindingFlags Internal = BindingFlags.Instance | BindingFlags.NonPublic;
-            object feature = Activator.CreateInstance(typeof(SPFeature), Internal, null, new object[] { Guid.NewGuid(), site }, null);
-            return (SPFeatureReceiverProperties)Activator.CreateInstance(typeof(SPFeatureReceiverProperties), Internal, null, new[] { feature }, null);
-        }
+        /// <summary>The maps feature (002's TEMPLATE/FEATURES/EsriMaps), which is activated on a site collection.</summary>
+        public static readonly Guid MapsFeature = new Guid("0c7a4f47-c4f6-44cd-96ec-e30897f07bfc");
 
         sealed class EndRequest : IDisposable
         {

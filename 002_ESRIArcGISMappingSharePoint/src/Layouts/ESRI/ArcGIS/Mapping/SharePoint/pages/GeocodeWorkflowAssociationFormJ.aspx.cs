@@ -203,6 +203,9 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Layouts.ESRI.ArcGIS.Mapping.SharePoint.
 
         private void PopulateFormFields(SPWorkflowAssociation existingAssociation)
         {
+            // The hosted wizard reads the existing association's data from this field.
+            if (existingAssociation != null)
+                hdnAssociationData.Value = existingAssociation.AssociationData;
         }
 
         private string GetAssociationData()

@@ -1,0 +1,17 @@
+<%@ Page Language="C#" AutoEventWireup="true" Inherits="ESRI.ArcGIS.Mapping.SharePoint.BCSWorkflowAssociationForm, ESRI.ArcGIS.Mapping.SharePoint" DynamicMasterPageFile="~masterurl/default.master" %>
+
+<asp:Content ID="PageTitle" ContentPlaceHolderID="PlaceHolderPageTitle" runat="server">
+    <asp:Literal ID="ltPageTitle" runat="server" Text="<%$Resources:ESRI.ArcGIS.Mapping.SharePoint.Resources,PageTitle_EsriMapsConnectWorkflow%>" />
+</asp:Content>
+<asp:Content ID="PageTitleInTitleArea" ContentPlaceHolderID="PlaceHolderPageTitleInTitleArea" runat="server">
+    <asp:Literal ID="ltPageTitleInTitleArea" runat="server" Text="<%$Resources:ESRI.ArcGIS.Mapping.SharePoint.Resources,PageTitle_EsriMapsConnectWorkflow%>" />
+</asp:Content>
+<asp:Content ID="Main" ContentPlaceHolderID="PlaceHolderMain" runat="server">
+    <asp:PlaceHolder ID="iframeDiv" runat="server" />
+    <asp:HiddenField ID="hdnAssociationData" runat="server" />
+    <asp:HiddenField ID="hdnLocationFieldConfiguration" runat="server" />
+    <asp:HiddenField ID="hdnBdcECTMetaData" runat="server" />
+    <asp:HiddenField ID="hdnSharePointListMetaData" runat="server" />
+    <asp:HiddenField ID="hdnDataEnrichmentParameter" runat="server" />
+    <asp:Button ID="OK" runat="server" Text="OK" OnClick="OK_Click" style="display: none" />
+</asp:Content>

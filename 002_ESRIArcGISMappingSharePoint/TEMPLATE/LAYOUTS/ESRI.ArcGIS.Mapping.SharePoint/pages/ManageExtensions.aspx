@@ -1,0 +1,15 @@
+<%@ Page Language="C#" AutoEventWireup="true" Inherits="ESRI.ArcGIS.Mapping.SharePoint.Layouts.ESRI.ArcGIS.Mapping.SharePoint.pages.ManageExtensions, ESRI.ArcGIS.Mapping.SharePoint" DynamicMasterPageFile="~masterurl/default.master" %>
+
+<asp:Content ID="PageTitle" ContentPlaceHolderID="PlaceHolderPageTitle" runat="server">
+    <asp:Literal ID="ltPageTitle" runat="server" Text="<%$Resources:ESRI.ArcGIS.Mapping.SharePoint.Resources,PageTitle_ManageExtentions%>" />
+</asp:Content>
+<asp:Content ID="PageTitleInTitleArea" ContentPlaceHolderID="PlaceHolderPageTitleInTitleArea" runat="server">
+    <asp:Literal ID="ltPageTitleInTitleArea" runat="server" Text="<%$Resources:ESRI.ArcGIS.Mapping.SharePoint.Resources,PageTitle_ManageExtentions%>" />
+</asp:Content>
+<asp:Content ID="Main" ContentPlaceHolderID="PlaceHolderMain" runat="server">
+    <asp:HiddenField ID="hdnConfigurationSettings" runat="server" />
+    <asp:HiddenField ID="hdnExtensionFromAddress" runat="server" />
+    <asp:HiddenField ID="hdnErrorMsg" runat="server" />
+    <asp:FileUpload ID="fileUpload" runat="server" />
+    <asp:Button ID="fromAddress" runat="server" Text="Add" />
+</asp:Content>
