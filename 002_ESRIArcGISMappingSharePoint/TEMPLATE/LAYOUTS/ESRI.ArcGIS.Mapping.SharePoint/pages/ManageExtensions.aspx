@@ -10,6 +10,19 @@
     <asp:HiddenField ID="hdnConfigurationSettings" runat="server" />
     <asp:HiddenField ID="hdnExtensionFromAddress" runat="server" />
     <asp:HiddenField ID="hdnErrorMsg" runat="server" />
-    <asp:FileUpload ID="fileUpload" runat="server" />
-    <asp:Button ID="fromAddress" runat="server" Text="Add" />
+    <p id="errorMsg" style="color: #c00"></p>
+    <p><label for="<%= fileUpload.ClientID %>">Extension pack (.zip)</label> <asp:FileUpload ID="fileUpload" runat="server" /></p>
+    <p><label for="extensionAddress">or the address of the extension's folder</label> <input type="text" id="extensionAddress" size="70" />
+       <select id="extensionSource"><option value="web">on a web server</option><option value="sharepoint">in this site</option></select></p>
+    <asp:Button ID="fromAddress" runat="server" Text="Add" OnClientClick="return addFromAddress();" />
+    <script type="text/javascript">
+        // The address goes to the page as the URL-encoded JSON {"url":..., "source":...} it reads
+        // from hdnExtensionFromAddress; the error of the last post is shown from hdnErrorMsg.
+        function addFromAddress() {
+            var url = document.getElementById('extensionAddress').value;
+            document.getElementById('<%= hdnExtensionFromAddress.ClientID %>').value = url ? encodeURIComponent(JSON.stringify({ url: url, source: document.getElementById('extensionSource').value })) : '';
+            return true;
+        }
+        document.getElementById('errorMsg').textContent = document.getElementById('<%= hdnErrorMsg.ClientID %>').value;
+    </script>
 </asp:Content>

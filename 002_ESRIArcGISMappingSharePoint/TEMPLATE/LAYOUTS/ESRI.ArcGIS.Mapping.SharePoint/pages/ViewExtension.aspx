@@ -7,5 +7,7 @@
     <asp:Literal ID="ltPageTitleInTitleArea" runat="server" Text="<%$Resources:ESRI.ArcGIS.Mapping.SharePoint.Resources,PageTitle_ViewExtensions%>" />
 </asp:Content>
 <asp:Content ID="Main" ContentPlaceHolderID="PlaceHolderMain" runat="server">
-
+    <% if (Request.QueryString["ExtensionAdded"] == "true") { %><p>The extension has been added.</p><% } %>
+    <p>Name: <%: Request.QueryString["ExtensionName"] %></p>
+    <p>Address: <%: Request.QueryString["ExtensionUrl"] %></p>
 </asp:Content>
