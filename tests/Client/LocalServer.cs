@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Specialized;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -10,6 +12,29 @@ using System.Web;
 
 namespace ESRI.ArcGIS.Mapping.Tests.Client
 {
+    /// <summary>The map services stand-in of stubs/MapServices, started once in this process on a free port.</summary>
+    static class StandIn
+    {
+        public static readonly MapServices.Server Server = new MapServices.Server(0);
+
+        /// <summary>This process's requests accept the stand-in's self-signed certificate for 127.0.0.1 (its portal
+        /// is reached over https, as the token generators force).</summary>
+        static StandIn()
+        {
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => errors == SslPolicyErrors.None || certificate.Subject == "CN=127.0.0.1";
+        }
+
+        /// <summary>http://127.0.0.1:PORT/arcgis/rest/services/</summary>
+        public static string Services => Server.Url + "arcgis/rest/services/";
+
+        /// <summary>The requests the stand-in answered on that path whose parameter has that value.</summary>
+        public static MapServices.Request[] Requests(string path, string parameter, string value)
+        {
+            lock (Server.Requests)
+                return Server.Requests.Where(r => r.Path == path && r.Parameters[parameter] == value).ToArray();
+        }
+    }
+
     /// <summary>
     /// An HTTP server on 127.0.0.1, on a free port, that answers each request with what the test's
     /// handler returns for it; a null answer leaves the request open.

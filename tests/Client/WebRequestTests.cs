@@ -34,7 +34,6 @@ namespace ESRI.ArcGIS.Mapping.Tests.Client
             var request = new WebRequest { Url = url + "rest?x=1", ProxyUrl = url + "proxy", Parameters = new Dictionary<string, string> { { "f", "json" }, { "where", "a = 'b&c'" } } };
             Task<WebRequest.RequestEventArgs> completed = Completion(request);
             request.BeginRequest("state", null);
-            Assert.True(request.IsBusy);
 
             WebRequest.RequestEventArgs e = await completed;
             Assert.Equal("GET /proxy?" + url + "rest?x=1&f=json&where=a+%3D+%27b%26c%27 ", e.Result);
@@ -84,6 +83,7 @@ namespace ESRI.ArcGIS.Mapping.Tests.Client
             var request = new WebRequest { Url = url + "hang" };
             Task<WebRequest.RequestEventArgs> completed = Completion(request);
             request.BeginRequest("state", null);
+            Assert.True(request.IsBusy);
             request.CancelAsync();
             Assert.False(request.IsBusy);
 

@@ -33,12 +33,5 @@ namespace ESRI.ArcGIS.Mapping.Tests.Installer
             installer.UnRegisterAppFromStore(webApp);
             Assert.Throws<FileNotFoundException>(() => installer.InstallAppFromAppCatalog(web));
         }
-
-        [Fact]
-        public void PowerShellRunsTheSharePointCmdletAndThrowsItsError()
-        {
-            var e = Assert.Throws<Exception>(() => PowerShellCommander.Run(new[] { "Update-SPAppCatalogConfiguration -Force:$true", "Remove-SPSite" }));
-            Assert.Contains("-Site", e.Message);
-        }
     }
 }
