@@ -41,6 +41,14 @@ namespace MapServices
             var p = r.Parameters;
             switch (operation)
             {
+                case "":
+                    // The service's description: the address fields findAddressCandidates reads.
+                    return Json(new
+                    {
+                        addressFields = new[] { "Address", "City", "Region", "Postal" }.Select(name => new { name, alias = name, type = "esriFieldTypeString", required = false }),
+                        singleLineAddressField = new { name = "SingleLine", alias = "Single Line Input", type = "esriFieldTypeString", required = false },
+                        spatialReference = new { wkid = 4326 },
+                    });
                 case "findAddressCandidates":
                     int wkid = Wkid(p["outSR"]);
                     string asked = p["SingleLine"] ?? string.Join(", ", new[] { p["Address"], p["City"], p["Region"], p["Postal"] }.Where(s => !string.IsNullOrEmpty(s)));

@@ -114,7 +114,8 @@ namespace MapServices
                     lock (Requests)
                         Requests.Add(request);
                     byte[] body = Encoding.UTF8.GetBytes(reply.Body);
-                    byte[] head = Encoding.ASCII.GetBytes(string.Format("HTTP/1.1 {0} {1}\r\nContent-Type: {2}\r\nContent-Length: {3}\r\nConnection: close\r\n\r\n",
+                    // As ArcGIS Server does, any origin's pages may read the answers (the hosted page asks the locator).
+                    byte[] head = Encoding.ASCII.GetBytes(string.Format("HTTP/1.1 {0} {1}\r\nContent-Type: {2}\r\nContent-Length: {3}\r\nAccess-Control-Allow-Origin: *\r\nConnection: close\r\n\r\n",
                         reply.Status, ((HttpStatusCode)reply.Status).ToString(), reply.ContentType, body.Length));
                     stream.Write(head, 0, head.Length);
                     stream.Write(body, 0, body.Length);
