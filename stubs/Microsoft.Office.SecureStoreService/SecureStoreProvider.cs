@@ -1,7 +1,7 @@
 // Stand-in for Microsoft.Office.SecureStoreService.dll (namespace Microsoft.Office.SecureStoreService.Server): the
-// Secure Store service of the in-memory farm. SecureStoreService.Service.CreateApplication provisions a service
-// application, an online instance and the proxy that sites reach it through; the provider reads and, as central
-// administration does, writes its target applications and their credentials.
+// Secure Store service of the in-memory farm. SecureStoreService.Service.CreateApplication (which the farm calls when it
+// starts) provisions a service application, an online instance and the proxy that sites reach it through; the provider
+// reads and, as central administration does, writes its target applications and their credentials.
 using System;
 using System.Collections.Generic;
 using System.Linq;

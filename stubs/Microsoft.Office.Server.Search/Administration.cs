@@ -1,6 +1,7 @@
 // Stand-in for Microsoft.Office.Server.Search.dll (namespace Microsoft.Office.Server.Search.Administration): the search
-// service of the in-memory farm. SearchService.Service.CreateApplication provisions a search service application under
-// the query and site settings service, with the proxy that sites reach it through; the application holds its schema
+// service of the in-memory farm. SearchService.Service.CreateApplication (which the farm calls when it starts) provisions
+// a search service application under the query and site settings service, with the proxy that sites reach it through;
+// the application holds its schema
 // (categories, crawled and managed properties), result sources and result types, and what one call stores the next finds.
 using System;
 using System.Collections.Generic;

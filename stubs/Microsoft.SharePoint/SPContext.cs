@@ -125,6 +125,12 @@ namespace Microsoft.SharePoint.Utilities
             return true;
         }
 
+        /// <summary>A path below the hive's folder; the stand-in has one hive, of SharePoint 2013 (15).</summary>
+        public static string GetVersionedGenericSetupPath(string path, int desiredVersion)
+        {
+            return System.IO.Path.Combine(SPHive.Root, path.Replace('\\', System.IO.Path.DirectorySeparatorChar));
+        }
+
         /// <summary>Ends the request's processing with the error page's message: the stand-in throws it as an SPException.</summary>
         public static void TransferToErrorPage(string message)
         {

@@ -96,7 +96,9 @@ namespace Microsoft.SharePoint.Administration
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
-    /// <summary>The local farm, held in memory for the life of the process; its Properties and Services persist there.</summary>
+    /// <summary>The local farm, held in memory for the life of the process; its Properties and Services persist there.
+    /// It starts with its content service, the Business Data Connectivity service, and a search and a Secure Store
+    /// service application.</summary>
     public class SPFarm : SPPersistedObject
     {
         private static SPFarm local;
@@ -110,6 +112,16 @@ namespace Microsoft.SharePoint.Administration
                     local = new SPFarm();
                     SPWebService.Create(local);
                     new BusinessData.SharedService.BdcService(local).Update();
+                    // A farm with search and Secure Store: each service's application, with the proxy that sites reach it
+                    // through, where the service's assembly is installed beside this one.
+                    foreach (string[] service in new[] {
+                        new[] { "Microsoft.Office.Server.Search.Administration.SearchService, Microsoft.Office.Server.Search", "Search Service Application" },
+                        new[] { "Microsoft.Office.SecureStoreService.Server.SecureStoreService, Microsoft.Office.SecureStoreService", "Secure Store Service" } })
+                    {
+                        Type type = Type.GetType(service[0], false);
+                        if (type != null)
+                            type.GetMethod("CreateApplication", new[] { typeof(string) }).Invoke(type.GetProperty("Service").GetValue(null), new object[] { service[1] });
+                    }
                 }
                 return local;
             }

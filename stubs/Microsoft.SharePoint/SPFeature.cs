@@ -1,11 +1,16 @@
 // Stand-in for Microsoft.SharePoint.dll (SharePoint Server object model): activated features and their properties,
-// feature receivers, and the installed definitions read from the hive (the folder of the setting SP_HIVE,
-// environment, by default the program's folder): TEMPLATE/FEATURES/*/feature.xml and TEMPLATE/XML/fldtypes*.xml.
+// feature receivers, the elements of their manifests (Module files are put in their lists on activation), and the
+// installed definitions read from the hive (the folder of the setting SP_HIVE, environment, by default the program's
+// folder): TEMPLATE/FEATURES/*/feature.xml and TEMPLATE/XML/fldtypes*.xml.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
+using System.Web;
+using System.Xml;
 using System.Xml.Linq;
 
 namespace Microsoft.SharePoint
@@ -25,6 +30,65 @@ namespace Microsoft.SharePoint
         public object Parent { get; private set; }
 
         public SPFeaturePropertyCollection Properties { get; private set; }
+
+        /// <summary>The installed definition the feature was activated from.</summary>
+        public SPFeatureDefinition Definition { get { return new SPFeatureDefinition(DefinitionId); } }
+    }
+
+    /// <summary>An installed feature: its feature.xml in the hive, with the elements of its element manifests.</summary>
+    public class SPFeatureDefinition
+    {
+        internal SPFeatureDefinition(Guid id)
+        {
+            Id = id;
+        }
+
+        public Guid Id { get; private set; }
+
+        /// <summary>The elements of the feature's manifests, their "$Resources:file,key;" attribute values read in
+        /// this culture from the web application's global resources while a request runs.</summary>
+        public SPElementDefinitionCollection GetElementDefinitions(CultureInfo ci)
+        {
+            return new SPElementDefinitionCollection(SPHive.Elements(Id).Select(element =>
+            {
+                foreach (XAttribute attribute in element.DescendantsAndSelf().Attributes())
+                    attribute.Value = Regex.Replace(attribute.Value, @"\$Resources:([^,;]+),([^;]+);", m => HttpContext.Current == null ? m.Value
+                        : HttpContext.GetGlobalResourceObject(m.Groups[1].Value, m.Groups[2].Value, ci) as string ?? m.Value);
+                var document = new XmlDocument();
+                document.Load(element.CreateReader());
+                return new SPElementDefinition(element.Name.LocalName, document.DocumentElement);
+            }));
+        }
+    }
+
+    /// <summary>An element of a feature's manifest (Module, CustomAction, CustomActionGroup, Workflow) as it is written.</summary>
+    public class SPElementDefinition
+    {
+        internal SPElementDefinition(string elementType, XmlNode xmlDefinition)
+        {
+            ElementType = elementType;
+            XmlDefinition = xmlDefinition;
+        }
+
+        public string ElementType { get; private set; }
+
+        public XmlNode XmlDefinition { get; private set; }
+    }
+
+    public class SPElementDefinitionCollection : IEnumerable<SPElementDefinition>
+    {
+        private readonly List<SPElementDefinition> elements;
+
+        internal SPElementDefinitionCollection(IEnumerable<SPElementDefinition> elements)
+        {
+            this.elements = elements.ToList();
+        }
+
+        public int Count { get { return elements.Count; } }
+
+        public IEnumerator<SPElementDefinition> GetEnumerator() { return elements.GetEnumerator(); }
+
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
     public class SPFeatureCollection : IEnumerable<SPFeature>
@@ -45,8 +109,8 @@ namespace Microsoft.SharePoint
 
         public int Count { get { return features.Count; } }
 
-        /// <summary>Activates the feature, then runs the FeatureActivated of the receiver its installed definition
-        /// names; an active one is returned as it is.</summary>
+        /// <summary>Activates the feature: puts the files of its Module elements in the site's root web (or the web),
+        /// then runs the FeatureActivated of the receiver its installed definition names; an active one is returned as it is.</summary>
         public SPFeature Add(Guid featureId)
         {
             SPFeature feature = this[featureId];
@@ -54,6 +118,9 @@ namespace Microsoft.SharePoint
             {
                 feature = new SPFeature(featureId, parent);
                 features.Add(feature);
+                SPWeb web = parent as SPWeb ?? (parent is SPSite ? ((SPSite)parent).RootWeb : null);
+                if (web != null)
+                    SPHive.ProvisionModules(featureId, web);
                 SPFeatureReceiver receiver = SPHive.FeatureReceiver(featureId);
                 if (receiver != null)
                     receiver.FeatureActivated(new SPFeatureReceiverProperties(feature));
@@ -61,7 +128,8 @@ namespace Microsoft.SharePoint
             return feature;
         }
 
-        /// <summary>Runs the receiver's FeatureDeactivating, then deactivates the feature.</summary>
+        /// <summary>Runs the receiver's FeatureDeactivating, then deactivates the feature; as in SharePoint, the files
+        /// its Modules put in lists stay there.</summary>
         public void Remove(Guid featureId)
         {
             SPFeature feature = this[featureId];
@@ -147,18 +215,66 @@ namespace Microsoft.SharePoint
     /// field types by their TypeName, with FieldTypeClass.</summary>
     internal static partial class SPHive
     {
+        /// <summary>The hive's folder: the setting SP_HIVE (environment), by default the program's folder.</summary>
+        internal static string Root
+        {
+            get
+            {
+                string hive = Environment.GetEnvironmentVariable("SP_HIVE");
+                return string.IsNullOrEmpty(hive) ? AppDomain.CurrentDomain.BaseDirectory : hive;
+            }
+        }
+
         private static IEnumerable<XElement> Load(string folder, string pattern)
         {
-            string hive = Environment.GetEnvironmentVariable("SP_HIVE");
-            string path = Path.Combine(string.IsNullOrEmpty(hive) ? AppDomain.CurrentDomain.BaseDirectory : hive, "TEMPLATE", folder);
+            string path = Path.Combine(Root, "TEMPLATE", folder);
             return Directory.Exists(path)
                 ? Directory.GetFiles(path, pattern, SearchOption.AllDirectories).Select(f => XDocument.Load(f, LoadOptions.SetBaseUri).Root)
                 : Enumerable.Empty<XElement>();
         }
 
+        /// <summary>The feature.xml of the installed feature with this id, or null.</summary>
+        private static XElement Feature(Guid featureId)
+        {
+            return Load("FEATURES", "feature.xml").FirstOrDefault(f => new Guid((string)f.Attribute("Id")) == featureId);
+        }
+
+        /// <summary>A path below the folder of the feature.xml.</summary>
+        private static string FeaturePath(XElement feature, string location)
+        {
+            return Path.Combine(Path.GetDirectoryName(new Uri(feature.BaseUri).LocalPath), location.Replace('\\', Path.DirectorySeparatorChar));
+        }
+
+        /// <summary>The elements of the element manifests that the feature's feature.xml lists (ElementManifests/ElementManifest,
+        /// Location relative to the feature's folder).</summary>
+        internal static IEnumerable<XElement> Elements(Guid featureId)
+        {
+            XElement feature = Feature(featureId);
+            return feature == null ? Enumerable.Empty<XElement>() : feature.Descendants().Where(e => e.Name.LocalName == "ElementManifest")
+                .SelectMany(m => XDocument.Load(FeaturePath(feature, (string)m.Attribute("Location"))).Root.Elements()).ToList();
+        }
+
+        /// <summary>Adds each File of the feature's Module elements (its Path below the feature's folder and the Module's Path)
+        /// to the web's folder at the Module's Url, under the File's Url, and sets its Property elements on the file's item.</summary>
+        internal static void ProvisionModules(Guid featureId, SPWeb web)
+        {
+            XElement feature = Feature(featureId);
+            foreach (XElement module in Elements(featureId).Where(e => e.Name.LocalName == "Module"))
+                foreach (XElement file in module.Elements().Where(e => e.Name.LocalName == "File"))
+                {
+                    string source = FeaturePath(feature, Path.Combine((string)module.Attribute("Path") ?? "", (string)file.Attribute("Path")));
+                    SPFile added = web.GetFolder((string)module.Attribute("Url") ?? "").Files.Add((string)file.Attribute("Url") ?? Path.GetFileName(source), File.ReadAllBytes(source), true);
+                    if (added.ListItemAllFields == null)
+                        continue;
+                    foreach (XElement property in file.Elements().Where(e => e.Name.LocalName == "Property"))
+                        added.ListItemAllFields[(string)property.Attribute("Name")] = (string)property.Attribute("Value");
+                    added.ListItemAllFields.Update();
+                }
+        }
+
         internal static SPFeatureReceiver FeatureReceiver(Guid featureId)
         {
-            XElement feature = Load("FEATURES", "feature.xml").FirstOrDefault(f => new Guid((string)f.Attribute("Id")) == featureId);
+            XElement feature = Feature(featureId);
             if (feature == null || feature.Attribute("ReceiverClass") == null)
                 return null;
             return (SPFeatureReceiver)Activator.CreateInstance(Type.GetType((string)feature.Attribute("ReceiverClass") + ", " + (string)feature.Attribute("ReceiverAssembly"), true));

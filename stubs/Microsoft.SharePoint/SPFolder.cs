@@ -164,7 +164,7 @@ namespace Microsoft.SharePoint
         public byte[] OpenBinary()
         {
             if (!Exists)
-                throw new FileNotFoundException(string.Format("The file {0} does not exist.", Name));
+                throw new SPException(string.Format("The file {0} does not exist.", Name));
             return (byte[])content.Clone();
         }
 
@@ -195,7 +195,7 @@ namespace Microsoft.SharePoint
         public void Delete()
         {
             if (!Exists)
-                throw new FileNotFoundException(string.Format("The file {0} does not exist.", Name));
+                throw new SPException(string.Format("The file {0} does not exist.", Name));
             ParentFolder.Files.Remove(this);
             if (ListItemAllFields != null)
                 ListItemAllFields.ParentList.Remove(ListItemAllFields);

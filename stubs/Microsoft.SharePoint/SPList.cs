@@ -51,7 +51,9 @@ namespace Microsoft.SharePoint
             Fields = new SPFieldCollection(this);
             DefaultView = new SPView(this);
             EventReceivers = new SPEventReceiverDefinitionCollection();
-            ContentTypes = new SPContentTypeCollection(web.ContentTypes.First(c => c.Name == (this is SPDocumentLibrary ? "Document" : "Item")));
+            // A list holds its own copy of the web's content type, with associations of its own.
+            SPContentType contentType = web.ContentTypes.First(c => c.Name == (this is SPDocumentLibrary ? "Document" : "Item"));
+            ContentTypes = new SPContentTypeCollection(new SPContentType(contentType.Id.ToString(), contentType.Name));
             // The columns the host gives every list of these templates.
             Fields.AddBuiltIn("Text", "Title", "Title", Guid.Empty);
             Fields.AddBuiltIn("User", "Editor", "Modified By", SPBuiltInFieldId.Editor, true);

@@ -30,7 +30,7 @@ namespace Microsoft.SharePoint
             Webs = new SPWebCollection(this);
             RootFolder = new SPFolder(this, null, "");
             Lists = new SPListCollection(this);
-            ContentTypes = new SPContentTypeCollection(new SPContentType("0x01", "Item"), new SPContentType("0x0101", "Document"));
+            ContentTypes = new SPContentTypeCollection(new SPContentType("0x01", "Item") { ParentWeb = this }, new SPContentType("0x0101", "Document") { ParentWeb = this });
             Navigation = new SPNavigation();
             // The host provisions the catalog library of an app catalog site.
             if (WebTemplate.StartsWith("APPCATALOG", StringComparison.OrdinalIgnoreCase))
@@ -313,6 +313,9 @@ namespace Microsoft.SharePoint
         public SPContentTypeId Id { get; private set; }
 
         public string Name { get; private set; }
+
+        /// <summary>The web of a web's content type; null for the copy a list holds.</summary>
+        internal SPWeb ParentWeb { get; set; }
     }
 
     public class SPContentTypeCollection : IEnumerable<SPContentType>

@@ -167,8 +167,7 @@ namespace Microsoft.SharePoint
         /// Web controls of their name, other elements with runat="server" HTML controls, and the rest literal markup.</summary>
         internal static ITemplate RenderingTemplate(string id)
         {
-            string hive = Environment.GetEnvironmentVariable("SP_HIVE");
-            string path = Path.Combine(string.IsNullOrEmpty(hive) ? AppDomain.CurrentDomain.BaseDirectory : hive, "TEMPLATE", "CONTROLTEMPLATES");
+            string path = Path.Combine(Root, "TEMPLATE", "CONTROLTEMPLATES");
             if (!Directory.Exists(path))
                 return null;
             foreach (string file in Directory.GetFiles(path, "*.ascx"))

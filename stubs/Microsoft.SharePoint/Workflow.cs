@@ -5,7 +5,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Workflow.Activities;
@@ -72,24 +71,24 @@ namespace Microsoft.SharePoint
             get { return workflowAssociations ?? (workflowAssociations = new SPWorkflowAssociationCollection(null)); }
         }
 
-        /// <summary>The stand-in's lists hold their web's content type objects, so a content type's associations
-        /// already reach the lists that use it: nothing is left to push down.</summary>
+        /// <summary>Adds the associations of a web's content type to the copies of it that the lists of the web and of
+        /// the webs below it hold; a list's content type has no children.</summary>
         public void UpdateWorkflowAssociationsOnChildren(bool generateFullChangeList)
         {
+            if (ParentWeb == null)
+                return;
+            foreach (SPContentType child in ParentWeb.WithDescendants().SelectMany(w => w.Lists).SelectMany(l => l.ContentTypes).Where(c => c.Id.Equals(Id)))
+                foreach (SPWorkflowAssociation association in WorkflowAssociations.Where(a => child.WorkflowAssociations[a.Id] == null))
+                    child.WorkflowAssociations.Add(association);
         }
     }
 
     internal static partial class SPHive
     {
-        /// <summary>The Workflow elements of the element manifests that these features' feature.xml lists
-        /// (ElementManifests/ElementManifest, Location relative to the feature's folder).</summary>
+        /// <summary>The Workflow elements of these features' element manifests.</summary>
         internal static List<SPWorkflowTemplate> WorkflowTemplates(ICollection<Guid> featureIds)
         {
-            return Load("FEATURES", "feature.xml").Where(f => featureIds.Contains(new Guid((string)f.Attribute("Id"))))
-                .SelectMany(f => f.Descendants().Where(e => e.Name.LocalName == "ElementManifest").Select(m => Path.Combine(
-                    Path.GetDirectoryName(new Uri(f.BaseUri).LocalPath), ((string)m.Attribute("Location")).Replace('\\', Path.DirectorySeparatorChar))))
-                .SelectMany(manifest => XDocument.Load(manifest).Root.Elements().Where(e => e.Name.LocalName == "Workflow"))
-                .Select(w => new SPWorkflowTemplate(w)).ToList();
+            return featureIds.SelectMany(Elements).Where(e => e.Name.LocalName == "Workflow").Select(w => new SPWorkflowTemplate(w)).ToList();
         }
     }
 }
@@ -103,8 +102,8 @@ namespace Microsoft.SharePoint.Workflow
 
     public enum SPWorkflowHistoryEventType { None = 0, WorkflowError = 10 }
 
-    /// <summary>A feature's Workflow element: its Id and the class (CodeBesideClass in CodeBesideAssembly) whose
-    /// object runs each workflow started from it.</summary>
+    /// <summary>A feature's Workflow element: its Id, Name, the AssociationUrl of its association form, and the class
+    /// (CodeBesideClass in CodeBesideAssembly) whose object runs each workflow started from it.</summary>
     public class SPWorkflowTemplate
     {
         private readonly string workflowClass;
@@ -112,10 +111,16 @@ namespace Microsoft.SharePoint.Workflow
         internal SPWorkflowTemplate(XElement element)
         {
             Id = new Guid((string)element.Attribute("Id"));
+            Name = (string)element.Attribute("Name");
+            AssociationUrl = (string)element.Attribute("AssociationUrl");
             workflowClass = (string)element.Attribute("CodeBesideClass") + ", " + (string)element.Attribute("CodeBesideAssembly");
         }
 
-        internal Guid Id { get; private set; }
+        public Guid Id { get; private set; }
+
+        public string Name { get; private set; }
+
+        public string AssociationUrl { get; private set; }
 
         internal Type WorkflowType
         {
@@ -123,7 +128,7 @@ namespace Microsoft.SharePoint.Workflow
         }
     }
 
-    public class SPWorkflowTemplateCollection
+    public class SPWorkflowTemplateCollection : IEnumerable<SPWorkflowTemplate>
     {
         private readonly List<SPWorkflowTemplate> templates;
 
@@ -143,6 +148,10 @@ namespace Microsoft.SharePoint.Workflow
         {
             return this[baseId];
         }
+
+        public IEnumerator<SPWorkflowTemplate> GetEnumerator() { return templates.GetEnumerator(); }
+
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
     /// <summary>Binds a template to a list, web or content type, with the task and history lists its workflows use:

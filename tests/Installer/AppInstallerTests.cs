@@ -31,7 +31,7 @@ namespace ESRI.ArcGIS.Mapping.Tests.Installer
             Assert.Empty(web.GetAppInstancesByProductId(ProductId));
 
             installer.UnRegisterAppFromStore(webApp);
-            Assert.Throws<FileNotFoundException>(() => installer.InstallAppFromAppCatalog(web));
+            Assert.Throws<SPException>(() => installer.InstallAppFromAppCatalog(web));
         }
 
         [Fact]
