@@ -1,7 +1,10 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using ESRI.ArcGIS.Mapping.Core;
 using ESRI.ArcGIS.Mapping.SharePoint.Core;
+using Microsoft.Office.Server.Search.Administration;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Workflow;
 using Xunit;
@@ -13,8 +16,8 @@ namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
     {
         // S1: activating the maps feature creates and seeds the settings list, whose settings the code reads back,
         // the configuration files library with its default files, the extension and storage lists, and the Connect
-        // workflow's association with its task and history lists; deactivating removes the association. Seeding
-        // the settings again keeps what an administrator set.
+        // workflow's association with its task and history lists, and its Module puts the map web part in the gallery;
+        // deactivating removes the association and the web part. Seeding the settings again keeps what an administrator set.
         [Fact]
         public void ActivationSeedsTheSettingsFilesAndConnectWorkflowAndReseedingKeepsTheAdministratorsSettings()
         {
@@ -32,8 +35,11 @@ namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
             SPWorkflowAssociation connect = web.WorkflowAssociations.GetAssociationByBaseID(new Guid(SPConstants.BCSWorkflowId));
             Assert.Equal("ArcGIS Maps Connect", connect.Name);
             Assert.Equal(web.Lists["Tasks"].ID, connect.TaskListId);
+            SPList gallery = web.GetCatalog(SPListTemplateType.WebPartCatalog);
+            Assert.Equal("Esri Maps", gallery.Items.Cast<SPListItem>().Single(i => i.Name == "MapWebPart.webpart")["Group"]);
             site.Features.Remove(TestSite.MapsFeature);
             Assert.Null(web.WorkflowAssociations.GetAssociationByBaseID(new Guid(SPConstants.BCSWorkflowId)));
+            Assert.Equal(0, gallery.ItemCount);
 
             SPSite administered = TestSite.WithSettings();
             TestSite.SetSetting(administered, "ArcGISConnection", "https://portal.test.example/portal");
@@ -42,6 +48,36 @@ namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
 
             Assert.Equal("https://portal.test.example/portal", SharepointUtils.GetArcGISConnectionString(administered));
             Assert.False(SharepointUtils.IsUseSSS(administered.RootWeb.Lists[ListConstants.ConfigurationSettingList]));
+        }
+
+        // With no settings file to read in the hive, there are no defaults, and activation stops with its message.
+        [Fact]
+        public void TheDefaultsAreNullWithoutTheHivesSettingsFile()
+        {
+            Environment.SetEnvironmentVariable("SP_HIVE", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+            try
+            {
+                Assert.Null(new ConfigurationStoreProvider().GetConfigurationStore());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SP_HIVE", null);
+            }
+        }
+
+        // S9: activating the search feature provisions, through the farm's search service application, the location
+        // result source and the map results page (whose search web parts are missing from the gallery, so it stays
+        // empty), then the search navigation link to it.
+        [Fact]
+        public void SearchActivationProvisionsTheResultSourceAndTheMapResultsPage()
+        {
+            SPSite site = TestSite.Create();
+            site.Features.Add(new Guid("c6982639-3c1c-42a7-bb47-1ffda8e3b9af"));
+
+            var proxy = (SearchServiceApplicationProxy)SPServiceContext.GetContext(site).GetDefaultProxy(typeof(SearchServiceApplicationProxy));
+            Assert.NotNull(proxy.GetResultSourceByName("Esri Locations", new SearchObjectOwner(SearchObjectLevel.SPSite, site.RootWeb)));
+            Assert.True(site.RootWeb.GetFile("ArcGIS Maps Pages/MapResult.aspx").Exists);
+            Assert.Contains(site.RootWeb.Navigation.SearchNav, node => node.Url.EndsWith("/ArcGIS Maps Pages/MapResult.aspx"));
         }
     }
 }

@@ -1,4 +1,7 @@
-using ESRI.ArcGIS.Mapping.SharePoint.Core;
+using System;
+using System.IO;
+using System.Xml.Serialization;
+using Microsoft.SharePoint.Utilities;
 
 namespace ESRI.ArcGIS.Mapping.Core
 {
@@ -17,17 +20,22 @@ namespace ESRI.ArcGIS.Mapping.Core
     public class ConfigurationStoreProvider
     {
         /// <summary>
-        /// ArcGIS Online's public geometry service and portal; there is no Bing Maps key until a
-        /// site administrator enters one.
+        /// The defaults of the settings file in the hive, CONFIG\ESRI.ArcGIS.Mapping.SharePoint\ConfigurationStore.xml;
+        /// null when it cannot be read.
         /// </summary>
         public ConfigurationStore GetConfigurationStore()
         {
-            return new ConfigurationStore
+            try
             {
-                GeometryService = "http://tasks.arcgisonline.com/ArcGIS/rest/services/Geometry/GeometryServer",
-                ArcGISConnection = ListConstants.ArcGISConnection,
-                BingMapsAppId = string.Empty
-            };
+                using (FileStream file = File.OpenRead(SPUtility.GetVersionedGenericSetupPath(@"CONFIG\ESRI.ArcGIS.Mapping.SharePoint\ConfigurationStore.xml", 15)))
+                {
+                    return (ConfigurationStore)new XmlSerializer(typeof(ConfigurationStore)).Deserialize(file);
+                }
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is InvalidOperationException)
+            {
+                return null;
+            }
         }
     }
 }
