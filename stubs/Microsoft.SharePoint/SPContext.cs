@@ -103,8 +103,8 @@ namespace Microsoft.SharePoint.Utilities
 
     public static class SPUtility
     {
-        /// <summary>Redirects the response: to the request's Source parameter with UseSource, else to the URL, taken
-        /// under the current web's _layouts/15 folder with RelativeToLayoutsPage, with the query string added.</summary>
+        /// <summary>Redirects the response: to the request's Source parameter with UseSource, else to the URL, a relative
+        /// one taken under the current web's _layouts/15 folder, with the query string added.</summary>
         public static bool Redirect(string url, SPRedirectFlags flags, HttpContext context, string queryString)
         {
             string source = context.Request.QueryString["Source"];
@@ -112,13 +112,13 @@ namespace Microsoft.SharePoint.Utilities
                 url = source;
             else
             {
-                if ((flags & SPRedirectFlags.RelativeToLayoutsPage) != 0)
+                if (!url.StartsWith("/") && !Uri.IsWellFormedUriString(url, UriKind.Absolute))
                 {
                     SPContext sp = SPContext.Current;
                     url = (sp != null ? sp.Web.ServerRelativeUrl.TrimEnd('/') : "") + "/_layouts/15/" + url;
                 }
                 if (!string.IsNullOrEmpty(queryString))
-                    url += (url.Contains("?") ? "&" : "?") + queryString;
+                    url += (url.Contains("?") ? "&" : "?") + queryString.TrimStart('?');
             }
             context.Response.StatusCode = 302;
             context.Response.RedirectLocation = url;

@@ -280,12 +280,22 @@ namespace Microsoft.SharePoint
             return (SPFeatureReceiver)Activator.CreateInstance(Type.GetType((string)feature.Attribute("ReceiverClass") + ", " + (string)feature.Attribute("ReceiverAssembly"), true));
         }
 
+        /// <summary>The FieldType elements of the hive's field types.</summary>
+        internal static IEnumerable<XElement> FieldTypes()
+        {
+            return Load("XML", "fldtypes*.xml").SelectMany(types => types.Elements().Where(e => e.Name.LocalName == "FieldType"));
+        }
+
+        /// <summary>The text of a FieldType's Field element of this name, or null.</summary>
+        internal static string FieldTypeValue(XElement fieldType, string name)
+        {
+            return fieldType.Elements().Where(e => e.Name.LocalName == "Field" && (string)e.Attribute("Name") == name).Select(e => e.Value.Trim()).FirstOrDefault();
+        }
+
         internal static Type FieldTypeClass(string typeName)
         {
-            Func<XElement, string, string> field = (fieldType, name) =>
-                fieldType.Elements().Where(e => e.Name.LocalName == "Field" && (string)e.Attribute("Name") == name).Select(e => e.Value.Trim()).FirstOrDefault();
-            return Load("XML", "fldtypes*.xml").SelectMany(types => types.Elements().Where(e => e.Name.LocalName == "FieldType"))
-                .Where(t => field(t, "TypeName") == typeName).Select(t => Type.GetType(field(t, "FieldTypeClass"), true)).FirstOrDefault();
+            return FieldTypes().Where(t => FieldTypeValue(t, "TypeName") == typeName && FieldTypeValue(t, "FieldTypeClass") != null)
+                .Select(t => Type.GetType(FieldTypeValue(t, "FieldTypeClass"), true)).FirstOrDefault();
         }
     }
 }

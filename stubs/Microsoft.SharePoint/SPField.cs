@@ -268,10 +268,50 @@ namespace Microsoft.SharePoint
         }
     }
 
+    /// <summary>An installed field type, as its FieldType element in the hive describes it.</summary>
+    public class SPFieldTypeDefinition
+    {
+        internal SPFieldTypeDefinition(XElement fieldType)
+        {
+            TypeName = SPHive.FieldTypeValue(fieldType, "TypeName");
+            TypeDisplayName = SPHive.FieldTypeValue(fieldType, "TypeDisplayName");
+            FieldEditorUserControl = SPHive.FieldTypeValue(fieldType, "FieldEditorUserControl");
+            UserCreatable = string.Equals(SPHive.FieldTypeValue(fieldType, "UserCreatable"), "TRUE", StringComparison.OrdinalIgnoreCase);
+        }
+
+        public string TypeName { get; private set; }
+
+        public string TypeDisplayName { get; private set; }
+
+        /// <summary>The URL of the control that edits a field's settings of this type, or null.</summary>
+        public string FieldEditorUserControl { get; private set; }
+
+        public bool UserCreatable { get; private set; }
+    }
+
+    public class SPFieldTypeDefinitionCollection : IEnumerable<SPFieldTypeDefinition>
+    {
+        private readonly List<SPFieldTypeDefinition> definitions;
+
+        internal SPFieldTypeDefinitionCollection(IEnumerable<SPFieldTypeDefinition> definitions)
+        {
+            this.definitions = definitions.ToList();
+        }
+
+        public IEnumerator<SPFieldTypeDefinition> GetEnumerator() { return definitions.GetEnumerator(); }
+
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+    }
+
+    /// <summary>The fields of a list, held as their schemas: as in SharePoint, each read of a field makes a new object of
+    /// its type's class over its schema, so that what one object writes to the schema the next one reads.</summary>
     public class SPFieldCollection : IEnumerable<SPField>
     {
-        private readonly List<SPField> fields = new List<SPField>();
-        private XElement adding;
+        private readonly List<XElement> schemas = new List<XElement>();
+
+        /// <summary>The schema whose field object this thread is making.</summary>
+        [ThreadStatic]
+        private static XElement adding;
 
         internal SPFieldCollection(SPList list)
         {
@@ -280,16 +320,16 @@ namespace Microsoft.SharePoint
 
         internal SPList List { get; private set; }
 
-        public int Count { get { return fields.Count; } }
+        public int Count { get { return schemas.Count; } }
 
         /// <summary>The field of this title or internal name; throws ArgumentException when there is none.</summary>
         public SPField this[string strDisplayName] { get { return Required(Find(strDisplayName), strDisplayName); } }
 
-        public SPField this[Guid id] { get { return Required(fields.FirstOrDefault(f => f.Id == id), id.ToString()); } }
+        public SPField this[Guid id] { get { return Required(this.FirstOrDefault(f => f.Id == id), id.ToString()); } }
 
         public bool ContainsField(string fieldName)
         {
-            return Find(fieldName) != null;
+            return FindSchema(fieldName) != null;
         }
 
         public SPField GetField(string strName)
@@ -315,7 +355,7 @@ namespace Microsoft.SharePoint
         public string Add(SPField field)
         {
             Register(field.Schema);
-            fields.Add(field);
+            schemas.Add(field.Schema);
             field.OnAdded(SPAddFieldOptions.Default);
             return field.InternalName;
         }
@@ -331,34 +371,46 @@ namespace Microsoft.SharePoint
         {
             XElement schema = XElement.Parse(strXml);
             Register(schema);
-            SPField field;
-            adding = schema;
-            try
-            {
-                field = (SPField)Activator.CreateInstance(ClassOf((string)schema.Attribute("Type")), this, (string)schema.Attribute("Name"));
-            }
-            finally
-            {
-                adding = null;
-            }
-            fields.Add(field);
+            schemas.Add(schema);
+            SPField field = Create(schema);
             field.OnAdded(SPAddFieldOptions.Default);
             return field.InternalName;
         }
 
         public void Delete(string strName)
         {
-            fields.Remove(Required(Find(strName), strName));
+            schemas.Remove(Required(Find(strName), strName).Schema);
         }
 
         internal SPField Find(string name)
         {
-            return fields.FirstOrDefault(f => f.InternalName == name) ?? fields.FirstOrDefault(f => f.Title == name);
+            XElement schema = FindSchema(name);
+            return schema == null ? null : Create(schema);
+        }
+
+        private XElement FindSchema(string name)
+        {
+            return schemas.FirstOrDefault(s => (string)s.Attribute("Name") == name) ?? schemas.FirstOrDefault(s => (string)s.Attribute("DisplayName") == name);
+        }
+
+        /// <summary>A new object of the class of the schema's field type over the schema.</summary>
+        private SPField Create(XElement schema)
+        {
+            XElement outer = adding;
+            adding = schema;
+            try
+            {
+                return (SPField)Activator.CreateInstance(ClassOf((string)schema.Attribute("Type")), this, (string)schema.Attribute("Name"));
+            }
+            finally
+            {
+                adding = outer;
+            }
         }
 
         internal XElement SchemaOf(string fieldName)
         {
-            return adding != null && (string)adding.Attribute("Name") == fieldName ? adding : Required(Find(fieldName), fieldName).Schema;
+            return adding != null && (string)adding.Attribute("Name") == fieldName ? adding : Required(FindSchema(fieldName), fieldName);
         }
 
         internal void AddBuiltIn(string type, string name, string displayName, Guid id, bool readOnly = false)
@@ -377,7 +429,7 @@ namespace Microsoft.SharePoint
             {
                 string encoded = XmlConvert.EncodeLocalName((string)schema.Attribute("DisplayName"));
                 string name = encoded;
-                for (int i = 0; fields.Any(f => f.InternalName == name); i++)
+                for (int i = 0; schemas.Any(f => (string)f.Attribute("Name") == name); i++)
                     name = encoded + i;
                 schema.SetAttributeValue("Name", name);
                 schema.SetAttributeValue("StaticName", name);
@@ -405,14 +457,14 @@ namespace Microsoft.SharePoint
             return custom;
         }
 
-        private static SPField Required(SPField field, string name)
+        private static T Required<T>(T field, string name) where T : class
         {
             if (field == null)
                 throw new ArgumentException(string.Format("Field '{0}' does not exist.", name));
             return field;
         }
 
-        public IEnumerator<SPField> GetEnumerator() { return fields.ToList().GetEnumerator(); }
+        public IEnumerator<SPField> GetEnumerator() { return schemas.ToList().Select(Create).GetEnumerator(); }
 
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }

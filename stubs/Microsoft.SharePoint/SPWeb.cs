@@ -84,6 +84,18 @@ namespace Microsoft.SharePoint
 
         public SPNavigation Navigation { get; private set; }
 
+        /// <summary>The URL of the web's master page: default.master of the site collection's master page gallery.</summary>
+        public string MasterUrl
+        {
+            get { return Site.RootWeb.ServerRelativeUrl.TrimEnd('/') + "/_catalogs/masterpage/default.master"; }
+        }
+
+        /// <summary>The field types installed in the hive (TEMPLATE/XML/fldtypes*.xml).</summary>
+        public SPFieldTypeDefinitionCollection FieldTypeDefinitionCollection
+        {
+            get { return new SPFieldTypeDefinitionCollection(SPHive.FieldTypes().Select(t => new SPFieldTypeDefinition(t))); }
+        }
+
         public bool AllowUnsafeUpdates { get; set; }
 
         /// <summary>The site collection's list of users, kept in its root web.</summary>

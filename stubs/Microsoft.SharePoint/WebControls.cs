@@ -26,6 +26,16 @@ namespace Microsoft.SharePoint.WebControls
         protected virtual bool RequireSiteAdministrator { get { return false; } }
 
         public SPWeb Web { get { return SPContext.Current.Web; } }
+
+        /// <summary>The page directive's master page token: "~masterurl/default.master" is the web's MasterUrl.</summary>
+        public string DynamicMasterPageFile { get; set; }
+
+        protected override void OnPreInit(EventArgs e)
+        {
+            if (string.Equals(DynamicMasterPageFile, "~masterurl/default.master", StringComparison.OrdinalIgnoreCase))
+                MasterPageFile = Web.MasterUrl;
+            base.OnPreInit(e);
+        }
     }
 
     /// <summary>A control of an item form: its list and item are those set on it, else those of the request's context.</summary>
@@ -52,6 +62,13 @@ namespace Microsoft.SharePoint.WebControls
         }
 
         public virtual SPControlMode ControlMode { get; set; }
+
+        /// <summary>The control's child controls are made when it loads, so that a postback's values reach them.</summary>
+        protected override void OnLoad(EventArgs e)
+        {
+            EnsureChildControls();
+            base.OnLoad(e);
+        }
     }
 
     public class TemplateContainer : Control, INamingContainer
@@ -88,6 +105,28 @@ namespace Microsoft.SharePoint.WebControls
 
         public virtual object Value { get; set; }
 
+        /// <summary>The value the item holds in the control's field.</summary>
+        public virtual object ItemFieldValue
+        {
+            get { return ((SPListItem)Item)[FieldName]; }
+            set { ((SPListItem)Item)[FieldName] = value; }
+        }
+
+        /// <summary>Sets the control's value in its item, which the form then updates.</summary>
+        public virtual void UpdateFieldValueInItem()
+        {
+            ItemFieldValue = Value;
+        }
+
+        /// <summary>On the form's first request, a stored item's value is shown in the control.</summary>
+        protected override void OnLoad(EventArgs e)
+        {
+            base.OnLoad(e);
+            var item = Item as SPListItem;
+            if (!Page.IsPostBack && item != null && item.ID != 0 && Field != null)
+                Value = ItemFieldValue;
+        }
+
         protected override void CreateChildControls()
         {
             Controls.Clear();
@@ -99,13 +138,38 @@ namespace Microsoft.SharePoint.WebControls
         }
     }
 
-    /// <summary>The form control of a text field: a text box.</summary>
+    /// <summary>The form control of a text field: a text box, whose text a display form shows as it is.</summary>
     public class TextField : BaseFieldControl
     {
+        private TextBox textBox;
+
+        public override object Value
+        {
+            get
+            {
+                EnsureChildControls();
+                return textBox.Text;
+            }
+            set
+            {
+                EnsureChildControls();
+                textBox.Text = Convert.ToString(value, System.Globalization.CultureInfo.CurrentCulture);
+            }
+        }
+
         protected override void CreateChildControls()
         {
             base.CreateChildControls();
-            TemplateContainer.Controls.Add(new TextBox { ID = GetType().Name, TextMode = this is NoteField ? TextBoxMode.MultiLine : TextBoxMode.SingleLine });
+            textBox = new TextBox { ID = GetType().Name, TextMode = this is NoteField ? TextBoxMode.MultiLine : TextBoxMode.SingleLine };
+            TemplateContainer.Controls.Add(textBox);
+        }
+
+        protected override void Render(HtmlTextWriter writer)
+        {
+            if (ControlMode == SPControlMode.Display)
+                writer.WriteEncodedText(textBox.Text);
+            else
+                base.Render(writer);
         }
     }
 
@@ -128,9 +192,17 @@ namespace Microsoft.SharePoint.WebControls
             control.ControlMode = ControlMode;
             Controls.Add(control);
         }
+
+        /// <summary>Sets the value of its field's control in the item.</summary>
+        public override void UpdateFieldValueInItem()
+        {
+            EnsureChildControls();
+            ((BaseFieldControl)Controls[0]).UpdateFieldValueInItem();
+        }
     }
 
-    /// <summary>Renders a FormField, each in a row of its own, for every field of the list that is neither hidden nor read-only.</summary>
+    /// <summary>Renders a FormField, each in a row of its own after the field's title, for every field of the list that is
+    /// neither hidden nor read-only.</summary>
     public class ListFieldIterator : FormComponent
     {
         protected override void CreateChildControls()
@@ -141,7 +213,9 @@ namespace Microsoft.SharePoint.WebControls
             foreach (SPField field in List.Fields.Where(f => !f.Hidden && !f.ReadOnlyField))
             {
                 var row = new Control();
+                row.Controls.Add(new LiteralControl("<div>" + System.Web.HttpUtility.HtmlEncode(field.Title) + ": "));
                 row.Controls.Add(new FormField { FieldName = field.InternalName, List = List, Item = Item, ControlMode = ControlMode });
+                row.Controls.Add(new LiteralControl("</div>"));
                 Controls.Add(row);
             }
         }
@@ -275,6 +349,9 @@ namespace Microsoft.SharePoint.WebPartPages
             errorMessage = null;
             return webPart;
         }
+
+        /// <summary>The web parts placed on the page.</summary>
+        public IList<WebPart> WebParts { get { return page.WebParts.AsReadOnly(); } }
 
         /// <summary>Places the web part on the page.</summary>
         public void AddWebPart(WebPart webPart, string zoneId, int zoneIndex)

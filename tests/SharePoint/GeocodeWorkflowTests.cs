@@ -26,12 +26,13 @@ namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
             list.Fields.Add("Street", SPFieldType.Text, false);
             list.Fields.Add("ShapeX", SPFieldType.Number, false);
             list.Fields.Add("ShapeY", SPFieldType.Number, false);
-            var configured = (LocationOnMapCustomField)list.Fields.CreateNewField(SPConstants.LocationOnMapCustomFieldTypeName, ListConstants.LocationOnMapDisplayName);
             var configuration = new LocationFieldConfiguration { LocatorInfo = new LocatorInfo { Url = "http://localhost:1/arcgis/rest/services/World/GeocodeServer" } };
             configuration.AddressFieldsMapping.Add("Address", "Street");
-            configured.SetConfiguration(JsonSerializer.Serialize(configuration));
-            // As the locate wizard does, the field is added from its schema, so that it reads the configuration.
-            var location = (LocationOnMapCustomField)list.Fields.GetField(list.Fields.AddFieldAsXml(configured.SchemaXml));
+            // As the locate wizard does on a list without a location column: the new column is added, then configured.
+            var location = (LocationOnMapCustomField)list.Fields.CreateNewField(SPConstants.LocationOnMapCustomFieldTypeName, ListConstants.LocationOnMapDisplayName);
+            list.Fields.Add(location);
+            location.SetConfiguration(JsonSerializer.Serialize(configuration));
+            location.Update();
             SPWorkflowAssociation association = SPWorkflowAssociation.CreateListAssociation(web.WorkflowTemplates[new Guid("a6ef3fb1-0d21-414b-8a46-b01d484d8e10")],
                 "EsriLocateWorkflow", web.Lists["Tasks"], web.Lists["Workflow History"]);
             association.AssociationData = JsonSerializer.Serialize(new GeocodeWorkflowAssociationData { CreateTaskToReviewAddressMatchCandidates = true });
