@@ -30,7 +30,7 @@ namespace Microsoft.SharePoint
             Webs = new SPWebCollection(this);
             RootFolder = new SPFolder(this, null, "");
             Lists = new SPListCollection(this);
-            ContentTypes = new SPContentTypeCollection(new SPContentType("0x01", "Item"), new SPContentType("0x0101", "Document"));
+            ContentTypes = new SPContentTypeCollection(new SPContentType("0x01", "Item") { ParentWeb = this }, new SPContentType("0x0101", "Document") { ParentWeb = this });
             Navigation = new SPNavigation();
             // The host provisions the catalog library of an app catalog site.
             if (WebTemplate.StartsWith("APPCATALOG", StringComparison.OrdinalIgnoreCase))
@@ -83,6 +83,18 @@ namespace Microsoft.SharePoint
         public SPContentTypeCollection ContentTypes { get; private set; }
 
         public SPNavigation Navigation { get; private set; }
+
+        /// <summary>The URL of the web's master page: default.master of the site collection's master page gallery.</summary>
+        public string MasterUrl
+        {
+            get { return Site.RootWeb.ServerRelativeUrl.TrimEnd('/') + "/_catalogs/masterpage/default.master"; }
+        }
+
+        /// <summary>The field types installed in the hive (TEMPLATE/XML/fldtypes*.xml).</summary>
+        public SPFieldTypeDefinitionCollection FieldTypeDefinitionCollection
+        {
+            get { return new SPFieldTypeDefinitionCollection(SPHive.FieldTypes().Select(t => new SPFieldTypeDefinition(t))); }
+        }
 
         public bool AllowUnsafeUpdates { get; set; }
 
@@ -313,6 +325,9 @@ namespace Microsoft.SharePoint
         public SPContentTypeId Id { get; private set; }
 
         public string Name { get; private set; }
+
+        /// <summary>The web of a web's content type; null for the copy a list holds.</summary>
+        internal SPWeb ParentWeb { get; set; }
     }
 
     public class SPContentTypeCollection : IEnumerable<SPContentType>
