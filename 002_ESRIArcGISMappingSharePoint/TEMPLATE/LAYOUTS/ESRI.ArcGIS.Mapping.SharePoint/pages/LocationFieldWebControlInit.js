@@ -23,9 +23,10 @@
         return;
 
     // The item's address parts, by locator address field: the form's current input for each mapped
-    // column, else the item's stored value.
+    // column (by its SharePoint 2013 or 2010 client id, whichever the form has), else the item's
+    // stored value.
     function addressParts() {
-        var elements = formElements.formElements_2013 || formElements.formElements_2010 || [];
+        var elements = (formElements.formElements_2013 || []).concat(formElements.formElements_2010 || []);
         var mapping = configuration && configuration.AddressFieldsMapping || {};
         var parts = [];
         for (var addressField in mapping) {
@@ -34,7 +35,7 @@
                 continue;
             elements.filter(function (e) { return e.FieldName == column; }).forEach(function (e) {
                 var input = parent.document.getElementById(e.ClientID);
-                if (input)
+                if (input && text == null)
                     text = e.Type == 'checkbox' ? String(input.checked) : input.value;
             });
             if (text == null && record && record.Values)
