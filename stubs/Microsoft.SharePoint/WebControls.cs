@@ -221,6 +221,16 @@ namespace Microsoft.SharePoint.WebControls
         }
     }
 
+    /// <summary>The page's form digest, the __REQUESTDIGEST field that a page's posts carry (and its page method calls as
+    /// the X-RequestDigest header) for SPUtility.ValidateFormDigest: the web's id and the time it was made.</summary>
+    public class FormDigest : Control
+    {
+        protected override void Render(HtmlTextWriter writer)
+        {
+            writer.Write("<input type=\"hidden\" name=\"__REQUESTDIGEST\" id=\"__REQUESTDIGEST\" value=\"{0},{1:R}\" />", SPContext.Current.Web.ID, DateTime.UtcNow);
+        }
+    }
+
     /// <summary>The editor of a field type's own settings on the field's settings page.</summary>
     public interface IFieldEditor
     {
