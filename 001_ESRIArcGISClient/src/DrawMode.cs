@@ -16,6 +16,7 @@ namespace ESRI.ArcGIS.Client
         Circle,
         Ellipse,
         LineSegment,
-        Line
+        /// <summary>The reshape tool's line: drawn as the polyline it stands for.</summary>
+        Line = Polyline
     }
 }
