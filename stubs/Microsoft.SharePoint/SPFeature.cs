@@ -61,7 +61,7 @@ namespace Microsoft.SharePoint
         }
     }
 
-    /// <summary>An element of a feature's manifest (Module, CustomAction, CustomActionGroup, Workflow) as it is written.</summary>
+    /// <summary>An element of a feature's manifest (Module, CustomAction, CustomActionGroup, Workflow): its name and its XML.</summary>
     public class SPElementDefinition
     {
         internal SPElementDefinition(string elementType, XmlNode xmlDefinition)
