@@ -5,7 +5,9 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Security;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web;
@@ -41,10 +43,13 @@ namespace SharePointHost
 
         /// <summary>In the web application's domain: creates the site collection at the web application's URL with the
         /// maps and search features activated and its home page, and, as a farm administrator does for the solution, the
-        /// Secure Store's group target application that the settings name, with a key; then hands each request of the
-        /// listener to ASP.NET.</summary>
+        /// Secure Store's group target application that the settings name, with a key, and the farm's trust of the
+        /// certificates in TrustedRoots; then hands each request of the listener to ASP.NET.</summary>
         public void Serve(string url)
         {
+            var trusted = Directory.GetFiles(Path.Combine(HttpRuntime.AppDomainAppPath, "TrustedRoots")).Select(file => new X509Certificate2(file, "").Thumbprint).ToList();
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
+                errors == SslPolicyErrors.None || trusted.Contains(new X509Certificate2(certificate).Thumbprint);
             SPSite site = SPWebService.ContentService.WebApplications.First().Sites.Add(url, "Esri Maps", "", 1033, "STS#0",
                 Environment.UserDomainName + "\\" + Environment.UserName, Environment.UserName, "");
             site.Features.Add(new Guid("0c7a4f47-c4f6-44cd-96ec-e30897f07bfc"));
