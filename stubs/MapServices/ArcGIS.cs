@@ -136,7 +136,7 @@ namespace MapServices
                 features = features.Select(f => new Dictionary<string, object>
                 {
                     { "attributes", f.Where(a => a.Key != "x" && a.Key != "y" && (fields.Contains("*") || fields.Contains(a.Key))).ToDictionary(a => a.Key, a => a.Value) },
-                    { "geometry", geometry ? Point(new[] { Convert.ToDouble(f["x"]), Convert.ToDouble(f["y"]) }, wkid) : null },
+                    { "geometry", geometry ? Point(LonLat(f, 4326), wkid) : null },
                 }),
             });
         }

@@ -62,13 +62,15 @@ namespace MapServices
             foreach (IDictionary<string, object> area in (object[])Serializer.DeserializeObject(p["studyAreas"]))
             {
                 double[] at = LonLat((IDictionary<string, object>)area["geometry"], inWkid);
+                Dictionary<Dictionary<string, object>, double> distance = layer.ToDictionary(f => f, f => Meters(LonLat(f, 4326), at));
+                string areaCountry = country ?? (string)layer.OrderBy(f => distance[f]).First()["COUNTRY"];
                 foreach (object radius in radii)
                 {
-                    var within = layer.Where(f => Meters(new[] { Convert.ToDouble(f["x"]), Convert.ToDouble(f["y"]) }, at) <= Convert.ToDouble(radius) * meters).ToList();
+                    var within = layer.Where(f => distance[f] <= Convert.ToDouble(radius) * meters).ToList();
                     var attributes = new Dictionary<string, object>
                     {
                         { "ID", features.Count.ToString() },
-                        { "sourceCountry", country ?? (string)layer.OrderBy(f => Meters(new[] { Convert.ToDouble(f["x"]), Convert.ToDouble(f["y"]) }, at)).First()["COUNTRY"] },
+                        { "sourceCountry", areaCountry },
                     };
                     if (!collections.Contains("GlobalIntersect"))
                         foreach (string variable in variables)

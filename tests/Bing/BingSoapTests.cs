@@ -23,12 +23,6 @@ namespace ESRI.ArcGIS.Mapping.Tests.Bing
             WebRequest.DefaultWebProxy = new WebProxy(StandIn.Server.Url, true);
         }
 
-        static async Task<T> Completed<T>(TaskCompletionSource<T> done)
-        {
-            Assert.Same(done.Task, await Task.WhenAny(done.Task, Task.Delay(10000)));
-            return done.Task.Result;
-        }
-
         [Fact]
         public async Task GeocodeFindsTheAddressAtTheMinimumConfidence()
         {
@@ -43,7 +37,7 @@ namespace ESRI.ArcGIS.Mapping.Tests.Bing
             geocoder.MinimumConfidence = Confidence.Medium;
             var done = new TaskCompletionSource<(object Sender, GeocodeCompletedEventArgs Args)>();
             geocoder.Geocode("paris, t", (s, e) => done.SetResult((s, e)), "state");
-            var completed = await Completed(done);
+            var completed = await LocalServer.Within(done.Task);
             Assert.Same(geocoder, completed.Sender);
             Assert.Equal("state", completed.Args.UserState);
             Assert.Equal(new[] { "Paris, Texas" }, completed.Args.Result.Results.Select(r => r.DisplayName));
@@ -69,7 +63,7 @@ namespace ESRI.ArcGIS.Mapping.Tests.Bing
 
             var done = new TaskCompletionSource<(object Sender, CalculateRouteCompletedEventArgs Args)>();
             routing.Route(stops, (s, e) => done.SetResult((s, e)));
-            var completed = await Completed(done);
+            var completed = await LocalServer.Within(done.Task);
             Assert.Same(routing, completed.Sender);
             Assert.Single(completed.Args.Result.Result.Routes[0].RoutePath.Lines);
         }
