@@ -1,6 +1,6 @@
 // Stand-in map services: ArcGIS Server's REST operations that the client library's tasks send — the
-// token service, a geocode service, a map service layer's query (the sample layer), a geoprocessing
-// tool (Divide), uploads, and an image service (a synthetic raster whose value at x, y is 10x + y).
+// token service, a geocode service, a map service layer's description and query (the sample layer), a
+// geoprocessing tool (Divide), uploads, and an image service (a synthetic raster whose value at x, y is 10x + y).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -115,6 +115,26 @@ namespace MapServices
                 }).ToList();
             }
             return selected.ToList();
+        }
+
+        /// <summary>The sample layer's description: its name, geometry type and fields (x and y are its points).</summary>
+        Reply Layer()
+        {
+            return Json(new
+            {
+                id = 0,
+                name = "Cities",
+                type = "Feature Layer",
+                geometryType = "esriGeometryPoint",
+                objectIdField = "OBJECTID",
+                fields = layer[0].Keys.Where(name => name != "x" && name != "y").Select(name => new
+                {
+                    name,
+                    alias = name,
+                    type = name == "OBJECTID" ? "esriFieldTypeOID" : layer[0][name] is string ? "esriFieldTypeString"
+                        : layer.All(f => f[name] is int) ? "esriFieldTypeInteger" : "esriFieldTypeDouble",
+                }),
+            });
         }
 
         Reply Query(Request r)

@@ -238,6 +238,8 @@ namespace MapServices
                 case "GeocodeServer":
                     return Geocode(r, rest[0]);
                 case "MapServer":
+                    if (rest.Length == 1 && rest[0] == "0")
+                        return Layer();
                     return rest.Length == 2 && rest[0] == "0" && rest[1] == "query" ? Query(r) : Error(400, "Invalid URL", r.Path);
                 case "GPServer":
                     return Geoprocess(r, rest);

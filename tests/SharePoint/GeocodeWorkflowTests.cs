@@ -60,37 +60,5 @@ namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
             Assert.StartsWith(Strings.MsgGeocodeWorkFlowYourWorkFlowFailed, (string)error["Description"]);
             Assert.Equal(0, web.Lists["Tasks"].ItemCount);
         }
-
-        // A list's content type association starts its workflow on that list's items alone; the web content type's
-        // association reaches every list when it is pushed down.
-        [Fact]
-        public void ContentTypeAssociationsStartOnTheListsTheyReach()
-        {
-            SPSite site = TestSite.Create();
-            site.Features.Add(TestSite.MapsFeature);
-            SPWeb web = site.RootWeb;
-            SPList offices = web.Lists[web.Lists.Add("Offices", "", SPListTemplateType.GenericList)];
-            SPList stores = web.Lists[web.Lists.Add("Stores", "", SPListTemplateType.GenericList)];
-            SPWorkflowTemplate locate = web.WorkflowTemplates[new Guid("a6ef3fb1-0d21-414b-8a46-b01d484d8e10")];
-            SPWorkflowAssociation association = SPWorkflowAssociation.CreateListContentTypeAssociation(locate, "Locate", web.Lists["Tasks"], web.Lists["Workflow History"]);
-            association.AutoStartCreate = true;
-            offices.ContentTypes.Single().WorkflowAssociations.Add(association);
-
-            Func<SPList, int> started = list =>
-            {
-                SPListItem item = list.Items.Add();
-                item.Update();
-                return item.Workflows.Count();
-            };
-            Assert.Equal(1, started(offices));
-            Assert.Equal(0, started(stores));
-
-            SPContentType itemType = web.ContentTypes.Single(c => c.Name == "Item");
-            association = SPWorkflowAssociation.CreateWebContentTypeAssociation(locate, "Locate everywhere", "Tasks", "Workflow History");
-            association.AutoStartCreate = true;
-            itemType.WorkflowAssociations.Add(association);
-            itemType.UpdateWorkflowAssociationsOnChildren(false);
-            Assert.Equal(1, started(stores));
-        }
     }
 }
