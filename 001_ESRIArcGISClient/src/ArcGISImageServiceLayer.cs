@@ -737,7 +737,7 @@ namespace ESRI.ArcGIS.Client
         private void GetKeyProperties(Action<System.Collections.Generic.IDictionary<string, object>, Exception> onCompleted, int? rasterID = null)
         {
             // A raster ID selects "{url}/{id}/info/keyProperties"; with no ID the service-wide
-            // "{url}/keyProperties" is requested. No "f=json" is added here, unlike the other info
+            // "{url}/keyProperties" is requested. "f=json" is added here, as in the other info
             // requests.
             var req = new WebRequest()
             {
@@ -746,6 +746,7 @@ namespace ESRI.ArcGIS.Client
             };
 
             req.Parameters = new System.Collections.Generic.Dictionary<string, string>();
+            req.Parameters.Add("f", "json");
 
             if (!string.IsNullOrEmpty(Token))
             {
