@@ -322,6 +322,7 @@ namespace ESRI.ArcGIS.Client
                 if (layers != value)
                 {
                     layers = value;
+                    _layerTree = null;
                     OnPropertyChanged("Layers");
                 }
             }
@@ -553,8 +554,7 @@ namespace ESRI.ArcGIS.Client
         /// <param name="layerID"></param> 
         public bool GetLayerVisibility(int layerID)
         {
-            // The tree is built lazily on first use and then kept, so it reflects the Layers
-            // present at that time.
+            // The tree is built lazily on first use, and again after Layers change.
             InitLayerTree();
             if (_layerTree == null)
                 return false;
