@@ -740,10 +740,9 @@ namespace ESRI.ArcGIS.Client
         if (firstPoint > 0 && pnts.Count > firstPoint)
         {
           MapPoint firstPointMp = pnts[firstPoint];
-          // This requires X and Y both to differ from the first point; a vertex sharing either
-          // coordinate with the start is treated as the start itself, and the whole drawing is
-          // cleared.
-          if (mp.X != firstPointMp.X && mp.Y != firstPointMp.Y)
+          // A vertex at the same X and Y as the first point is treated as the start itself, and
+          // the whole drawing is cleared.
+          if (mp.X != firstPointMp.X || mp.Y != firstPointMp.Y)
           {
             RemoveVertex(pnts, firstPoint);
           }
@@ -1114,10 +1113,9 @@ namespace ESRI.ArcGIS.Client
       {
         if (pnts.Count > removeIndex - 1)
         {
-          // The point is inserted twice so the vertex becomes fixed and a copy becomes the new
-          // rubber-band point that mouse moves drag. With ring [A, A, A], a click at B gives [A,
-          // B, B, A].
-          pnts.Insert(pnts.Count - removeIndex, mp);
+          // The point is inserted once before the rubber-band point, so the vertex becomes fixed
+          // and the rubber-band point keeps following mouse moves. With ring [A, B, A], a click
+          // at B gives [A, B, B, A].
           pnts.Insert(pnts.Count - removeIndex, mp);
         }
       }
