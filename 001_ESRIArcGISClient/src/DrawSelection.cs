@@ -221,7 +221,7 @@ namespace ESRI.ArcGIS.Client
         /// <param name="e">Event data for the event.</param>
         private void Map_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            // Stylus input is ignored in all handlers, so only mouse and other input draws.
+            // Touch input is ignored in all handlers, so only mouse and other input draws.
             if (IsTouchDevice(e))
             {
                 return;
@@ -446,12 +446,12 @@ namespace ESRI.ArcGIS.Client
         #endregion
 
         /// <summary>
-        /// Whether the input comes from a stylus tablet device.
+        /// Whether the input comes from a touch tablet device.
         /// </summary>
         private bool IsTouchDevice(MouseEventArgs e)
         {
-            // Returns true only for stylus tablet input; touch and mouse return false.
-            if (e.StylusDevice != null && e.StylusDevice.TabletDevice.Type == TabletDeviceType.Stylus)
+            // Returns true only for touch tablet input; stylus and mouse return false.
+            if (e.StylusDevice != null && e.StylusDevice.TabletDevice.Type == TabletDeviceType.Touch)
                 return true;
             return false;
         }
