@@ -192,9 +192,9 @@ namespace ESRI.ArcGIS.Client
                 case ScaleMode.Envelope:
                     {
                         // Normalises the two corners into an envelope with the given anchoring,
-                        // then maps the template's 0..1 space onto it.
+                        // then maps the template's own extent onto it.
                         Envelope envelope = Transform.UpdateEnvelope(startPoint, endPoint, System.Windows.VerticalAlignment.Bottom, System.Windows.HorizontalAlignment.Left);
-                        return Transform.Scale(new Envelope(0, 0, 1, 1), envelope, polygon, null, false);
+                        return Transform.Scale(polygon.Extent, envelope, polygon, null, false);
                     }
                 case ScaleMode.Distance:
                     {
