@@ -93,10 +93,11 @@ namespace ESRI.ArcGIS.Client
 
       OnProgress(0);
 
-      // The id is taken when the callback runs rather than when the request is made, so each
-      // completion claims the newest stamp.
+      // The id is taken when the request is made, so a completion from an older request fails
+      // the id check.
+      int id = ++requestID;
       GetSource(extent, width, height, 
-        (image, w, h, env) => getSourceComplete(image, w, h, env, useTransitions, ++requestID));
+        (image, w, h, env) => getSourceComplete(image, w, h, env, useTransitions, id));
     }
 
     private void getSourceComplete(ImageSource source, int width, int height, Envelope extent, bool useTransitions, int id)
