@@ -941,9 +941,9 @@ namespace ESRI.ArcGIS.Client
             }
 
             /// <summary>
-            /// Fires when the token expires, but never sooner than two minutes from now. The
-            /// interval is capped at Int32.MaxValue ms, since DispatcherTimer rejects longer
-            /// intervals. Without an expiry date, no timer starts.
+            /// Fires two minutes before the token expires, but never sooner than two minutes from
+            /// now. The interval is capped at Int32.MaxValue ms, since DispatcherTimer rejects
+            /// longer intervals. Without an expiry date, no timer starts.
             /// </summary>
             private void StartRefreshTimer()
             {
@@ -951,7 +951,7 @@ namespace ESRI.ArcGIS.Client
                 if (ExpirationDate != null)
                 {
                     // start a timer to refresh
-                    TimeSpan interval = ExpirationDate.Value - DateTime.UtcNow;
+                    TimeSpan interval = ExpirationDate.Value - DateTime.UtcNow - _tokenRefreshBuffer;
                     if (interval <= _tokenRefreshBuffer)
                         interval = _tokenRefreshBuffer;
                     if (interval.TotalMilliseconds > Int32.MaxValue)
