@@ -34,7 +34,7 @@ namespace ESRI.ArcGIS.Client
     {
         protected override double EaseInCore(double normalizedTime)
         {
-            return Math.Pow(normalizedTime, 3);
+            return Math.Pow(normalizedTime, 4);
         }
     }
 }
