@@ -410,8 +410,9 @@ namespace ESRI.ArcGIS.Client
                 root.ClearActiveEditGeometry(root.Map);
             }
 
-            // This runs even right after a disable, which marks this instance active again.
-            root.SetActiveEditGeometry(root.Map);
+            else
+                // Only an enabled instance marks itself active.
+                root.SetActiveEditGeometry(root.Map);
         }
 
 
@@ -999,6 +1000,21 @@ namespace ESRI.ArcGIS.Client
                 if (layerGraphic != null)
                 {
                     layerGraphic.Visibility = Visibility.Visible;
+                    if (layerGraphic.Geometry != null)
+                        layerGraphic.Geometry.GeometryChanged -= OriginalGeometry_GeometryChanged;
+                    if (layerGraphic.Layer != null)
+                    {
+                        if (layerGraphic.Layer.Map != null)
+                        {
+                            layerGraphic.Layer.Map.Layers.CollectionClearing -= Graphics_CollectionClearing;
+                            layerGraphic.Layer.Map.Layers.CollectionChanged -= Graphics_CollectionChanged;
+                        }
+                        if (layerGraphic.Layer.Graphics != null)
+                        {
+                            layerGraphic.Layer.Graphics.CollectionClearing -= Graphics_CollectionClearing;
+                            layerGraphic.Layer.Graphics.CollectionChanged -= Graphics_CollectionChanged;
+                        }
+                    }
                     // The edited geometry is written back only when it changed and the edit was
                     // not cancelled. Only then is the original's element dropped, so that it is
                     // redrawn.
@@ -1894,7 +1910,7 @@ namespace ESRI.ArcGIS.Client
             SetDraggingVertex(null);
 
             // A point has no handle to keep, so the edit ends as soon as its drag ends.
-            if (activeGraphic != null && activeGraphic.Geometry is MapPoint)
+            if (vertexLayer != null && activeGraphic != null && activeGraphic.Geometry is MapPoint)
                 StopEdit();
         }
 
