@@ -2227,6 +2227,7 @@ namespace ESRI.ArcGIS.Client
               service.SimplifyCompleted += GeometryService_SimplifyCompleted;
               // The edited graphic and the command parameter travel in a two-item state read back
               // by the simplify handler.
+              ev.IsEnabled = false;
               service.SimplifyAsync(results, new object[] { result, commandParameter });
               return;
             }
