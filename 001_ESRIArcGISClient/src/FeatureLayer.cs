@@ -1417,6 +1417,10 @@ namespace ESRI.ArcGIS.Client
 
                 if (args.Cancel)
                 {
+                    foreach (Graphic g in creates.Concat(updates).Concat(deletes))
+                    {
+                        g.ClearValue(IsSubmittedProperty);
+                    }
                     return;
                 }
 
