@@ -790,6 +790,8 @@ namespace ESRI.ArcGIS.Client.FeatureService.Editing
                    (SelectedPolygons == null || !SelectedPolygons.GetEnumerator().MoveNext()) ||
                    !(geometry is Polygon) && !(geometry is Polyline)) return;
 
+            selectedGraphics.Clear();
+
             /*If supplied with the SelectedPolygons, call AutoComplete*/
             if (SelectedPolygons != null && SelectedPolygons.GetEnumerator().MoveNext())
             {
