@@ -86,7 +86,7 @@ namespace ESRI.ArcGIS.Client.FeatureService.Editing
             selected = FilteredGraphics(layer, selected);
 
             // Check for proper geometry
-            if (selected.Count > 0 && geometry is ESRI.ArcGIS.Client.Geometry.Polyline)
+            if (selected != null && selected.Count > 0 && geometry is ESRI.ArcGIS.Client.Geometry.Polyline)
             {
                 // Get the GeometryService
                 GeometryService gs = GetGeometryService();
@@ -134,8 +134,8 @@ namespace ESRI.ArcGIS.Client.FeatureService.Editing
             // LayerInfo must have loaded to know if Features support the Cut operation or not
             if (featureLayer.LayerInfo != null)
             {
-                // Include added graphics in operation
-                var candidates = new List<Graphic>(featureLayer.NewGraphics);
+                // Include selected added graphics in operation
+                var candidates = new List<Graphic>(selected.Where(g => featureLayer.NewGraphics.Contains(g)));
 
                 // Include selected graphics that allow geometry updates if the user has AddAllowed / UpdateAllowed
                 if (featureLayer.LayerInfo.AllowGeometryUpdates && featureLayer.LayerInfo.IsUpdateAllowed && featureLayer.LayerInfo.IsAddAllowed)
@@ -143,13 +143,13 @@ namespace ESRI.ArcGIS.Client.FeatureService.Editing
                     // Selected graphics are added only when the layer allows geometry updates,
                     // updates and adds, and then only those passing the per-feature geometry
                     // update check.
-                    candidates.AddRange(selected.Where(featureLayer.IsGeometryUpdateAllowed));
+                    candidates.AddRange(selected.Where(g => !candidates.Contains(g) && featureLayer.IsGeometryUpdateAllowed(g)));
                 }
 
                 return candidates;
             }
-            // Returns null while LayerInfo has not loaded, so GeometryServiceAction would fail on
-            // selected.Count.
+            // Returns null while LayerInfo has not loaded, which GeometryServiceAction treats as
+            // nothing to cut.
             return null;
         }
 
@@ -166,8 +166,8 @@ namespace ESRI.ArcGIS.Client.FeatureService.Editing
                 // Check the status
                 var orig = state.Graphics;
                 // The results are used only when there are more pieces than originals, which means
-                // at least one graphic was actually split; otherwise no completion event is raised
-                // for that case.
+                // at least one graphic was actually split; otherwise an empty completion event is
+                // raised for that case.
                 if ((e.Results != null) && (orig != null) && (e.Results.Count > orig.Count) && (e.UserState != null))
                 {
                     var done = new List<Graphic>();
@@ -269,6 +269,7 @@ namespace ESRI.ArcGIS.Client.FeatureService.Editing
                         }
                     }
                 }
+                OnCutCompleted(this, new GraphicsEventArgs(new List<Graphic>(), null));
             }
             else
             {
