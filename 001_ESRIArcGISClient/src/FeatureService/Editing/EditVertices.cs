@@ -484,10 +484,13 @@ namespace ESRI.ArcGIS.Client.FeatureService.Editing
         /// </summary>
         private void MoveOrEditGraphic(Graphic graphic, MapPoint mapPoint, bool isTouch)
         {
-            // Raises the canceled event when geometry updates are not allowed, but does not
-            // return, so the drag or edit below still starts.
+            // Raises the canceled event when geometry updates are not allowed and returns, so
+            // no drag or edit starts.
             if (graphic.Layer is FeatureLayer && !(graphic.Layer as FeatureLayer).IsGeometryUpdateAllowed(graphic))
+            {
                 OnEditVerticesCanceled();
+                return;
+            }
 
             if (graphic.Geometry is MapPoint)
             {
@@ -619,7 +622,9 @@ namespace ESRI.ArcGIS.Client.FeatureService.Editing
 
             if (editGraphic != null)
             {
+                Graphic dragged = moveGraphic;
                 CompleteEdit(editGraphic);
+                moveGraphic = dragged;
             }
             if (moveGraphic != null)
             {
