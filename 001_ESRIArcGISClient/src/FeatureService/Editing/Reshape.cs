@@ -122,13 +122,13 @@ namespace ESRI.ArcGIS.Client.FeatureService.Editing
 			{
 				// Newly added graphics are always allowed; existing ones are added only when the
 				// layer allows geometry updates and edits to the feature.
-				List<Graphic> outSelection = new List<Graphic>(featLayer.NewGraphics);
+				List<Graphic> outSelection = new List<Graphic>(selected.Where((g) => featLayer.NewGraphics.Contains(g)));
 
 				//If updates are allowed, we must find the ones which are allowed to be updated.
 				if (featLayer.LayerInfo.AllowGeometryUpdates &&
 					featLayer.LayerInfo.IsUpdateAllowed)
 				{
-					outSelection.AddRange(selected.Where((g) => featLayer.IsGeometryUpdateAllowed(g)));
+					outSelection.AddRange(selected.Where((g) => !outSelection.Contains(g) && featLayer.IsGeometryUpdateAllowed(g)));
 				}
 
 				return outSelection;
