@@ -512,6 +512,17 @@ namespace ESRI.ArcGIS.Client.FeatureService.Editing
         // replaced here, so client-side hits gathered earlier are not reported.
         if (l.Mode == FeatureLayer.QueryMode.SelectionOnly && Mode == SelectionMode.New)
           RemoveGraphics(l.Graphics, l, affectedGraphics, objectIDField);
+        else if (l.Mode == FeatureLayer.QueryMode.OnDemand && Mode == SelectionMode.New && l.Graphics != null)
+        {
+          foreach (Graphic g in l.Graphics)
+          {
+            if (g.Selected)
+            {
+              g.Selected = false;
+              affectedGraphics.Add(g);
+            }
+          }
+        }
         OnSpatialSelectCompleted(this, new GraphicsEventArgs(affectedGraphics, l));
       }
     }
@@ -563,7 +574,7 @@ namespace ESRI.ArcGIS.Client.FeatureService.Editing
     /// </summary>
     public void Execute(Geometry.Geometry selector)
     {
-      executeSpatialSelect(selector, Mode);
+      executeSpatialSelect(selector, Mode == SelectionMode.Keyboard ? SelectionMode.New : Mode);
     }
   }
 }
