@@ -120,8 +120,8 @@ namespace ESRI.ArcGIS.Client.FeatureService.Editing
             // The first graphic receives the union result, so it needs geometry-update rights;
             // every other graphic is deleted, so each needs delete rights. An empty list or a
             // failed check raises completion with an empty list and returns false.
-            if (selected.Count > 0 && flayer.IsGeometryUpdateAllowed(selected.First()) &&
-                        selected.Skip<Graphic>(1).All(flayer.IsDeleteAllowed))
+            if (selected.Count > 0 && (flayer == null || (flayer.IsGeometryUpdateAllowed(selected.First()) &&
+                        selected.Skip<Graphic>(1).All(flayer.IsDeleteAllowed))))
             {
                 // The first geometry is stamped with the map's spatial reference so the union
                 // request carries it.
@@ -151,16 +151,16 @@ namespace ESRI.ArcGIS.Client.FeatureService.Editing
 
             if (flayer.LayerInfo != null)
             {
-                // New graphics are always included; selected ones join only when the layer allows
-                // geometry updates, updates and deletes.
-                List<Graphic> graphics = new List<Graphic>(flayer.NewGraphics);
+                // Selected new graphics are always included; other selected ones join only when the
+                // layer allows geometry updates, updates and deletes.
+                List<Graphic> graphics = new List<Graphic>(selected.Where(f => flayer.NewGraphics.Contains(f)));
                 //if union can proceed, then put a list of all selected graphics into the collection
                 if (flayer.LayerInfo.AllowGeometryUpdates && flayer.LayerInfo.IsUpdateAllowed && flayer.LayerInfo.IsDeleteAllowed)
-                    graphics.AddRange(selected.Where((f => flayer.IsGeometryUpdateAllowed(f))));
+                    graphics.AddRange(selected.Where(f => !graphics.Contains(f) && flayer.IsGeometryUpdateAllowed(f)));
 
                 return graphics;
             }
-            return null;
+            return new List<Graphic>();
         }
 
         /// <summary>
