@@ -36,7 +36,9 @@ namespace ESRI.ArcGIS.Client.FeatureService
         /// selection brush, a null url and feature collection mode off.
         /// </summary>
         private FeatureLayerInfo()
-        { }
+        {
+            Capabilities = new string[0];
+        }
         /// <summary>
         /// Capabilities starts empty rather than null so IsReadOnly and the Is*Allowed checks can
         /// enumerate it before or without any parse.
