@@ -374,10 +374,10 @@ namespace ESRI.ArcGIS.Client.FeatureService.Symbols
         // points.
         json.AppendProperty("width", ArcGISJsonWriter.FromPixelsToPoints(Width), true);
         json.AppendProperty("height", ArcGISJsonWriter.FromPixelsToPoints(Height), true);
-        // The sign of the angle and of the x offset is dropped before writing, while the y offset
+        // The angle and the x offset are negated back, as they were when read, while the y offset
         // keeps its sign.
-        json.AppendProperty("angle", Math.Abs(Angle), true);
-        json.AppendProperty("xoffset", Math.Abs(ArcGISJsonWriter.FromPixelsToPoints(XOffsetFromCenter)), true);
+        json.AppendProperty("angle", -Angle, true);
+        json.AppendProperty("xoffset", -ArcGISJsonWriter.FromPixelsToPoints(XOffsetFromCenter), true);
         json.AppendProperty("yoffset", ArcGISJsonWriter.FromPixelsToPoints(YOffsetFromCenter), true);
 
         json.EndObject();
