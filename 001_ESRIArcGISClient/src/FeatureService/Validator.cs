@@ -36,7 +36,7 @@ namespace ESRI.ArcGIS.Client.FeatureService {
                 return null;
 
             if(newValue != null) {
-                // The runtime type must match exactly, with no conversion, so a short for an
+                // The runtime type must match exactly (a geometry may be any subclass), with no conversion, so a short for an
                 // Integer field or an int for a Double field is rejected. A null value skips this
                 // check.
                 switch(field.Type) {
@@ -65,7 +65,7 @@ namespace ESRI.ArcGIS.Client.FeatureService {
                             return new ValidationException(Resources.Validation_InvalidDateTimeType);
                         break;
                     case Field.FieldType.Geometry:
-                        if(newValue.GetType() != typeof(ESRI.ArcGIS.Client.Geometry.Geometry))
+                        if(!(newValue is ESRI.ArcGIS.Client.Geometry.Geometry))
                             return new ValidationException(Resources.Validation_InvalidGeometryType);
                         break;
                 }
