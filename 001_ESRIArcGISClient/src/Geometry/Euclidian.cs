@@ -49,11 +49,15 @@ namespace ESRI.ArcGIS.Client.Geometry
                 // Leading null points are copied unchanged, and x0 and y0 start at the first
                 // non-null point.
                 int j = -1;
-                while (path[++j] == null)
+                while (++j < path.Count && path[j] == null)
                     dpath.Add(path[j]);
+
+                if (j >= path.Count)
+                    continue;
 
                 double x0 = path[j].X;
                 double y0 = path[j].Y;
+                dpath.Add(new MapPoint(x0, y0));
 
                 for (; j < path.Count - 1; j++)
                 {
@@ -213,6 +217,7 @@ namespace ESRI.ArcGIS.Client.Geometry
                 for (; i <= j; i++)
                 {
                     p2 = ring[i];
+                    if (p2 == null) continue;
                     partArea += (p2.X * p1.Y - p1.X * p2.Y);
                     p1 = p2;
                 }
