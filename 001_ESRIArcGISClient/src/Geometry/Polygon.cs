@@ -59,6 +59,7 @@ namespace ESRI.ArcGIS.Client.Geometry
                     RemovePointCollectionEvents(rings);
                 }
                 rings = value;
+                extent = null;
 
                 if(rings != null)
                 {
@@ -161,8 +162,8 @@ namespace ESRI.ArcGIS.Client.Geometry
             // Events are ignored from a collection that is no longer one of the rings.
             if (Rings.Contains(sender as PointCollection))
             {
-                raiseGeometryChanged();
                 extent = null;
+                raiseGeometryChanged();
             }
         }
 
