@@ -171,7 +171,7 @@ namespace ESRI.ArcGIS.Client
                 {
                     // Control Template has changed - set new Template to get new control and bindings.
                     //---------------------------------------------------------------------------------
-                    element.Template = this.Symbol.ControlTemplate;
+                    element.Template = ((Symbol)sender).ControlTemplate;
                 }
             }
         }
