@@ -226,9 +226,16 @@ namespace ESRI.ArcGIS.Client
                 // bits, e.g. (3,5) gives 196613. Negative or large cell indices can produce
                 // overlapping keys.
                 var index = (cx << 16) | cy;
-                // When two clusters land on the same key, the later one overwrites the earlier,
-                // which is then dropped from the result.
-                newDictionary[index] = cluster;
+                // When two clusters land on the same key, the later one is merged into the earlier
+                // and another pass is run.
+                Cluster existing;
+                if (newDictionary.TryGetValue(index, out existing) && existing != cluster)
+                {
+                    merge(existing, cluster);
+                    m_overlapExists = true;
+                }
+                else
+                    newDictionary[index] = cluster;
 
                 if (worker.CancellationPending)
                     return null;
