@@ -1162,9 +1162,9 @@ namespace ESRI.ArcGIS.Client
             g.PropertyChanged -= g_PropertyChanged;
             g.AttributeValueChanged -= g_AttributeValueChanged;
             g.ElementReferenceChanging -= g_ElementReferenceChanging;
-            // The dictionary indexer throws if the graphic is not tracked.
-            DisplayGraphic dg = displayGraphics[g];
-            if (dg != null)
+            // A graphic that is not tracked has no display graphic to drop.
+            DisplayGraphic dg;
+            if (displayGraphics.TryGetValue(g, out dg) && dg != null)
             {
                 displayGraphics.Remove(g);
 
@@ -1339,6 +1339,7 @@ namespace ESRI.ArcGIS.Client
                 gfxs = clusterCache;
                 foreach (var g in clusterCache)
                 {
+                    g.Graphic.ElementReferenceChanging -= g_ElementReferenceChanging;
                     g.Graphic.ElementReferenceChanging += g_ElementReferenceChanging;
                 }
                 fromClustererCache = true;
@@ -2193,7 +2194,7 @@ namespace ESRI.ArcGIS.Client
 
                 elm.InvalidatePath(Canvas.Resolution, Canvas.Origin);
 
-                LayerCanvas.SetExtent(this, geom.Extent);
+                LayerCanvas.SetExtent(elm, geom.Extent);
                 Canvas.Children.Add((GraphicElement)elm);
             }
         }
