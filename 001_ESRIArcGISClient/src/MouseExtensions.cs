@@ -37,8 +37,9 @@ namespace ESRI.ArcGIS.Client
 
         public static void AddDoubleClick(this Graphic element, MouseButtonEventHandler handler)
         {
-            // Every call subscribes the press handler again, so adding twice attaches it twice.
-            // Each RemoveDoubleClick call detaches one subscription.
+            // The press handler is subscribed at most once, however many handlers are added.
+            // It stays attached while any double-click handler remains.
+            element.MouseLeftButtonDown -= element_MouseLeftButtonDown;
             element.MouseLeftButtonDown += element_MouseLeftButtonDown;
 
             var list = element.GetValue(DoubleClickHandlersProperty) as List<MouseButtonEventHandler>;
@@ -65,6 +66,8 @@ namespace ESRI.ArcGIS.Client
                 // starts with a fresh list.
                 if (list.Count == 0)
                     element.ClearValue(DoubleClickHandlersProperty);
+                else
+                    element.MouseLeftButtonDown += element_MouseLeftButtonDown;
             }
         }
 
