@@ -541,9 +541,8 @@ namespace ESRI.ArcGIS.Client.Services
                 
                 foreach (var item in definition)
                 {
-                    // Time options are joined above but not passed here, so they are not written
-                    // to the JSON.
-                    BuildDynamicLayerEntry(jw, item.Info.ID, item.Info.Source, item.Option, item.Definition == null ? null : item.Definition.Definition);
+                    // Time options joined above are passed here, so they are written to the JSON.
+                    BuildDynamicLayerEntry(jw, item.Info.ID, item.Info.Source, item.Option, item.Definition == null ? null : item.Definition.Definition, item.LayerTimeOption);
                 }
                 jw.EndArray();
             }
@@ -585,7 +584,7 @@ namespace ESRI.ArcGIS.Client.Services
                         int endTypeIndex = rendererJson.Substring(typeIndex).IndexOf("\",");
                         if (endTypeIndex > -1)
                             rendererJson = rendererJson.Substring(0, typeIndex) + rendererJson.Substring(typeIndex + endTypeIndex + 2);
-                        typeIndex = rendererJson.IndexOf("\"__type\":");
+                        typeIndex = rendererJson.IndexOf("\"__type\":", endTypeIndex > -1 ? typeIndex : typeIndex + 1);
                     }
                     jw.WriteJsonValue(rendererJson);
                 }
