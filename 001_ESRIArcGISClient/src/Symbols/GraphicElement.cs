@@ -472,7 +472,7 @@ namespace ESRI.ArcGIS.Client.Symbols
 
                     if (pathElement is Path)
                         (pathElement as Path).Data = PathGeometry;
-                    else
+                    else if (pathElement != null)
                         pathElement.Clip = PathGeometry;
                 }
             }
