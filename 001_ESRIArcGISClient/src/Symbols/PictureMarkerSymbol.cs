@@ -12,6 +12,8 @@ namespace ESRI.ArcGIS.Client.Symbols
     public sealed class PictureMarkerSymbol : MarkerSymbol, IJsonSerializable
     {
         private string imageData;
+        private string imageUrl;
+        private string imageContentType;
 
         /// <summary>Initializes an instance of the PictureMarkerSymbol class.</summary>
         public PictureMarkerSymbol()
@@ -37,6 +39,9 @@ namespace ESRI.ArcGIS.Client.Symbols
         private static void OnSourcePropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             PictureMarkerSymbol symbol = d as PictureMarkerSymbol;
+            symbol.imageData = null;
+            symbol.imageUrl = null;
+            symbol.imageContentType = null;
             symbol.OnPropertyChanged("Source");
         }
 
@@ -97,18 +102,20 @@ namespace ESRI.ArcGIS.Client.Symbols
 		}	
 
         /// <summary>
-        /// Image data is cached after the first lookup; url and contentType are read only on that
-        /// lookup, so later calls can leave out url and contentType.
+        /// Image data is cached after the first lookup, together with url and contentType, so
+        /// later calls reuse all three.
         /// </summary>
         private string ToJsonInternal(Action jsonReady, out bool dataPending)
         {
-            string contentType = null;
-            string url = null;
+            string contentType = imageContentType;
+            string url = imageUrl;
             dataPending = false;
             if (imageData == null)
             {
                 ImageSourceExtension.GetImageInfo(Source, out contentType, out url,
                                                   out imageData);
+                imageContentType = contentType;
+                imageUrl = url;
             }
 
             // With neither a URL nor embedded data the symbol cannot be written, so
