@@ -108,7 +108,12 @@ namespace ESRI.ArcGIS.Client.Symbols
                     AlignmentY = in_brush.AlignmentY,
                     RelativeTransform = in_brush.RelativeTransform,
                     Transform = in_brush.Transform,
-                    Stretch = in_brush.Stretch
+                    Stretch = in_brush.Stretch,
+                    TileMode = in_brush.TileMode,
+                    Viewbox = in_brush.Viewbox,
+                    ViewboxUnits = in_brush.ViewboxUnits,
+                    Viewport = in_brush.Viewport,
+                    ViewportUnits = in_brush.ViewportUnits
                 };
             }
             else if (brush is W.DrawingBrush)
@@ -463,7 +468,7 @@ namespace ESRI.ArcGIS.Client.Symbols
                         Source = sym.Source,
                         BorderStyle = sym.BorderStyle,
                         //interpolation
-                        Color = (brush != null) ? brush : sym.Color,
+                        Color = (brush != null) ? (ClonedBrush(brush) ?? brush) : sym.Color,
                         Height = size,
                         Width = size,
                         Opacity = (!double.IsNaN(opacity)) ? opacity : sym.Opacity,
