@@ -486,7 +486,7 @@ namespace ESRI.ArcGIS.Client.Tasks
                     ValidateGeometryAndSpatialReference(allGraphics);
 
                     firstGeometry = (from g in allGraphics
-                                     where g.Geometry != null
+                                     where g != null && g.Geometry != null
                                      select g.Geometry).FirstOrDefault();
 
                     if (firstGeometry != null)
@@ -505,6 +505,8 @@ namespace ESRI.ArcGIS.Client.Tasks
                     // and that flag is passed to the feature writer.
                     foreach (var graphic in allGraphics)
                     {
+                        if (graphic == null)
+                            continue;
                         if (graphic.Geometry is MapPoint)
                         {
                             if (!hasZ && !double.IsNaN((graphic.Geometry as MapPoint).Z))
@@ -827,11 +829,11 @@ namespace ESRI.ArcGIS.Client.Tasks
                 // graphic's attributes. Graphics without that attribute are skipped. Otherwise the
                 // list stored at construction is returned. Evaluation is deferred, so it reflects
                 // the state at the time of enumeration.
-                if (Features != null && objectIDs != null && !string.IsNullOrEmpty(ObjectIdFieldName))
+                if (Features != null && !string.IsNullOrEmpty(ObjectIdFieldName))
                 {
                     foreach (var g in Features)
                     {
-                        if (g.Attributes.ContainsKey(ObjectIdFieldName))
+                        if (g != null && g.Attributes.ContainsKey(ObjectIdFieldName))
                             yield return g.Attributes[ObjectIdFieldName];
                     }
                 }

@@ -993,6 +993,8 @@ namespace ESRI.ArcGIS.Client.Tasks.Utils.JSON
                 string objectIdField = null;
                 foreach (Graphic graphic in graphics)
                 {
+                    if (graphic == null)
+                        continue;
                     if (onlyDirty)
                     {
                         // When onlyDirty is set, the dirty list comes from
