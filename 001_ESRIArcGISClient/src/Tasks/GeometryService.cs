@@ -1305,10 +1305,10 @@ namespace ESRI.ArcGIS.Client.Tasks
                 throw new InvalidOperationException(Resources.Generic_UrlNotSet);
 
             // The reference given to the result graphics is chosen in priority order: the output
-            // reference, then the buffer reference, then the first feature's own reference. It
+            // reference, then the first feature's own reference. It
             // must match what the service returns: with no outSR, the buffered geometries come
             // back in the input reference.
-            SpatialReference sref = bufferParameters.OutSpatialReference ?? bufferParameters.BufferSpatialReference ?? bufferParameters.Features[0].Geometry.SpatialReference;
+            SpatialReference sref = bufferParameters.OutSpatialReference ?? bufferParameters.Features[0].Geometry.SpatialReference;
             Dictionary<string, string> param = GetBufferParameters(bufferParameters);
             string resText = Request(Url + "/buffer", param, false);
             // Buffer output is always parsed as polygons, whatever the input geometry type.
@@ -1341,10 +1341,10 @@ namespace ESRI.ArcGIS.Client.Tasks
             if (string.IsNullOrEmpty(Url))
                 throw new InvalidOperationException(Resources.Generic_UrlNotSet);
 
-            // Same priority as the synchronous Buffer: output reference, then buffer reference,
+            // Same priority as the synchronous Buffer: output reference,
             // then the first feature's reference. It is computed before submitting because the
             // completion handler only sees what is packed into the state array.
-            SpatialReference sref = bufferParameters.OutSpatialReference ?? bufferParameters.BufferSpatialReference ?? bufferParameters.Features[0].Geometry.SpatialReference;
+            SpatialReference sref = bufferParameters.OutSpatialReference ?? bufferParameters.Features[0].Geometry.SpatialReference;
             Dictionary<string, string> param = GetBufferParameters(bufferParameters);
             SubmitRequest(Url + "/buffer", param,
                 buffer_Completed,
