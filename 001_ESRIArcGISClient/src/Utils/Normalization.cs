@@ -87,7 +87,7 @@ namespace ESRI.ArcGIS.Client.Utils
             // dateline 180 and xMin 200, ceil(20/360)=1, so edge is 540-... rather 360+180=540?
             // No: ceil(0.055)=1, 1*360+180=540; with xMin -100, ceil(-280/360)=0, edge is 180.
             double edge = Math.Ceiling((xMin - dateline) / (dateline * 2)) * (dateline * 2) + dateline;
-            if (edge <= splitPoly.Extent.XMax)
+            if (edge < splitPoly.Extent.XMax)
             {
                 // Cuts the line at each edge left to right; r, the part past the edge, becomes the
                 // input for the next cut, one 2*dateline frame further on.
@@ -121,7 +121,7 @@ namespace ESRI.ArcGIS.Client.Utils
             // Same edge formula as for polylines: the first odd multiple of dateline at or above
             // xMin.
             double edge = Math.Ceiling((xMin - dateline) / (dateline * 2)) * (dateline * 2) + dateline;
-            if (edge <= splitPoly.Extent.XMax)
+            if (edge < splitPoly.Extent.XMax)
             {
                 for (double xMax = splitPoly.Extent.XMax; edge < xMax; edge += dateline * 2)
                 {
