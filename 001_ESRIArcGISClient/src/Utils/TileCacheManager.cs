@@ -80,7 +80,14 @@ namespace ESRI.ArcGIS.Client.Utils
                 {
                     // "as" yields null when the JSON is not this dictionary type. The null check
                     // below then starts an empty log.
-                    AccessLog = ser.ReadObject(f2) as Dictionary<string, CacheEntry>;
+                    try
+                    {
+                        AccessLog = ser.ReadObject(f2) as Dictionary<string, CacheEntry>;
+                    }
+                    catch (SerializationException)
+                    {
+                        AccessLog = null;
+                    }
                 }
             }
             // Covers both a missing log file and a log that did not deserialize to the expected
@@ -93,7 +100,14 @@ namespace ESRI.ArcGIS.Client.Utils
                 using (IsolatedStorageFileStream f2 = new IsolatedStorageFileStream(cachefolder + "\\Folders.json", FileMode.Open, storage))
                 {
                     DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(Dictionary<string, string>));
-                    Folders = ser.ReadObject(f2) as Dictionary<string, string>;
+                    try
+                    {
+                        Folders = ser.ReadObject(f2) as Dictionary<string, string>;
+                    }
+                    catch (SerializationException)
+                    {
+                        // An unreadable index leaves Folders empty, as with no saved file.
+                    }
                 }
             }
 
