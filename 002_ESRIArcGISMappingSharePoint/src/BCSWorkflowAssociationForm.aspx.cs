@@ -125,6 +125,7 @@ namespace ESRI.ArcGIS.Mapping.SharePoint
         [WebMethod, ScriptMethod(UseHttpGet = false, ResponseFormat = ResponseFormat.Json)]
         public static object GetTables(string connectionString)
         {
+            if (SPContext.Current == null || !SPContext.Current.Web.UserIsSiteAdmin) throw new UnauthorizedAccessException();
             object tables = null;
             var errorMessage = "";
             SPSecurity.RunWithElevatedPrivileges(() =>
@@ -146,6 +147,7 @@ namespace ESRI.ArcGIS.Mapping.SharePoint
         [WebMethod, ScriptMethod(UseHttpGet = false, ResponseFormat = ResponseFormat.Json)]
         public static object GetTablesFields(BCSWorkflowAssociationData AssociationData)
         {
+            if (SPContext.Current == null || !SPContext.Current.Web.UserIsSiteAdmin) throw new UnauthorizedAccessException();
 
             object tablesFields = null;
             var errorMessage = "";

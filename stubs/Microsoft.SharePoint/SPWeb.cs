@@ -104,6 +104,13 @@ namespace Microsoft.SharePoint
             get { return Site.RootWeb.Lists.Cast<SPList>().First(l => l.BaseTemplate == SPListTemplateType.UserInformation); }
         }
 
+        /// <summary>Whether the current user administers the site collection: the stand-in farm's site collections
+        /// belong to the user the process runs as.</summary>
+        public bool UserIsSiteAdmin
+        {
+            get { return CurrentUser.LoginName.Equals(Environment.UserDomainName + "\\" + Environment.UserName, StringComparison.OrdinalIgnoreCase); }
+        }
+
         /// <summary>The signed-in user of the current request, else the user the process runs as; listed in
         /// SiteUserInfoList on first use, whose item id is the user's ID.</summary>
         public SPUser CurrentUser
