@@ -325,10 +325,10 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Layouts.ESRI.ArcGIS.Mapping.SharePoint.
                     }
 
                     SPWorkflowAssociation spa = null;
-                    // An existing association is removed from the target list and its id cleared,
+                    // An existing list association is removed from the target list and its id cleared,
                     // so HandleAssociateWorkflow takes the "create new" branch instead of updating
-                    // a deleted association.
-                    if (associationParams.AssociationGuid != Guid.Empty)
+                    // a deleted association. Other association types are updated in place.
+                    if (associationParams.AssociationGuid != Guid.Empty && associationParams.AssociationType == WorkflowAssociationType.ListAssociation)
                     {
                         SPList targetList = Web.Lists[associationParams.TargetListGuid];
                         // Delete the old association before it is recreated
@@ -535,6 +535,10 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Layouts.ESRI.ArcGIS.Mapping.SharePoint.
                 CreateHistoryList();
                 HandleAssociateWorkflow();
                 SPUtility.Redirect("WrkSetng.aspx", SPRedirectFlags.CheckUrl | SPRedirectFlags.RelativeToLayoutsPage, HttpContext.Current, Page.ClientQueryString);   
+            }
+            catch (ThreadAbortException)
+            {
+                throw;
             }
             catch (Exception ex)
             {
