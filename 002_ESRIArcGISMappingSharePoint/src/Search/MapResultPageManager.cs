@@ -91,6 +91,8 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Search
                                         // Result types are bypassed, so every result renders with
                                         // the map item template regardless of result type.
                                         ResultScriptWebPart spResultWebPart = (ResultScriptWebPart)spManager.ImportWebPart(XmlReader2, out errorMessage);
+                                        if (string.IsNullOrEmpty(errorMessage))
+                                        {
                                         //Modify the default item template as map item tempalte 
                                         spResultWebPart.ItemTemplateId = @"~sitecollection/_catalogs/masterpage/Display Templates/Search/Item_EsriLocation.js";
                                         spResultWebPart.BypassResultTypes = true;
@@ -106,6 +108,7 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Search
                                                 ""SourceName"":""{1}"",
                                                 ""SourceLevel"":""SPSite""                                                
                                                 }}", source.Id, source.Name);
+                                        }
                                         }
                                         if (string.IsNullOrEmpty(errorMessage))
                                         {
@@ -143,9 +146,12 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Search
                                                                 margin: 0px !important;
                                                             }
                                                             </style>";
-                                                        editor.Content = scriptString;
-                                                        spManager.AddWebPart(editor, "Header", 2);
-                                                        spManager.SaveChanges(editor);
+                                                        if (string.IsNullOrEmpty(errorMessage))
+                                                        {
+                                                            editor.Content = scriptString;
+                                                            spManager.AddWebPart(editor, "Header", 2);
+                                                            spManager.SaveChanges(editor);
+                                                        }
                                                     }
                                                 }
                                             }
