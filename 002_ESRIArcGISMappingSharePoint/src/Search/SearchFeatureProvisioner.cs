@@ -30,7 +30,8 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Search
         public static void Provision(SPWeb rootWeb)
         {
             // Each step reports failure through errorMessage, and a non-empty message stops every
-            // later step, so nothing is built on top of a missing dependency.
+            // later step, so nothing is built on top of a missing dependency; the message is then
+            // thrown, so the activation fails with it.
             string errorMessage = string.Empty;
             ProvisionDependencyFeature(rootWeb.Site.Url, out errorMessage);
 
@@ -41,7 +42,8 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Search
                 if (context != null)
                 {
                     // Provisioning does not stop if the site has no default search proxy;
-                    // searchAppProxy is then null and the steps that use it run with that null.
+                    // searchAppProxy is then null, and the first step that uses it fails and is
+                    // reported.
                     SPServiceApplicationProxy proxy = context.GetDefaultProxy(typeof(SearchServiceApplicationProxy));
                     SearchServiceApplicationProxy searchAppProxy = proxy as SearchServiceApplicationProxy;
 
@@ -66,6 +68,10 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Search
                         }
                     }
                 }
+            }
+            if (!string.IsNullOrEmpty(errorMessage))
+            {
+                throw new InvalidOperationException(errorMessage);
             }
         }
 
@@ -225,7 +231,7 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Search
                 // templates and the stylesheet are only written together.
                 if (!string.IsNullOrEmpty(hoverPanelContent) && !string.IsNullOrEmpty(displayTemplateContent) && !string.IsNullOrEmpty(cssContent))
                 {
-                    SPFolder folder = rootWeb.GetFolder(rootWeb.ServerRelativeUrl + "/_catalogs/masterpage/Display Templates/Search");
+                    SPFolder folder = rootWeb.GetFolder(rootWeb.ServerRelativeUrl.TrimEnd('/') + "/_catalogs/masterpage/Display Templates/Search");
                     // The final true overwrites any earlier copy of the template on each run.
                     folder.Files.Add("Item_EsriLocation.html", Encoding.UTF8.GetBytes(displayTemplateContent), true);
                     folder.Files.Add("Item_EsriLocation_HoverPanel.html", Encoding.UTF8.GetBytes(hoverPanelContent), true);
@@ -322,7 +328,7 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Search
             bool resultNodeExist = false;
             // Example: a root web at "/sites/geo" gives "/sites/geo/ArcGIS Maps
             // Pages/MapResult.aspx".
-            string resultPageUrl = web.ServerRelativeUrl + string.Format("/{0}/{1}.aspx", "ArcGIS Maps Pages", ESRI_SEARCH_RESULTPAGE_TITLE);
+            string resultPageUrl = web.ServerRelativeUrl.TrimEnd('/') + string.Format("/{0}/{1}.aspx", "ArcGIS Maps Pages", ESRI_SEARCH_RESULTPAGE_TITLE);
             foreach (SPNavigationNode node in web.Navigation.SearchNav)
             {
                 // Matching ignores case, so a link that differs only in letter case still counts
