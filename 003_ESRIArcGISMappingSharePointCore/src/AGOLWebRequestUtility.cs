@@ -31,7 +31,7 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Core
                 UriBuilder ub = new UriBuilder(uri);
                 // When there is no query, or only "?", the code starts from an empty collection,
                 // so forStorage=true is always appended.
-                var query = (ub.Query != null && ub.Query.Length > 1) ? System.Web.HttpUtility.ParseQueryString(ub.Query) : new System.Collections.Specialized.NameValueCollection();
+                var query = System.Web.HttpUtility.ParseQueryString((ub.Query != null && ub.Query.Length > 1) ? ub.Query : string.Empty);
                 query.Add("forStorage", "true");
                 // Values parsed without a key, such as a bare "abc", are stored under a null key
                 // and are dropped here.
@@ -39,7 +39,7 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Core
                 {
                     query.Remove(null);
                 }
-                ub.Query = Uri.EscapeUriString(System.Web.HttpUtility.UrlDecode(query.ToString()));
+                ub.Query = string.Join("&", query.AllKeys.SelectMany(key => query.GetValues(key), (key, value) => System.Web.HttpUtility.UrlEncode(key) + "=" + System.Web.HttpUtility.UrlEncode(value)));
                 // The non-public constructor is used because WebRequest.Create would route this
                 // registered prefix back to this creator and recurse.
                 var constructor = typeof (System.Net.HttpWebRequest).GetConstructor(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new[] {typeof (Uri), typeof (System.Net.ServicePoint)}, null);
