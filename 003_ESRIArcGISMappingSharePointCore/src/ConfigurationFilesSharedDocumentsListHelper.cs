@@ -157,7 +157,7 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Core
                         // checked through Exists.
                         SPFile file = web.GetFile(folder.ServerRelativeUrl + "/" + ListConstants.DEFAULT_MAP_DOCUMENT_NAME);
 
-                        SPListItem item = file.ListItemAllFields;
+                        SPListItem item = (file != null && file.Exists) ? file.ListItemAllFields : null;
                         if (item != null && item.File != null && item.File.Exists)
                         {
                             // The old document is moved only when the current name is free, so an
