@@ -54,7 +54,7 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Core
                                       }
                               };
             parameters.Features = features;
-            parameters.InSR = new SpatialReference(4326);
+            parameters.InSR = geometry.SpatialReference ?? new SpatialReference(4326);
             parameters.OutSR = new SpatialReference(4326);
             // This replaces the shared LocationServer, so later GeoEnrich calls go to this URL
             // too.
@@ -99,26 +99,28 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Core
             // and share one reference.
             enrichmentParameters.InSR = features[0].Geometry.SpatialReference;
             enrichmentParameters.OutSR = SPConstants.GCSSpatialReference;
-            sourceCountry = dataEnrichmentParameter.SourceCountry;
+            string country = dataEnrichmentParameter.SourceCountry;
             // Null means "unknown", so the country is looked up and may itself still be null.
-            if (sourceCountry == null)
+            if (country == null)
             {
-                sourceCountry = getSourceCountry(features[0].Geometry, dataEnrichmentParameter.GeoEnrichServerUrl,token);
+                country = getSourceCountry(features[0].Geometry, dataEnrichmentParameter.GeoEnrichServerUrl,token);
 
             }
-            var countryCode = new Dictionary<String, String> {{"sourceCountry", sourceCountry}};
+            sourceCountry = country;
+            var countryCode = new Dictionary<String, String> {{"sourceCountry", country}};
             // Sent as the JSON object {"sourceCountry": value}.
             enrichmentParameters.UseData = JsonSerializer.Serialize<Dictionary<String, String>>(countryCode);
             foreach (PackVariable variable in dataEnrichmentParameter.Variables)
             {
                 enrichmentParameters.EnrichmentAttributes.Add(new EnrichmentAttribute(variable.Id,null,null));
             }
-            Result = GeoEnrichmentHelper.GeoEnrich(enrichmentParameters,token);
+            GeoEnrichmentResult result = GeoEnrichmentHelper.GeoEnrich(enrichmentParameters,token);
+            Result = result;
             // A service error is logged and thrown, so a non-exception return always comes with an
             // error-free Result.
-            if (Result.Error != null)
+            if (result.Error != null)
             {
-                var exception = new Exception(Result.Error);
+                var exception = new Exception(result.Error);
                 Logger.LogError(exception, null);
                 throw exception;
             }
@@ -329,7 +331,7 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Core
                                     list.Fields.Add(fieldname, SPFieldType.Number, false);
                                     break;
                             }
-                            view.ViewFields.Add(fieldname);
+                            view.ViewFields.Add(list.Fields[fieldname].InternalName);
                         }
                     }
                     view.Update();
