@@ -41,7 +41,7 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Core
              // Every entry is filed under this category name at Unexpected trace and Error event
              // severity.
              SPDiagnosticsCategory cdiagCategory = new SPDiagnosticsCategory("ArcGIS Maps for SharePoint", Microsoft.SharePoint.Administration.TraceSeverity.Unexpected, Microsoft.SharePoint.Administration.EventSeverity.Error);
-             diagSvc.WriteTrace(0, cdiagCategory, Microsoft.SharePoint.Administration.TraceSeverity.Unexpected, ex.Message, new object[] { ex.StackTrace });
+             diagSvc.WriteTrace(0, cdiagCategory, Microsoft.SharePoint.Administration.TraceSeverity.Unexpected, "{0} {1}", new object[] { ex.Message, ex.StackTrace });
 
         }
     }//class

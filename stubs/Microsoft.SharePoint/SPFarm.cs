@@ -325,8 +325,8 @@ namespace Microsoft.SharePoint.Administration
 
         public void WriteTrace(uint id, SPDiagnosticsCategory category, TraceSeverity severity, string output, params object[] data)
         {
-            string details = data == null ? "" : string.Join(" ", data);
-            Trace.WriteLine(string.Format("{0} {1}: {2} {3}", id, severity, output, details).TrimEnd(), category.Name);
+            string message = data == null || data.Length == 0 ? output : string.Format(output, data);
+            Trace.WriteLine(string.Format("{0} {1}: {2}", id, severity, message), category.Name);
         }
     }
 }
