@@ -60,7 +60,7 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Core
                     if (CanAddExtension(extension))
                     {
                         // Add an entry to our extension list
-                        AddExtenstionsEntry(extension);
+                        AddExtenstionsEntry(SPContext.Current.Web, extension);
 
                         // Redirect to our view page, displaying a welcome notification
                         string sRedirect = string.Format("ExtensionUrl={0}&ExtensionName={1}&ExtensionAdded=true", 
@@ -95,7 +95,8 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Core
             // folders to the site even if the user doesn't have write permissions
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
-                SPWeb web = SPContext.Current.Web;
+                SPSite elevatedSite = new SPSite(SPContext.Current.Site.ID);
+                SPWeb web = elevatedSite.OpenWeb(SPContext.Current.Web.ID);
                 ZipForge archiver = new ZipForge();
 
                 try
@@ -188,7 +189,7 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Core
                             }
 
                             // Add an entry to our extension list
-                            AddExtenstionsEntry(extension);
+                            AddExtenstionsEntry(web, extension);
                         }
                         catch (Exception ex)
                         {
@@ -208,6 +209,8 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Core
                 {
                     // Finally close the archive
                     archiver.CloseArchive();
+                    web.Dispose();
+                    elevatedSite.Dispose();
                 }
 
                 // Redirect to our view page, displaying a welcome notification
@@ -284,7 +287,7 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Core
         // Download manifest file from sharepoint library
         private static string DownloadManifestFromSharePoint(string url)
         {
-            string source = GetManifestUrlFromExtensionUrl(url);
+            string source = url + "/manifest.json.txt";
             SPFile file = SPContext.Current.Site.RootWeb.GetFile(source);
 
             if (file.Exists)
@@ -378,10 +381,10 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Core
         }
 
         // Simple Add a new entry for the given extension
-        private static void AddExtenstionsEntry(Extension extension)
+        private static void AddExtenstionsEntry(SPWeb web, Extension extension)
         {
             // First we have to check whether our list is existing
-            SPList list = SPContext.Current.Web.Lists.TryGetList("Esri Maps Extensions");
+            SPList list = web.Lists.TryGetList("Esri Maps Extensions");
 
             if (list == null)
             {
