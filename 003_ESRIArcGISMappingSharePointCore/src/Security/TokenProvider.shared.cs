@@ -117,8 +117,11 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Core.Security
                 return null;
 
             string key = GetTokenGeneratorId(site);
-            if (tokenGeneratorCache.ContainsKey(key))
-                return tokenGeneratorCache[key];
+            lock (_lock)
+            {
+                if (tokenGeneratorCache.ContainsKey(key))
+                    return tokenGeneratorCache[key];
+            }
 
             ITokenGenerator generator = null;
 
