@@ -123,6 +123,7 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.WebParts
         protected HiddenField closeAssociatedTaskHiddenField;
         protected HiddenField AddressHiddenField;
         protected HtmlControl LocationOnMapWidgetHost;
+        private bool itemSaved;
         
 
         protected override string DefaultTemplateName
@@ -338,6 +339,12 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.WebParts
             LocationOnMapWidgetHost.Attributes["src"] = SharepointUtils.GetFullHostedPageUrl(iframeSrcParams);
         }
 
+        public override void UpdateFieldValueInItem()
+        {
+            base.UpdateFieldValueInItem();
+            itemSaved = true;
+        }
+
         protected override void OnUnload(EventArgs e)
         {
             base.OnUnload(e);
@@ -352,7 +359,7 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.WebParts
          
 
             string locationOnMapColumnValue = LocationOnMapHiddenField.Value;
-            if (AddressHiddenField.Value != "")
+            if (itemSaved && AddressHiddenField.Value != "")
             {
                 SPListItem item = Item as SPListItem;
 
