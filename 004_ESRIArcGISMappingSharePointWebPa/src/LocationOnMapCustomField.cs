@@ -79,6 +79,7 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.WebParts
             // Nothing is in the slot when no configuration was set on this thread; the field is
             // then saved without a configuration attribute.
             object config = GetNamedThreadData("LocationFieldConfiguration");
+            SetNamedThreadData("LocationFieldConfiguration", null);
             if (config != null)
             {
                 configuration = JsonSerializer.Deserialize<LocationFieldConfiguration>((string)config);
@@ -94,11 +95,12 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.WebParts
         /// </summary>
         public override void OnUpdated()
         {
+            object config = GetNamedThreadData("LocationFieldConfiguration");
+            SetNamedThreadData("LocationFieldConfiguration", null);
             if (!_preventUpdate)
             {
                 _preventUpdate = true;
                 LocationFieldConfiguration configuration;
-                object config = GetNamedThreadData("LocationFieldConfiguration");
                 if (config != null)
                 {
                     configuration = JsonSerializer.Deserialize<LocationFieldConfiguration>((string)config);
