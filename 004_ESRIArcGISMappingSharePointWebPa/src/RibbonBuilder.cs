@@ -177,7 +177,8 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.WebParts
                     }
                     // The rewritten id is written back into the XML node before OuterXml is taken
                     // below. This way RibbonXml carries the namespaced id.
-                    controlNode.Attributes["Id"].Value = controlId;
+                    if (controlNode.Attributes["Id"] != null)
+                      controlNode.Attributes["Id"].Value = controlId;
                     
                     RibbonControl rc = new RibbonControl(controlId)
                     {
@@ -245,7 +246,8 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.WebParts
       {
         foreach (XmlNode cnn in controlNode.ChildNodes)
         {
-          LocalizeXmlNode(cnn);
+          if (cnn.NodeType == XmlNodeType.Element)
+            LocalizeXmlNode(cnn);
         }
       }
       foreach (XmlAttribute attribute in controlNode.Attributes)
@@ -434,7 +436,7 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.WebParts
                 {
                   {
                     XmlNode control = controls.ChildNodes[i];
-                    if (control != null)
+                    if (control != null && control.NodeType == XmlNodeType.Element)
                     {
                       string id = control.Attributes["Id"] != null ? control.Attributes["Id"].Value : null;
 
@@ -560,7 +562,7 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.WebParts
                       // component id and leading underscores are stripped: a GUID left over marks
                       // an extension, while built-in commands keep readable names. For example
                       // "web1_<guid>" leaves "<guid>".
-                      if (SharepointUtils.isGUID(controlId.Replace(componentId, "").TrimStart(new char[] { '_', })))
+                      if (controlId != null && SharepointUtils.isGUID(controlId.Replace(componentId, "").TrimStart(new char[] { '_', })))
                       {
                         // make extensions configurable at design/run time
                         string commandValueId = controlNode.Attributes["CommandValueId"] != null ? controlNode.Attributes["CommandValueId"].Value : null;
