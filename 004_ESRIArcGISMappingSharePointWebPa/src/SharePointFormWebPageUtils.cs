@@ -137,7 +137,7 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.WebParts
         {
             if (listIterator == null)
             {
-                listIterator = WebControlUtils.RecurseFindParentControlByType(page, typeof(ListFieldIterator)) as ListFieldIterator;
+                listIterator = WebControlUtils.RecurseFindChildControlByType(page, typeof(ListFieldIterator)) as ListFieldIterator;
             }
             if(listIterator == null) 
             {
