@@ -238,7 +238,7 @@ namespace ESRI.ArcGIS.Client.Bing
             // with InitializationFailure holding the error. A style change after initialization
             // refreshes the tiles instead.
             if (!this.IsInitialized)
-                this.Initialize();
+                base.Initialize();
             else
                 this.Refresh();
         }
