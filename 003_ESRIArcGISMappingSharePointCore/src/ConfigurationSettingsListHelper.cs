@@ -204,9 +204,11 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Core
             if (spfolder != null && spfolder.Exists)
             {
                 oldBingKey = getOldBingKey(spfolder);
-                spweb.GetFile(spfolder.Url + "/BingKey.xml").Delete();
+                if (spweb.GetFile(spfolder.Url + "/BingKey.xml").Exists)
+                    spweb.GetFile(spfolder.Url + "/BingKey.xml").Delete();
                 getOldArcGISProxyUrl(spfolder);
-                spweb.GetFile(spfolder.Url + "/ArcGISOnline.xml").Delete();
+                if (spweb.GetFile(spfolder.Url + "/ArcGISOnline.xml").Exists)
+                    spweb.GetFile(spfolder.Url + "/ArcGISOnline.xml").Delete();
             }
 
             // in old 3.1 versions, these setting resides in a list, read them before deleting the old list
