@@ -85,8 +85,8 @@ namespace ESRI.ArcGIS.Client.Geometry
         {
             if (Paths.Contains(sender as PointCollection))
             {
-                raiseGeometryChanged();
                 extent = null;
+                raiseGeometryChanged();
             }
         }
         
@@ -112,6 +112,7 @@ namespace ESRI.ArcGIS.Client.Geometry
                 // Assigning null is allowed. Extent then throws on enumeration, while HasZ and
                 // HasM return false.
                 paths = value;
+                extent = null;
                 if (paths != null)
                 {
                     paths.CollectionChanged += Paths_CollectionChanged;
