@@ -1,4 +1,5 @@
 using System;
+using System.Collections.ObjectModel;
 using System.Linq;
 using ESRI.ArcGIS.Client.Geometry;
 using ESRI.ArcGIS.Client.Projection;
@@ -60,10 +61,21 @@ namespace ESRI.ArcGIS.Mapping.Tests.Client
             polyline.Paths.Add(Points(0, 0, 2, 1));
             Assert.Equal(2, polyline.Extent.XMax);
             int changes = 0;
-            polyline.GeometryChanged += (s, e) => changes++;
+            double seen = 0;
+            polyline.GeometryChanged += (s, e) => { changes++; seen = polyline.Extent.XMax; };
             polyline.Paths[0][1].X = 7;
             Assert.Equal(1, changes);
-            Assert.Equal(7, polyline.Extent.XMax);
+            Assert.Equal(7, seen);
+            polyline.Paths = new ObservableCollection<PointCollection> { Points(0, 0, 9, 9) };
+            Assert.Equal(9, polyline.Extent.XMax);
+
+            var polygon = Square(0, 0, 1, null);
+            Assert.Equal(1, polygon.Extent.XMax);
+            polygon.GeometryChanged += (s, e) => seen = polygon.Extent.XMax;
+            polygon.Rings[0][2].X = 7;
+            Assert.Equal(7, seen);
+            polygon.Rings = new ObservableCollection<PointCollection> { Points(0, 0, 0, 9, 9, 9, 0, 0) };
+            Assert.Equal(9, polygon.Extent.XMax);
         }
 
         [Fact]
@@ -98,6 +110,12 @@ namespace ESRI.ArcGIS.Mapping.Tests.Client
             Assert.Equal(1, Euclidian.Length(equator));
 
             Assert.Equal(25, Euclidian.Area(Square(10, 20, 5, null)));
+            var square = Square(10, 20, 5, null);
+            square.Rings[0].Insert(2, null);
+            Assert.Equal(25, Euclidian.Area(square));
+            var line = new Polyline();
+            line.Paths.Add(Points(0, 0, 10, 0));
+            Assert.Equal(new double[] { 0, 3, 6, 8, 10 }, ((Polyline)Euclidian.Densify(line, 3)).Paths[0].Select(p => p.X));
             // One degree square at the equator: about 12,308 km².
             Assert.Equal(12308.8, Geodesic.Area(Square(0, 0, 1, Wgs84)) / 1e6, 0);
         }
@@ -116,6 +134,12 @@ namespace ESRI.ArcGIS.Mapping.Tests.Client
 
             var wide = (Polygon)Geometry.NormalizeCentralMeridian(new Envelope(170, 0, 200, 10) { SpatialReference = Wgs84 });
             Assert.Equal(2, wide.Rings.Count);
+
+            // A shape that ends on the dateline stays whole.
+            var toEdge = new Polyline { SpatialReference = Wgs84 };
+            toEdge.Paths.Add(Points(170, 0, 180, 10));
+            Assert.Single(((Polyline)Geometry.NormalizeCentralMeridian(toEdge)).Paths);
+            Assert.Single(((Polygon)Geometry.NormalizeCentralMeridian(Square(170, 0, 10, Wgs84))).Rings);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Windows.Threading;
 using ESRI.ArcGIS.Client;
 using Xunit;
 
@@ -35,6 +36,16 @@ namespace ESRI.ArcGIS.Mapping.Tests.Client
             Assert.NotNull(result.Item1.Token);
             Assert.Equal(new[] { null, null, "requestip", "ref.http://app" },
                 StandIn.Requests("/arcgis/tokens/", "username", "ann").Select(r => r.Parameters["client"] ?? r.Parameters["clientid"]));
+        }
+
+        [Fact]
+        public void AutoRefreshFiresTwoMinutesBeforeTheTokenExpires()
+        {
+            var credential = new IdentityManager.Credential { ExpirationDate = DateTime.UtcNow.AddMinutes(60) };
+            credential.AutoRefresh = true;
+            TimeSpan interval = Reflect.Field<DispatcherTimer>(credential, "_timer").Interval;
+            credential.AutoRefresh = false;
+            Assert.InRange(interval.TotalMinutes, 57.9, 58.0);
         }
     }
 }

@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using ESRI.ArcGIS.Client;
 using ESRI.ArcGIS.Client.Geometry;
+using ESRI.ArcGIS.Client.Services;
+using ESRI.ArcGIS.Client.Tasks;
 using ESRI.ArcGIS.Client.Tasks.Utils.JSON;
 using ESRI.ArcGIS.Client.Utils;
 using Xunit;
@@ -117,6 +120,16 @@ namespace ESRI.ArcGIS.Mapping.Tests.Client
                 Assert.Equal(json, ArcGISJsonWriter.GeometryToJson(read, true));
             }
             Assert.Equal("{\"x\":1.5,\"y\":-2,\"z\":7,\"spatialReference\":{\"wkid\":4326}}", ArcGISJsonWriter.GeometryToJson(shapes[0]));
+        }
+
+        [Fact]
+        public void DynamicLayersCarryTheLayerTimeOptions()
+        {
+            var service = new MapService("http://localhost/arcgis/rest/services/Sample/MapServer");
+            var infos = new DynamicLayerInfoCollection { new DynamicLayerInfo { ID = 3, DefaultVisibility = true } };
+            var times = new LayerTimeOptionCollection { new TimeOption { LayerId = "3", UseTime = false } };
+            string url = service.GetImageUrl(new Envelope(0, 0, 1, 1), 10, 10, null, "png", false, null, null, 10, times, null, infos, true);
+            Assert.Contains("\"layerTimeOptions\":{\"useTime\":false", Uri.UnescapeDataString(url));
         }
     }
 }

@@ -6,6 +6,7 @@ using ESRI.ArcGIS.Mapping.Core;
 using ESRI.ArcGIS.Mapping.SharePoint.Core;
 using Microsoft.Office.Server.Search.Administration;
 using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Workflow;
 using Xunit;
 
@@ -40,6 +41,7 @@ namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
             site.Features.Remove(TestSite.MapsFeature);
             Assert.Null(web.WorkflowAssociations.GetAssociationByBaseID(new Guid(SPConstants.BCSWorkflowId)));
             Assert.Equal(0, gallery.ItemCount);
+            site.Features.Add(TestSite.MapsFeature);
 
             SPSite administered = TestSite.WithSettings();
             TestSite.SetSetting(administered, "ArcGISConnection", "https://portal.test.example/portal");
@@ -78,6 +80,12 @@ namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
             Assert.NotNull(proxy.GetResultSourceByName("Esri Locations", new SearchObjectOwner(SearchObjectLevel.SPSite, site.RootWeb)));
             Assert.True(site.RootWeb.GetFile("ArcGIS Maps Pages/MapResult.aspx").Exists);
             Assert.Contains(site.RootWeb.Navigation.SearchNav, node => node.Url.EndsWith("/ArcGIS Maps Pages/MapResult.aspx"));
+
+            // At the web application's root, as in the host example, the link stays server-relative.
+            SPWebApplication webApp = SPWebService.ContentService.WebApplications.First();
+            SPSite root = webApp.Sites.Add(webApp.GetResponseUri(SPUrlZone.Default).AbsoluteUri, "Root", "", 1033, "STS#0", "TEST\\admin", "Admin", "admin@test.example");
+            root.Features.Add(new Guid("c6982639-3c1c-42a7-bb47-1ffda8e3b9af"));
+            Assert.Contains(root.RootWeb.Navigation.SearchNav, node => node.Url == "/ArcGIS Maps Pages/MapResult.aspx");
         }
     }
 }

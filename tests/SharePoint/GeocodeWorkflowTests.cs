@@ -33,6 +33,10 @@ namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
             list.Fields.Add(location);
             location.SetConfiguration(JsonSerializer.Serialize(configuration));
             location.Update();
+            // The configuration is that column's alone: a location column added next gets none.
+            SPList other = web.Lists[web.Lists.Add("Others", "", SPListTemplateType.GenericList)];
+            other.Fields.Add(other.Fields.CreateNewField(SPConstants.LocationOnMapCustomFieldTypeName, "Location"));
+            Assert.Null(((LocationOnMapCustomField)other.Fields.GetField("Location")).GetFieldAttribute("LocationFieldConfiguration"));
             SPWorkflowAssociation association = SPWorkflowAssociation.CreateListAssociation(web.WorkflowTemplates[new Guid("a6ef3fb1-0d21-414b-8a46-b01d484d8e10")],
                 "EsriLocateWorkflow", web.Lists["Tasks"], web.Lists["Workflow History"]);
             association.AssociationData = JsonSerializer.Serialize(new GeocodeWorkflowAssociationData { CreateTaskToReviewAddressMatchCandidates = true });

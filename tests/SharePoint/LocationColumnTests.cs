@@ -35,6 +35,10 @@ namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
             string value = JsonSerializer.Serialize(new LocationOnMapColumnValue { SelectedCandidate = new AddressCandidateExtension("380 New York St", new MapPoint(-117.19, 34.05), 100, null) });
             control.Value = value;
             ((HiddenField)control.TemplateContainer.FindControl("addressHiddenField")).Value = "{\"Street\":\"380 New York St\"}";
+            // Unloaded without the form's Save, the item is left as it was.
+            Reflect.Call(control, "OnUnload", EventArgs.Empty);
+            Assert.Null(list.GetItemById(item.ID)["ShapeX"]);
+
             form.UpdateFieldValueInItem();
             Reflect.Call(control, "OnUnload", EventArgs.Empty);
 
