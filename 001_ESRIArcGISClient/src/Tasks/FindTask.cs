@@ -1,245 +1,298 @@
 using System;
 using System.Collections.Generic;
-using System.Windows;
-using ESRI.ArcGIS.Client.Tasks.Utils;
+using System.Net;
+using System.Text;
+using ESRI.ArcGIS.Client.Tasks.Utils.JSON;
 
 namespace ESRI.ArcGIS.Client.Tasks
 {
-  #region GeneratedRendererResult class
-
-  /// <summary>
-  /// Class representing the renderer generated
-  /// by the task.
-  /// </summary>
-  public class GenerateRendererResult
-  {
     /// <summary>
-    /// Initializes a new instance of the GenerateRendererResult class with the given renderer.
+    /// Find Task used to perform searches on a map service by searching the content of one or more layers between searchFields for a searchText.
     /// </summary>
-    public GenerateRendererResult(IRenderer renderer)
+    public sealed class FindTask : TaskBase
     {
-      this.Renderer = renderer;
-    }
+        List<FindResult> lastResult = null;
 
-    public IRenderer Renderer { get; private set; }
-  }
+        #region Properties
 
-  #endregion
-
-  #region FindResult class
-
-  /// <summary>
-  /// Class representing the layers and features found
-  /// by the task.
-  /// </summary>
-  public sealed class FindResult
-  {
-    #region Public Properties
-
-    /// <summary>
-    /// Gets the layer ID.
-    /// </summary>
-    public int LayerId { get; set; }
-
-    /// <summary>
-    /// Gets the layer's name.
-    /// </summary>
-    public string LayerName { get; set; }
-
-    /// <summary>
-    /// Gets the field name to display value.
-    /// </summary>
-    public string DisplayFieldName { get; set; }
-
-    /// <summary>
-    /// Gets the field containing the value found.
-    /// </summary>
-    public string FoundFieldName { get; set; }
-
-    /// <summary>
-    /// Gets the value found.
-    /// </summary>
-    public object Value { get; set; }
-
-    /// <summary>
-    /// Gets the graphic object.
-    /// </summary>
-    public Graphic Feature { get; set; }
-
-    #endregion
-    /// <summary>
-    /// Converts the JSON returned from the find operation into a list of FindResult.
-    /// </summary>
-    /// <param name="json">The JSON returned from the find operation.</param>
-    /// <returns>List of the results found, or null if the JSON could not be read.</returns>
-    internal static List<FindResult> fromFindResults(string json)
-    {
-        // Returns null, not an empty list, when any step fails: bad JSON, a missing "results" key,
-        // a wrong value type or a missing field all land in the catch.
-        List<FindResult> r;
-        try
+        /// <summary>
+        /// Contains the last results found by this task.
+        /// </summary>
+        /// <seealso cref="ExecuteAsync(FindParameters)"/>
+        /// <seealso cref="ExecuteAsync(FindParameters, Object)"/>
+        public List<FindResult> LastResult
         {
-            r = new List<FindResult>();
-            FindResult result = null;
-            // Starts as Point and is carried across iterations, so a result without "geometryType"
-            // reuses the type from the previous result.
-            GeometryType geomType = GeometryType.Point;
-
-            ESRI.ArcGIS.Client.Utils.JavaScriptSerializer serializer = new ESRI.ArcGIS.Client.Utils.JavaScriptSerializer();
-            System.Collections.Generic.IDictionary<string, object> o = serializer.DeserializeObject(json) as System.Collections.Generic.IDictionary<string, object>;
-            System.Collections.IEnumerable results = o["results"] as System.Collections.IEnumerable;
-
-            foreach (System.Collections.Generic.IDictionary<string, object> i in results)
+            get { return lastResult; }
+            // The setter is private so that only completed searches replace the stored results.
+            // Every assignment raises PropertyChanged, even when the same list is set again.
+            private set
             {
-                result = new FindResult();
-                // The cast requires the deserializer to produce a boxed int; any other numeric
-                // type throws, and the whole parse returns null.
-                result.LayerId = (int)i["layerId"];
-                result.LayerName = i["layerName"] as String;
-                result.FoundFieldName = i["foundFieldName"] as String;
-                result.Value = i["value"];
-                result.DisplayFieldName = i["displayFieldName"] as string;
-
-
-              if (i.ContainsKey("geometryType"))
-                geomType = ESRI.ArcGIS.Client.Tasks.Utils.JSON.ArcGISJsonReader.ToGeometryType(i["geometryType"] as string);
-              
-              // The whole result dictionary is passed in, so the graphic is read from the same
-              // entry that holds the layer fields.
-              result.Feature = ESRI.ArcGIS.Client.Tasks.Utils.JSON.ArcGISJsonReader.JsonToGraphic(i, geomType);
-              
-              // fix for some inconsistency in server's response
-              if (result.Feature.Attributes != null && !result.Feature.Attributes.ContainsKey(result.DisplayFieldName) && result.Feature.Attributes.ContainsKey(result.DisplayFieldName.ToUpper()))
-                  result.DisplayFieldName = result.DisplayFieldName.ToUpper();
-
-              r.Add(result);
+                lastResult = value;
+                OnPropertyChanged("LastResult");
             }
         }
-        catch
+        #endregion
+
+        #region Constructors
+
+        /// <summary>
+        /// Default Constructor.
+        /// </summary>
+        public FindTask()
         {
-            r = null;
         }
-        return r;
-    }
-  }
 
-  #endregion
-
-  #region ImageServiceEditResults class
-
-  /// <summary>
-  /// Defines an ImageService edit result. Each item in <see cref="ImageServiceEditResultItem"/> represents a
-  /// status for one item supplied to the Add, Update or Delete operations.
-  /// </summary>
-  public class ImageServiceEditResults
-  {
-    /// <summary>
-    /// Gets a list of <see cref="ImageServiceEditResultItem"/>s from the add/delete/update edit operations.
-    /// </summary>
-    /// <value>The results.</value>
-    public IList<ImageServiceEditResultItem> Results { get; private set; }
-
-    /// <summary>
-    /// The keys are checked in the order add, update, delete, and each match overwrites Results, so
-    /// the last key present wins. With none present, Results stays null.
-    /// </summary>
-    internal static ImageServiceEditResults FromString(string json)
-    {
-      ESRI.ArcGIS.Client.Utils.JavaScriptSerializer serializer = new ESRI.ArcGIS.Client.Utils.JavaScriptSerializer();
-      // If the JSON is not an object, data is null and the next line throws.
-      System.Collections.Generic.IDictionary<string, object> data = serializer.DeserializeObject(json) as System.Collections.Generic.IDictionary<string, object>;
-      ImageServiceEditResults results = new ImageServiceEditResults();
-
-      if (data.ContainsKey("addResults"))
-        results.Results = GetEditResultItems(data["addResults"] as System.Collections.IEnumerable);
-
-      if (data.ContainsKey("updateResults"))
-        results.Results = GetEditResultItems(data["updateResults"] as System.Collections.IEnumerable);
-
-      if (data.ContainsKey("deleteResults"))
-        results.Results = GetEditResultItems(data["deleteResults"] as System.Collections.IEnumerable);
-      return results;
-    }
-
-    /// <summary>
-    /// Returns null for a missing or non-enumerable value, and an empty list for an empty array.
-    /// </summary>
-    private static IList<ImageServiceEditResultItem> GetEditResultItems(System.Collections.IEnumerable items)
-    {
-      if (items != null)
-      {
-        IList<ImageServiceEditResultItem> results = new List<ImageServiceEditResultItem>();
-        ImageServiceEditResultItem resultItem = null;
-
-        // Every element must be a dictionary, otherwise the cast throws.
-        foreach (IDictionary<string, object> item in items)
+        /// <summary>
+        /// Constructor taking url.
+        /// </summary>
+        /// <param name="Url">URL to the ArcGIS Server REST resource that represents a find task, for example, "http://&lt;host&gt;:&lt;port&gt;/&lt;site&gt;/rest/services/Geodata/MapServer/Find".</param>
+        public FindTask(string Url) : base(Url)
         {
-          resultItem = ImageServiceEditResultItem.FromDictionary(item);
-
-          if (resultItem != null)
-            results.Add(resultItem);
         }
-        return results;
-      }
-      return null;
-    } 
-  }
+        #endregion
 
-  /// <summary>
-  /// Defines an ImageService edit result item.
-  /// </summary>
-  public sealed class ImageServiceEditResultItem
-  {
-    /// <summary>
-    /// Gets the rasterID for this result.
-    /// </summary>
-    /// <value>The raster ID.</value>
-    public int RasterID  { get; private set; }
-    /// <summary>
-    /// True if the operation was successful.
-    /// </summary>
-    /// <value><c>true</c> if the <see cref="Success"/> property was set to true; otherwise, <c>false</c>.</value>
-    public bool Success { get; private set; }
-    /// <summary>
-    /// Error code if <see cref="Success"/> is false.
-    /// </summary>
-    /// <value>The error code.</value>
-    public int ErrorCode { get; private set; }
-    /// <summary>
-    /// Error description if <see cref="Success"/> is false.
-    /// </summary>
-    /// <value>The error description.</value>
-    public string ErrorDescription { get; private set; }
+        #region Methods
 
-    internal static ImageServiceEditResultItem FromDictionary(IDictionary<string, object> dictionary)
-    {
-      ImageServiceEditResultItem rv = new ImageServiceEditResultItem();
-
-      // RasterID is taken only when the value is a boxed int; other numeric types leave it at 0.
-      if (dictionary.ContainsKey("rasterId") && dictionary["rasterId"] is int)
-        rv.RasterID = System.Convert.ToInt32(dictionary["rasterId"]);
-
-      if (dictionary.ContainsKey("success") && dictionary["success"] != null)
-        rv.Success = System.Convert.ToBoolean(dictionary["success"]);
-
-      // ErrorCode and ErrorDescription stay at their defaults, 0 and null, unless an "error"
-      // object is present.
-      if (dictionary.ContainsKey("error") && dictionary["error"] != null)
-      {
-        IDictionary<string, object> error = dictionary["error"] as IDictionary<string, object>;
-
-        if (error != null)
+        /// <summary>
+        /// Runs a query against the layers of a map service and gets back resulting features and attributes. Note this is a synchronous method thus the UI will block until it returns. This method throws an exception if anything goes wrong.
+        /// </summary>
+        /// <param name="findParameters"><see cref="FindParameters"/> controlling what layers to be searched, search text, returning of feature geometry, and much more.</param>
+        /// <returns>List&lt;<see cref="FindResult"/>&gt; containing results found.</returns>
+        /// <exception cref="System.InvalidOperationException">Exception thrown when <see cref="TaskBase.Url"/> is an empty string or null.</exception>
+        public List<FindResult> Execute(FindParameters findParameters)
         {
-          if (error.ContainsKey("description") && error["description"] != null)
-            rv.ErrorDescription = error["description"].ToString();
+            if (string.IsNullOrEmpty(Url))
+            {
+                throw new InvalidOperationException(Properties.Resources.Generic_UrlNotSet);
+            }
 
-          if (error.ContainsKey("code") && error["code"] != null)
-            rv.ErrorCode = System.Convert.ToInt32(error["code"]);
+            // The blocking path checks neither for null parameters nor for missing layers. A null
+            // findParameters fails inside GetParameters rather than with ArgumentNullException.
+            List<FindResult> queryResults = FindResult.fromFindResults(Request(Url + "/find", GetParameters(findParameters), false));
+            LastResult = queryResults;
+            return LastResult;
         }
-      }
-      return rv;
-    }
-  }
 
-  #endregion
+        /// <summary>
+        /// Asynchronously runs a query against the layers of a map service and gets back resulting features and attributes. This method does not throw an exception if something goes wrong, but instead invokes the <see cref="ExecuteCompleted"/> event for event handling.
+        /// </summary>
+        /// <param name="findParameters"><see cref="FindParameters"/> controlling what layers to be searched, search text, returning of feature geometry, and much more.</param>
+        /// <seealso cref="ExecuteCompleted"/>
+        /// <exception cref="System.ArgumentNullException">Exception thrown when <paramref name="findParameters"/> is set to null.</exception>
+        /// <exception cref="System.InvalidOperationException">Exception thrown when <see cref="TaskBase.Url"/> is an empty string or null; or no layer ids were found.</exception>
+        public void ExecuteAsync(FindParameters findParameters)
+        {
+            ExecuteAsync(findParameters, null);
+        }
+
+        /// <summary>
+        /// Asynchronously runs a query against the layers of a map service and gets back resulting features and attributes. This method does not throw an exception if something goes wrong, but instead invokes the <see cref="ExecuteCompleted"/> event for event handling.
+        /// </summary>
+        /// <param name="findParameters"><see cref="FindParameters"/> controlling what layers to be searched, search text, returning of feature geometry, and much more.</param>
+        /// <param name="userToken">Object that is passed back in the <see cref="ExecuteCompleted"/> event.</param>
+        /// <seealso cref="ExecuteCompleted"/>
+        /// <exception cref="System.ArgumentNullException">Exception thrown when <paramref name="findParameters"/> is set to null.</exception>
+        /// <exception cref="System.InvalidOperationException">Exception thrown when <see cref="TaskBase.Url"/> is an empty string or null; or no layer ids were found.</exception>
+        public void ExecuteAsync(FindParameters findParameters, object userToken)
+        {
+            if (findParameters == null)
+            {
+                throw new ArgumentNullException("findParameters", Properties.Resources.Generic_RequiredParameterIsNullOrEmpty);
+            }
+
+            // The background path requires at least one layer ID or one dynamic layer. The
+            // blocking Execute makes no such check and sends the request without them.
+            if (findParameters.LayerIds.Count == 0 && (findParameters.DynamicLayerInfos == null || findParameters.DynamicLayerInfos.Count == 0))
+            {
+                throw new System.InvalidOperationException(Properties.Resources.FindTask_MissingLayerIDs);
+            }
+
+            if (string.IsNullOrEmpty(Url))
+            {
+                throw new InvalidOperationException(Properties.Resources.Generic_UrlNotSet);
+            }
+
+            SubmitRequest(Url + "/find", GetParameters(findParameters), new EventHandler<WebRequest.RequestEventArgs>(request_Completed), userToken);
+        }
+        
+        private void request_Completed(object sender, WebRequest.RequestEventArgs e)
+        {
+            if (e.Error != null)
+            {
+                // The failure path leaves LastResult unchanged, so it still holds the previous
+                // search.
+                OnTaskFailed(new TaskFailedEventArgs(e.Error, e.UserState));
+                return;
+            }
+
+            // A reply can arrive without a transport error and still carry a service error. When
+            // it does, CheckForServiceError handles it and no results are parsed.
+            if (CheckForServiceError(e, e.UserState))
+            {
+                return;
+            }
+
+            // LastResult is set before ExecuteCompleted is raised, so handlers reading LastResult
+            // see the new results.
+            List<FindResult> queryResults = FindResult.fromFindResults(e.Result);
+            LastResult = queryResults;
+            FindEventArgs args = new FindEventArgs(queryResults, e.UserState);
+
+            OnExecuteCompleted(args);
+        }
+
+        /// <summary>
+        /// Adds the properties of FindParameters into a Dictionary of parameters for creating the url.
+        /// </summary>
+        /// <param name="findParameters">The parameters to drill down from.</param>
+        /// <returns>A populated Dictionary of request parameters.</returns>
+        Dictionary<string, string> GetParameters(FindParameters findParameters)
+        {
+            var dict = new Dictionary<string, string>
+                {
+                    { "searchText", findParameters.SearchText },
+                    { "contains", findParameters.Contains.ToString().ToLower() },
+                    { "returnGeometry", findParameters.ReturnGeometry.ToString().ToLower() },
+                };
+
+            if (findParameters.SpatialReference != null)
+            {
+                // A plain WKID is sent only when it is positive and there is no vertical WKID;
+                // otherwise the full JSON is sent so the vertical system is kept. Example: WKID
+                // 4326 with VcsWKID 0 gives "4326"; WKID 4326 with VcsWKID 5703 gives the JSON.
+                dict.Add("sr", findParameters.SpatialReference.WKID > 0 && findParameters.SpatialReference.VcsWKID < 1 ? findParameters.SpatialReference.WKID.ToString() : findParameters.SpatialReference.ToJson());
+            }
+
+            if (findParameters.SearchFields.Count > 0)
+            {
+                // Fields are joined with commas and no spaces. Example: NAME and STATE give
+                // "NAME,STATE".
+                StringBuilder searchFields = new StringBuilder(findParameters.SearchFields[0]);
+                for (int i = 1; i < findParameters.SearchFields.Count; i++)
+                {
+                    searchFields.AppendFormat(",{0}", findParameters.SearchFields[i]);
+                }
+                dict.Add("searchFields", searchFields.ToString());
+            }
+
+            if (findParameters.LayerIds.Count > 0) 
+            {
+                // Layer IDs are joined the same way. Example: 0, 2 and 5 give "0,2,5".
+                StringBuilder searchLayers = new StringBuilder(findParameters.LayerIds[0].ToString());
+                for (int i = 1; i < findParameters.LayerIds.Count; i++)
+                {
+                    searchLayers.AppendFormat(",{0}", findParameters.LayerIds[i]);
+                }
+                dict.Add("layers", searchLayers.ToString());
+            }
+
+            // Definitions are written as a JSON object keyed by layer ID. Example: layer 2 with
+            // definition POP > 10 gives {"2":"POP > 10"}. The definition text is inserted without
+            // escaping. An empty collection adds no layerDefs entry.
+            if (findParameters.LayerDefinitions != null)
+            {
+                var enumerator = findParameters.LayerDefinitions.GetEnumerator();
+                if (enumerator.MoveNext())
+                {
+                    String layerDefs = "{";
+                    // The first entry is written outside the loop so the commas go only between
+                    // entries.
+                    layerDefs += String.Format("\"{0}\":\"{1}\"", enumerator.Current.LayerID, enumerator.Current.Definition);
+                    while (enumerator.MoveNext())
+                    {
+                        layerDefs += String.Format(",\"{0}\":\"{1}\"", enumerator.Current.LayerID, enumerator.Current.Definition);
+                    }
+                    layerDefs += "}";
+
+                    dict.Add("layerDefs", layerDefs);
+                }
+            }
+
+            // A zero or negative offset leaves the parameter out, so the server applies no
+            // generalization.
+            if (findParameters.MaxAllowableOffset > 0)
+            {
+                // The invariant culture keeps the decimal point as "." in every culture. Example:
+                // 0.5 stays "0.5" rather than "0,5".
+                dict.Add("maxAllowableOffset", findParameters.MaxAllowableOffset.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            }
+
+            // ReturnZ and ReturnM are sent only when true; false is never sent and is left to the
+            // server.
+            if (findParameters.ReturnZ)
+            {
+                dict.Add("returnZ", "true");
+            }
+
+            if (findParameters.ReturnM)
+            {
+                dict.Add("returnM", "true");
+            }
+
+            if (!string.IsNullOrEmpty(findParameters.GdbVersion))
+            {
+                dict.Add("gdbVersion", JsonWriter.EncodeString(findParameters.GdbVersion));
+            }
+
+            if (findParameters.DynamicLayerInfos != null && findParameters.DynamicLayerInfos.Count > 0)
+            {
+                StringBuilder dynamicLayersJson = new StringBuilder();
+                // The JSON writer fills dynamicLayersJson through the StringWriter. The text is
+                // read before the writers are disposed.
+                using (var stringWriter = new System.IO.StringWriter(dynamicLayersJson))
+                using (var jsonWriter = new JsonWriter(stringWriter))
+                {
+                    jsonWriter.StartArray();
+                    foreach (var info in findParameters.DynamicLayerInfos)
+                    {
+                        jsonWriter.StartObject();
+                        jsonWriter.WriteProperty("id", info.ID);
+                        // A dynamic layer without a source stops the whole parameter build. This
+                        // throws even in the asynchronous path, before any request is sent.
+                        if (info.Source == null) throw new ArgumentNullException("DynamicLayerInfo.Source", Properties.Resources.Generic_RequiredParameterIsNullOrEmpty);
+                        jsonWriter.StartAppendProperty("source");
+                        jsonWriter.WriteJsonValue(info.Source.ToJson());
+                        if (findParameters.LayerDefinitions != null)
+                        {
+                            // A layer definition is matched to a dynamic layer by ID; when several
+                            // share that ID, only the first is used.
+                            var layerDef = System.Linq.Enumerable.FirstOrDefault(findParameters.LayerDefinitions, x => x.LayerID == info.ID);
+                            if (layerDef != null)
+                            {
+                                jsonWriter.AppendProperty("definitionExpression", layerDef.Definition, true);
+                            }
+                        }
+                        jsonWriter.EndObject();
+                    }
+
+                    jsonWriter.EndArray();
+                    dict.Add("dynamicLayers", dynamicLayersJson.ToString());
+                }
+            }
+
+            return dict;
+        }
+        #endregion
+
+        #region Events
+        /// <summary>
+        /// Event raised when a find is completed.
+        /// </summary>
+        /// <seealso cref="ExecuteAsync(FindParameters)"/>
+        /// <seealso cref="ExecuteAsync(FindParameters, Object)"/>
+        public event EventHandler<FindEventArgs> ExecuteCompleted;
+
+        /// <summary>
+        /// The handler may be null when no one has subscribed, so it is checked before the event is
+        /// raised.
+        /// </summary>
+        void OnExecuteCompleted(FindEventArgs args)
+        {
+            if (ExecuteCompleted != null)
+            {
+                ExecuteCompleted(this, args);
+            }
+        }
+        #endregion
+    }
 }
