@@ -11,7 +11,7 @@ using Xunit;
 
 namespace ESRI.ArcGIS.Mapping.Tests.Bing
 {
-    /// <summary>B1 geocode and reverse geocode, B2 route: the clients speak SOAP 1.1 to the Bing services of the map
+    /// <summary>Geocode, reverse geocode and route: the clients speak SOAP 1.1 to the Bing services of the map
     /// services stand-in.</summary>
     public class BingSoapTests
     {

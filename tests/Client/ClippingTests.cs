@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ESRI.ArcGIS.Mapping.Tests.Client
 {
-    /// <summary>C1/C4: LayerCanvas clips very large polygons and polylines to a box around the view.</summary>
+    /// <summary>LayerCanvas clips very large polygons and polylines to a box around the view.</summary>
     public class ClippingTests
     {
         static readonly Envelope Box = new Envelope(0, 0, 10, 10);

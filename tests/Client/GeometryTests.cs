@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ESRI.ArcGIS.Mapping.Tests.Client
 {
-    /// <summary>C14: the geometry model, projection, measures and normalization, as the library itself calls them.</summary>
+    /// <summary>The geometry model, projection, measures and normalization, as the library itself calls them.</summary>
     public class GeometryTests
     {
         static readonly SpatialReference Wgs84 = new SpatialReference(4326);

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ESRI.ArcGIS.Mapping.Tests.Client
 {
-    /// <summary>C13: signing in to the map services stand-in, which tells its token service from rest/info and gives tokens for the right password.</summary>
+    /// <summary>Signing in to the map services stand-in, which tells its token service from rest/info and gives tokens for the right password.</summary>
     public class IdentityTests
     {
         static Task<Tuple<IdentityManager.Credential, Exception>> Generate(string password, IdentityManager.GenerateTokenOptions options = null)

@@ -14,7 +14,7 @@ using Xunit;
 namespace ESRI.ArcGIS.Mapping.Tests.Client
 {
     /// <summary>
-    /// C6, C7, C9, C10, C11: the tasks against the map services stand-in, which answers as the geocode, map,
+    /// The tasks against the map services stand-in, which answers as the geocode, map,
     /// geoprocessing, upload and image services do.
     /// </summary>
     public class TaskTests

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ESRI.ArcGIS.Mapping.Tests.Installer
 {
-    /// <summary>I3: the app installed into webs from the catalog, its instances removed, and its package unregistered.</summary>
+    /// <summary>The app installed into webs from the catalog, its instances removed, and its package unregistered.</summary>
     [Collection("farm")]
     public class AppInstallerTests
     {

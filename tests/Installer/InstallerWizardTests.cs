@@ -13,7 +13,7 @@ using Xunit;
 
 namespace ESRI.ArcGIS.Mapping.Tests.Installer
 {
-    /// <summary>I1 and I3: the wizard's deployment page and its install step, against the stand-in farm.</summary>
+    /// <summary>The wizard's deployment page and its install step, against the stand-in farm.</summary>
     [Collection("farm")]
     public class InstallerWizardTests : IDisposable
     {

@@ -8,7 +8,7 @@ namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
     [Collection("farm")]
     public class AddressTests
     {
-        // S2: the address sent to the locator joins the mapped columns' values, trimmed, skipping the unmapped
+        // The address sent to the locator joins the mapped columns' values, trimmed, skipping the unmapped
         // and empty ones; the place-name lookup's location data joins every mapped column.
         [Fact]
         public void TheAddressJoinsTheMappedColumnsOfTheItem()

@@ -18,7 +18,7 @@ namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
     [Collection("farm")]
     public class ConnectListTests
     {
-        // S3: the model written for a table is imported by the BCS service; its updater writes the fields and the
+        // The model written for a table is imported by the BCS service; its updater writes the fields and the
         // point (latitude first) to the row the identity names. The list's external column names the imported
         // entity, and the item receiver writes a located item to its row through it (no SQL Server here: the
         // runtime's connection fails), while an item the list alone holds is saved without it.
@@ -72,7 +72,7 @@ namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
             Assert.Throws<SqlException>(() => row.Update());
         }
 
-        // S3: deleting a connected list removes its hourly job, and not the job of a list of that name in another site.
+        // Deleting a connected list removes its hourly job, and not the job of a list of that name in another site.
         [Fact]
         public void DeletingTheListRemovesItsTimerJobOnly()
         {

@@ -9,7 +9,7 @@ namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
 {
     public class ContentEnrichmentTests
     {
-        // S9: search's content enrichment turns an item's locations (EsriMultiLocation JSON, keys in any case, or
+        // Search's content enrichment turns an item's locations (EsriMultiLocation JSON, keys in any case, or
         // one EsriShape location) into the EsriShapeX and EsriShapeY coordinate lists, skipping a location without
         // both; malformed JSON gives nothing, and nothing is left over from the item before.
         [Fact]

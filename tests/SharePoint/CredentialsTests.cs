@@ -15,7 +15,7 @@ namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
     {
         static readonly string[] Fields = { "UserName", "Password" };
 
-        // S5: with a custom passphrase the credentials are stored encrypted and read back. The configure page
+        // With a custom passphrase the credentials are stored encrypted and read back. The configure page
         // refuses a wrong old passphrase and re-encrypts them under a new one given the right one; a key set
         // without that reads nothing of them.
         [Fact]

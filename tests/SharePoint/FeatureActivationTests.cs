@@ -15,7 +15,7 @@ namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
     [Collection("farm")]
     public class FeatureActivationTests
     {
-        // S1: activating the maps feature creates and seeds the settings list, whose settings the code reads back,
+        // Activating the maps feature creates and seeds the settings list, whose settings the code reads back,
         // the configuration files library with its default files, the extension and storage lists, and the Connect
         // workflow's association with its task and history lists, and its Module puts the map web part in the gallery;
         // deactivating removes the association and the web part. Seeding the settings again keeps what an administrator set.
@@ -67,7 +67,7 @@ namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
             }
         }
 
-        // S9: activating the search feature provisions, through the farm's search service application, the location
+        // Activating the search feature provisions, through the farm's search service application, the location
         // result source and the map results page (whose search web parts are missing from the gallery, so it stays
         // empty), then the search navigation link to it.
         [Fact]

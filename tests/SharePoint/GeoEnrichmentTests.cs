@@ -15,7 +15,7 @@ namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
 {
     public class GeoEnrichmentTests
     {
-        // S10: a list item's place gets the list's enrichment variables from the stand-in's geo-enrichment service;
+        // A list item's place gets the list's enrichment variables from the stand-in's geo-enrichment service;
         // without a source country that is looked up first. A service error comes back as an exception whose
         // message the token retry reads.
         [Fact]

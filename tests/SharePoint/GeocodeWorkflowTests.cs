@@ -13,7 +13,7 @@ namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
     [Collection("farm")]
     public class GeocodeWorkflowTests
     {
-        // S2: the locate workflow, started on an item through the workflow manager, keeps the candidate a user
+        // The locate workflow, started on an item through the workflow manager, keeps the candidate a user
         // picked, clearing the mark, with no locator request and no review task; an item whose locator cannot be
         // reached faults, and the fault handler cancels the run and writes the error to the history list.
         [Fact]

@@ -14,7 +14,7 @@ namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
     [Collection("farm")]
     public class LocationColumnTests
     {
-        // S7: the item form's field control of the location column, built from its rendering template, writes the
+        // The item form's field control of the location column, built from its rendering template, writes the
         // location the map widget left in its hidden fields back to the item: the column's JSON and the chosen
         // candidate's coordinates in ShapeX and ShapeY.
         [Fact]

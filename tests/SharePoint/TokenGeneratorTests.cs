@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
 {
-    /// <summary>S8: the token generators against the portal of the map services stand-in, reached over https.</summary>
+    /// <summary>The token generators against the portal of the map services stand-in, reached over https.</summary>
     [Collection("farm")]
     public class TokenGeneratorTests
     {
