@@ -63,8 +63,7 @@ namespace ESRI.ArcGIS.Client
                 writer.AppendProperty("label", Label, true);
                 writer.AppendProperty("description", Description, true);
                 bool pending;
-                // Symbol is dereferenced without a null check, so a break with no symbol throws
-                // here.
+                // A break with no symbol gives no symbol JSON, as the extension method takes null.
                 string symbolJson = Symbol.SerializeToJson(jsonReady, out pending);
                 if (pending)
                     dataPending++;

@@ -84,8 +84,8 @@ namespace ESRI.ArcGIS.Client.Utils
             Polyline output = new Polyline() { SpatialReference = splitPoly.SpatialReference.Clone() as SpatialReference };
             double xMin = splitPoly.Extent.XMin;
             // First dateline edge at or above xMin: edges sit at odd multiples of dateline. With
-            // dateline 180 and xMin 200, ceil(20/360)=1, so edge is 540-... rather 360+180=540?
-            // No: ceil(0.055)=1, 1*360+180=540; with xMin -100, ceil(-280/360)=0, edge is 180.
+            // dateline 180 and xMin 200, ceil(20/360)=1, so edge is 1*360+180=540; with xMin -100,
+            // ceil(-280/360)=0, edge is 180.
             double edge = Math.Ceiling((xMin - dateline) / (dateline * 2)) * (dateline * 2) + dateline;
             if (edge < splitPoly.Extent.XMax)
             {
