@@ -73,8 +73,9 @@ namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
         [Fact]
         public void SearchActivationProvisionsTheResultSourceAndTheMapResultsPage()
         {
+            var searchFeature = new Guid("c6982639-3c1c-42a7-bb47-1ffda8e3b9af");
             SPSite site = TestSite.Create();
-            site.Features.Add(new Guid("c6982639-3c1c-42a7-bb47-1ffda8e3b9af"));
+            site.Features.Add(searchFeature);
 
             var proxy = (SearchServiceApplicationProxy)SPServiceContext.GetContext(site).GetDefaultProxy(typeof(SearchServiceApplicationProxy));
             Assert.NotNull(proxy.GetResultSourceByName("Esri Locations", new SearchObjectOwner(SearchObjectLevel.SPSite, site.RootWeb)));
@@ -84,7 +85,7 @@ namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
             // At the web application's root, as in the host example, the link stays server-relative.
             SPWebApplication webApp = SPWebService.ContentService.WebApplications.First();
             SPSite root = webApp.Sites.Add(webApp.GetResponseUri(SPUrlZone.Default).AbsoluteUri, "Root", "", 1033, "STS#0", "TEST\\admin", "Admin", "admin@test.example");
-            root.Features.Add(new Guid("c6982639-3c1c-42a7-bb47-1ffda8e3b9af"));
+            root.Features.Add(searchFeature);
             Assert.Contains(root.RootWeb.Navigation.SearchNav, node => node.Url == "/ArcGIS Maps Pages/MapResult.aspx");
         }
     }
