@@ -1,10 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Xml.Linq;
 using ESRI.ArcGIS.Mapping.Core;
 using ESRI.ArcGIS.Mapping.SharePoint.Core;
 using Microsoft.Office.Server.Search.Administration;
+using Microsoft.Office.Server.Search.WebControls;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Workflow;
@@ -15,6 +17,8 @@ namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
     [Collection("farm")]
     public class FeatureActivationTests
     {
+        static readonly Guid SearchFeature = new Guid("c6982639-3c1c-42a7-bb47-1ffda8e3b9af");
+
         // Activating the maps feature creates and seeds the settings list, whose settings the code reads back,
         // the configuration files library with its default files, the extension and storage lists, and the Connect
         // workflow's association with its task and history lists, and its Module puts the map web part in the gallery;
@@ -73,9 +77,8 @@ namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
         [Fact]
         public void SearchActivationProvisionsTheResultSourceAndTheMapResultsPage()
         {
-            var searchFeature = new Guid("c6982639-3c1c-42a7-bb47-1ffda8e3b9af");
             SPSite site = TestSite.Create();
-            site.Features.Add(searchFeature);
+            site.Features.Add(SearchFeature);
 
             var proxy = (SearchServiceApplicationProxy)SPServiceContext.GetContext(site).GetDefaultProxy(typeof(SearchServiceApplicationProxy));
             Assert.NotNull(proxy.GetResultSourceByName("Esri Locations", new SearchObjectOwner(SearchObjectLevel.SPSite, site.RootWeb)));
@@ -85,8 +88,26 @@ namespace ESRI.ArcGIS.Mapping.Tests.SharePoint
             // At the web application's root, as in the host example, the link stays server-relative.
             SPWebApplication webApp = SPWebService.ContentService.WebApplications.First();
             SPSite root = webApp.Sites.Add(webApp.GetResponseUri(SPUrlZone.Default).AbsoluteUri, "Root", "", 1033, "STS#0", "TEST\\admin", "Admin", "admin@test.example");
-            root.Features.Add(searchFeature);
+            root.Features.Add(SearchFeature);
             Assert.Contains(root.RootWeb.Navigation.SearchNav, node => node.Url == "/ArcGIS Maps Pages/MapResult.aspx");
+        }
+
+        // With the search web parts in the gallery, the map results page holds all five, the refiner among them.
+        [Fact]
+        public void TheMapResultsPageHoldsTheGallerysSearchWebPartsWithTheRefiner()
+        {
+            SPSite site = TestSite.Create();
+            SPFolder gallery = site.RootWeb.GetCatalog(SPListTemplateType.WebPartCatalog).RootFolder;
+            foreach (string name in new[] { "SearchBoxScript", "Navigation", "ResultScript", "RefinementScript", "MSScriptEditor" })
+            {
+                Type type = name == "ResultScript" ? typeof(ResultScriptWebPart) : typeof(Microsoft.SharePoint.WebPartPages.ScriptEditorWebPart);
+                gallery.Files.Add(name + ".webpart", Encoding.UTF8.GetBytes("<webParts><webPart><metaData><type name=\"" + type.AssemblyQualifiedName +
+                    "\" /></metaData><data><properties><property name=\"Title\">" + name + "</property></properties></data></webPart></webParts>"), true);
+            }
+            site.Features.Add(SearchFeature);
+
+            var webParts = site.RootWeb.GetFile("ArcGIS Maps Pages/MapResult.aspx").GetLimitedWebPartManager(System.Web.UI.WebControls.WebParts.PersonalizationScope.Shared).WebParts;
+            Assert.Equal(new[] { "MSScriptEditor", "Navigation", "RefinementScript", "ResultScript", "SearchBoxScript" }, webParts.Select(p => p.Title).OrderBy(t => t));
         }
     }
 }

@@ -16,8 +16,8 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Search
 
         public static void CreateEsriSearchResultPage(SearchServiceApplicationProxy searchAppProxy, SPWeb web, string pageTitle)
         {
-            // Layout template 3 supplies the Header and Body zones that the web parts are added to
-            // below.
+            // Layout template 3 supplies the Header, LeftColumn and Body zones that the web parts
+            // are added to below.
             CreateWebPartPage(GetPagesDocumentLibrary(web), pageTitle, 3);
             // The file path is built from the library title and the page title, so both must match
             // the URL that the batch created.
@@ -115,7 +115,7 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Search
                                             //Add refiner webpart
                                             using (XmlTextReader XmlReader3 = new XmlTextReader(spRefinementWebPartFile.OpenBinaryStream()) { XmlResolver = null })
                                             {
-                                                spManager.ImportWebPart(XmlReader3, out errorMessage);
+                                                System.Web.UI.WebControls.WebParts.WebPart spRefinementWebPart = spManager.ImportWebPart(XmlReader3, out errorMessage);
                                                 if (string.IsNullOrEmpty(errorMessage))
                                                 {
                                                     // Nothing is added to the page until all four
@@ -126,6 +126,9 @@ namespace ESRI.ArcGIS.Mapping.SharePoint.Search
 
                                                     spManager.AddWebPart(spResultWebPart, "Body", 0);
                                                     spManager.SaveChanges(spResultWebPart);
+
+                                                    spManager.AddWebPart(spRefinementWebPart, "LeftColumn", 0);
+                                                    spManager.SaveChanges(spRefinementWebPart);
 
                                                     // The navigation part goes in the second Header slot
                                                     // and the style editor in the third, after the
